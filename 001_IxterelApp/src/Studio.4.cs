@@ -1,0 +1,444 @@
+/*
+ * Runs the photo side of the studio window: it loads, orders, crops, straightens and saves the
+ * photos, builds the image page, and opens a single PDF for the protection preview. The shared
+ * list photos and the index selectedPhoto sit at the centre, and every action reads or changes
+ * them. Slow image work runs inside Run on a Task.Run worker. Each processing step raises the
+ * photo's revision and passes that number, with the result, to Apply. Page-building code redraws
+ * through Draw or Edit once state has changed.
+ */
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Media;
+
+namespace Ixterel.App {
+    partial class Studio : Window {
+        /// <summary>
+        /// Fills in missing first or last names from other photos that share the same linked value,
+        /// when both are of a krankenkasse kind. Names are copied only when the group holds exactly
+        /// one distinct complete name pair. Anonymous types compare by value, so Distinct merges
+        /// equal pairs. For example, members named Anna Berg and Anna Bergen give two pairs, and
+        /// nothing is copied. Any field the user typed by hand is kept.
+        /// </summary>
+        void LinkPhotos()
+        {
+            foreach (var q in photos.Where(a => a.linked != "" && (a.first == "" || a.last == "")))
+            {
+                var names = photos.Where(a => a.linked == q.linked && a.first != "" && a.last != "" && a.kind.StartsWith("krankenkasse")).Select(a => new { a.first, a.last }).Distinct().ToList();
+                if (names.Count != 1 || !q.kind.StartsWith("krankenkasse"))
+                    continue;
+                if (!q.manualFirst)
+                    q.first = names[0].first;
+                if (!q.manualLast)
+                    q.last = names[0].last;
+                if (!q.manualName)
+                    q.name = Proposed(q);
+            }
+        }
+
+        void ChoosePhotos(bool replace, string[] paths = null)
+        {
+            // With no paths given, the file picker is opened. Dropped files arrive already filled
+            // in.
+            paths = paths ?? Pick(Photos, true);
+            if (paths.Length == 0)
+                return;
+            // Replacing the selection would discard hand edits, so the user must confirm first.
+            // Adding photos never asks.
+            if (replace && photos.Any(p => p.Edited) && !Confirm("Auswahl ersetzen und manuelle Änderungen verwerfen?", "Bitte bestätigen", "Fortfahren"))
+                return;
+            Run(() => FromFiles(replace, paths), true);
+        }
+
+        /// <summary>
+        /// Opens a popup that applies one rotation, tilt, margin and crop choice to every photo.
+        /// </summary>
+        void FineBatch()
+        {
+            var turn = Select(new[] { "Keine Drehung", "90° links", "90° rechts", "180°" }, 0);
+            var tilt = Input("0");
+            var border = Input("0");
+            var detect = Check("Dokumente neu zuschneiden", true);
+            Popup("Alle Bilder bearbeiten", V(Note("Mit automatischem Zuschnitt wird jedes Bild vom Original aus bearbeitet. Ohne Zuschnitt bleiben die bisherigen Ecken erhalten."),
+                Gap(detect, 0, 15, 0, 16), Labeled("Drehung", turn), Pair(Labeled("Neigung (−15 bis 15°)", tilt), Labeled("Rand je Seite (0 bis 20 %)", border)),
+                ActionBtn("Auf alle anwenden", () => { double angle, frame;
+                    // Input like "2,5" is read with the invariant culture after the comma becomes
+                    // a point. NaN is checked separately because TryParse accepts "NaN", and NaN
+                    // compares false, so it would slip past the range tests. Infinity fails the
+                    // range tests.
+                    if (!double.TryParse(tilt.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out angle) || !double.TryParse(border.Text.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out frame) || double.IsNaN(angle) || double.IsNaN(frame) || Math.Abs(angle) > 15 || frame < 0 || frame > 20) { Warn("Bitte Werte im angegebenen Bereich eintragen."); return; }
+                    // The rotation choice picks an offset of 0, -90, 90 or 180 that is added to
+                    // the tilt, and the border percentage becomes a fraction. For example, "90°
+                    // rechts" with tilt 2.5 and border 5 gives the angle 92.5 and the margin 0.05.
+                    Dismiss(); Batch(true, true, angle + new[] { 0, -90, 90, 180 }[turn.SelectedIndex], frame / 100, detect.IsChecked == true); }, "spark", true)), 540);
+        }
+
+        /// <summary>
+        /// Swaps the selected photo one place forward or back, and the selection moves with it. A
+        /// step past either end does nothing.
+        /// </summary>
+        void MovePhoto(int step)
+        {
+            int index = selectedPhoto + step;
+            if (index < 0 || index >= photos.Count)
+                return;
+            Photo item = photos[selectedPhoto];
+            photos.RemoveAt(selectedPhoto);
+            photos.Insert(index, item);
+            selectedPhoto = index;
+            Draw();
+        }
+
+        /// <summary>
+        /// With crop false, the photos are only queued again for text recognition and no image work
+        /// is done. With crop true, they are analysed again from the original image.
+        /// </summary>
+        void Batch(bool all, bool crop, double tilt = 0, double edge = 0, bool detect = true)
+        {
+            var selected = photos[selectedPhoto];
+            if (!crop)
+            {
+                foreach (var q in photos)
+                {
+                    q.revision++;
+                    q.pending = true;
+                    q.reason = "Texterkennung läuft …";
+                }
+                RecognizeQueue();
+                Draw();
+                return;
+            }
+            // Only a single-photo auto crop asks before it overwrites a hand-made crop.
+            if (!all && crop && selected.manualEdit && !Confirm("Manuellen Zuschnitt ersetzen?", "Bitte bestätigen", "Fortfahren"))
+                return;
+            Run(async () =>
+            {
+                // Takes a copy of the list, so the loop works on the photos as they stood when the
+                // run began.
+                var targets = all ? photos.ToList() : new List<Photo> { selected };
+                foreach (var q in targets)
+                    if (!q.manualEdit || all)
+                    {
+                        // The revision is read before the await, and this same number goes to
+                        // Apply with the result.
+                        int revision = ++q.revision;
+                        q.pending = true;
+                        q.reason = "Dokument wird erkannt …";
+                        Status("Lade " + q.name + " …");
+                        var analysis = await Task.Run(() => Analysis(q.original, Detector(), crop, tilt, edge, detect));
+                        Apply(q, analysis, revision);
+                    }
+                Draw();
+            }, true);
+        }
+
+        /// <summary>
+        /// Re-renders a photo from its original with the given points and angle. The manual flag
+        /// decides whether the result counts as a hand edit.
+        /// </summary>
+        void Adjust(Photo q, double[][] points, double angle, bool rotate, bool manual = true)
+        {
+            Run(async () =>
+            {
+                q.revision++;
+                q.pending = true;
+                q.manualEdit = manual;
+                Status("Ausschnitt wird angewendet …");
+                var analysis = await Task.Run(() => Adjusted(q.original, points, angle, rotate));
+                Apply(q, analysis, q.revision);
+                Draw();
+            }, false);
+        }
+
+        /// <summary>
+        /// Marks the photo as a manual edit and renders it again for corner editing.
+        /// </summary>
+        void Corners(Photo q)
+        {
+            Run(async () =>
+            {
+                q.revision++;
+                q.pending = true;
+                q.manualEdit = true;
+                Status("Ecken werden angepasst …");
+                // With no corners yet, it starts from a frame with a 2.5 % margin at angle 0.
+                // Otherwise it reuses the saved corners with a negated positive angle. For
+                // example, 12 becomes -12, while -5 becomes 0.
+                var analysis = await Task.Run(() => q.corners == null ? Adjusted(q.original, Frame(q.original, .025), 0, true) : Adjusted(q.original, Crop(q.corners, 0), q.angle < 0 ? 0 : -q.angle, true));
+                Apply(q, analysis, q.revision);
+                Draw();
+            }, false);
+        }
+
+        /// <summary>
+        /// Format 0 writes one PDF per photo, format 1 one combined PDF, and format 2 JPEG files,
+        /// as the button labels on the page show.
+        /// </summary>
+        void SavePhotos()
+        {
+            // Asks first if recognition is still running for a photo whose name could still
+            // change.
+            if (format != 1 && photos.Any(p => p.pending && !p.manualName) && !Confirm("Die Texterkennung läuft noch. Mit den aktuell angezeigten Dateinamen speichern?", "Bitte bestätigen", "Fortfahren"))
+                return;
+            // Separate outputs need a name on every photo. The combined output needs only
+            // combinedName.
+            if ((photos.Any(q => string.IsNullOrWhiteSpace(q.name)) && format != 1) || (format == 1 && string.IsNullOrWhiteSpace(combinedName)))
+            {
+                Warn("Bitte Dateinamen eintragen.");
+                return;
+            }
+            string dir = Folder();
+            if (dir == null)
+                return;
+            // First measures every photo by rendering it in mode 0, then asks once if any side is
+            // larger than 1000 pixels.
+            Run(async () =>
+            {
+                var sizeResult = new Dictionary<Photo, Tuple<int, int>>();
+                foreach (var q in photos)
+                {
+                    Status("Prüfe " + (q.name == "" ? Path.GetFileNameWithoutExtension(q.file) : q.name) + " …");
+                    sizeResult[q] = await Task.Run(() => Size(Render(q, 0)));
+                }
+                int oversized = sizeResult.Values.Count(v => v.Item1 > 1000 || v.Item2 > 1000);
+                if (oversized > 0 && !Confirm(oversized + (oversized == 1 ? " Dokument überschreitet" : " Dokumente überschreiten") + " 1000 Pixel in Breite oder Höhe. Trotzdem speichern?", "Bitte bestätigen", "Fortfahren"))
+                    return;
+                Status("Dateien werden gespeichert …");
+                await Task.Run(() =>
+                {
+                    Directory.CreateDirectory(dir);
+                    if ((format == 0 || format == 1) && !pdfUsable)
+                        throw new InvalidOperationException("Im integrierten Python-Modul fehlt die Funktion zum Speichern von PDF-Dateien. Bitte das Modul durch eine aktuelle Fassung ersetzen und erneut starten. JPEG-Dateien können bereits gespeichert werden.");
+                    if (format == 1)
+                        return;
+                    // Names are compared without regard to case within this save. A second
+                    // "Rechnung.pdf" or "rechnung.pdf" becomes "rechnung (2).pdf", and a third
+                    // gets "(3)".
+                    var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+                    int n = 1;
+                    foreach (var q in photos)
+                    {
+                        var render = format == 0 ? Render(q, 2) : Render(q, 0);
+                        string extension = format == 0 ? ".pdf" : ".jpg";
+                        // An empty name falls back to the source file name without its extension.
+                        string baseName = (string.IsNullOrWhiteSpace(q.name) ? Path.GetFileNameWithoutExtension(q.file) : q.name).Trim();
+                        string name = baseName + extension;
+                        for (int i = 2; !used.Add(name); i++)
+                            name = baseName + " (" + i + ")" + extension;
+                        string path = Path.Combine(dir, name);
+                        if (format == 0)
+                            SavePdf(render, path, int.Parse(JsonOf(q.values, "pdf_dpi")));
+                        else
+                            SaveJpeg(render, path, 90);
+                        Status("Gespeichert: " + name);
+                        // Waits 350 ms between files but not after the last one, since n counts
+                        // the photos saved so far.
+                        if (n++ < photos.Count)
+                            Thread.Sleep(350);
+                    }
+                });
+                // Opens the output folder in the shell once all files are written.
+                Process.Start(dir);
+            }, false);
+        }
+
+        /// <summary>
+        /// Builds the image page with a thumbnail strip, a work area and a details panel, laid out
+        /// as the columns 110, * and 308. With no photos it shows only the drop target and returns
+        /// before photos[selectedPhoto] is read.
+        /// </summary>
+        void Images(Grid area)
+        {
+            var buttons = H(ActionBtn("Bilder hinzufügen", () => ChoosePhotos(false), "plus"));
+            if (photos.Count > 0)
+            {
+                buttons.Children.Add(Gap(ActionBtn("Alle automatisch bearbeiten", () => Batch(true, true), "spark"), 9, 0, 0, 0));
+                buttons.Children.Add(Gap(ActionBtn(new[] { "PDFs erstellen", "PDF erstellen", "JPEG speichern" }[format], SavePhotos, "right", true, true), 9, 0, 0, 0));
+            }
+            // A photo counts as cropped when it has corners and is not just rotated.
+            Add(area, Header(photos.Count == 0 ? "Bilder ausrichten und als PDF oder JPEG speichern" : photos.Count + (photos.Count == 1 ? " Bild" : " Bilder") + "    ·    " + photos.Count(p => p.corners != null && !p.onlyRotation) + " zugeschnitten", buttons), 0, 0, 1);
+            Drop(area, files => ChoosePhotos(false, files));
+            if (photos.Count == 0) { Empty(area, "image", "Bilder hier ablegen", "JPG, PNG, GIF, BMP, TIFF oder WebP", () => ChoosePhotos(false)); return; }
+            var q = photos[selectedPhoto];
+            var col = Add(area, G("110 * 308", "*"), 0, 1, 1);
+            var strip = V();
+            if (photos.Count > 1)
+                Add(strip, Gap(Align(H(Tool("prev", "Bild nach vorne", () => MovePhoto(-1), 34, 18), Tool("next", "Bild nach hinten", () => MovePhoto(1), 34, 18)), HorizontalAlignment.Center), 0, 0, 0, 6), 0, 0, 1);
+            // The loop index is copied into index, so each thumbnail's click selects its own photo
+            // and not the last one. The selected thumbnail scrolls into view once it has loaded.
+            for (int k = 0; k < photos.Count; k++) { var p = photos[k]; bool selected = k == selectedPhoto; int index = k; var b = Click(new Image { Source = p.thumb, Width = 68, Height = 88 }, "Bild " + (k + 1), () => SelectPhoto(index), selected ? redSoft : fog, hover, selected ? red : line, 9, 7, 8); b.Width = 86; b.ToolTip = p.file; Add(strip, b, 0, 0, 1); Add(strip, Gap(Align(T("Bild " + (k + 1), 12, selected ? red : muted), HorizontalAlignment.Center), 0, 5, 0, 12), 0, 0, 1); if (selected) b.Loaded += delegate { b.BringIntoView(); }; }
+            Add(col, Gap(Scroll(strip), 0, 0, 9, 0), 0, 0, 1);
+            var work = G("*", "60 * Auto");
+            // The crop tool's margin is ideal.Y divided by the image height, kept between 0.015
+            // and 0.25. For example, 50 of 1000 gives 0.05, 400 of 1000 is cut to 0.25, and no
+            // ideal gives 0.025. Removing the last photo leaves selectedPhoto at -1, and Edit then
+            // shows the empty state.
+            var bar = H(Click(H(Icon("spark", red, 18, 1.75), Gap(T("Auto-Zuschnitt", 14, red, 600), 8, 0, 0, 0)), "Auto-Zuschnitt", () => Batch(false, true), white, hover, line, 8, 13, 8),
+                Gap(Rule(true), 12, 8, 9, 8), Tool("rotate", "90° drehen", () => FromQueue(qq => Adjust(qq, Frame(qq.original, 0.025), qq.angle < 0 ? 0 : -qq.angle, true))),
+                Tool("crop", "Ausschnitt festlegen", () => FromQueue(qq => Frame(qq.original, Math.Min(.25, Math.Max(.015, qq.ideal == null ? 0.025 : qq.ideal.Y / qq.original.Height))), preview: true, showGrid: true)),
+                Tool("corners", "Vier Ecken anpassen", () => FromQueue(qq => Corners(qq), preview: true, showCorners: true)),
+                Tool("expand", "Original zeigen", () => FromQueue(qq => Adjust(qq, null, qq.angle < 0 ? 0 : -qq.angle, true))), Tool("close", "Bild entfernen", delegate { photos.RemoveAt(selectedPhoto); selectedPhoto = Math.Min(selectedPhoto, photos.Count - 1); Edit(); }));
+            work.Children.Add(Align(bar, HorizontalAlignment.Center));
+            Add(work, Gap(ZoomTarget(new Image { Source = q.image, Stretch = Stretch.Uniform }, Path.GetFileName(q.file)), 12, 0, 12, 10), 0, 1, 1);
+            // The slider shows the angle's offset from the nearest multiple of 90. For example, 93
+            // gives 3 and 87 gives -3.
+            var slider = new Slider { Minimum = -15, Maximum = 15, Value = q.angle - Math.Round(q.angle / 90) * 90, Width = 145, VerticalAlignment = VerticalAlignment.Center };
+            var deg = T(slider.Value.ToString("0.0") + "°", 12, muted); deg.Width = 46;
+            slider.ValueChanged += delegate { deg.Text = slider.Value.ToString("0.0") + "°"; };
+            // "Übernehmen" applies the slider value with rotate false. "90° links" rounds (angle −
+            // 90) / 90, so 0 becomes -90 and 93 becomes 0.
+            Add(work, Gap(Align(H(T("Neigung", 13, muted), Gap(slider, 10, 0, 9, 0), deg, Tool("check", "Übernehmen", () => FromQueue(qq => Adjust(qq, null, slider.Value, false), refreshPreview: true)), Tool("prev", "90° links", () => FromQueue(qq => Adjust(qq, null, Math.Round((qq.angle - 90) / 90) * 90, true)), 34, 18),
+                Tool("minus", "Original verwenden", () => FromQueue(qq => Adjust(qq, null, qq.angle < 0 ? 0 : -qq.angle, true)))), HorizontalAlignment.Center), 0, 0, 0, 12), 0, 2, 1);
+            Add(col, Box(work, fog, 14, line, 0, 0), 1, 0, 1);
+            var reason = Note(Reason(q));
+            var side = V(T("Dokumentdetails", 19, ink, 600), Gap(reason, 0, 6, 0, 13));
+            // The auto flag is set while code writes into the box, so those writes are not taken
+            // as user edits.
+            var filename = Input(q.name); bool auto = false;
+            filename.TextChanged += delegate { if (!auto) { q.name = filename.Text; MarkEdited(q); } };
+            Action propose = delegate { if (q.manualName) return; auto = true; q.name = Proposed(q); filename.Text = q.name; auto = false; };
+            var keys = types.Keys.ToArray();
+            // Changing to a kind that is not krankenkasse clears the names that were not typed by
+            // hand, then proposes a new file name unless the name was set by hand.
+            var kind = Select(keys.Select(types.S).ToArray(), Array.IndexOf(keys, q.kind), i => { q.kind = keys[i]; bool next = q.kind.StartsWith("krankenkasse"); if (!next) { if (!q.manualFirst) q.first = ""; if (!q.manualLast) q.last = ""; } if (!q.manualName) propose(); });
+            // Typing a name marks that name as manual but frees the file name, so a new one is
+            // proposed from the input.
+            var first = Input(q.first, v => { q.first = v; q.manualFirst = true; q.manualName = false; propose(); }); var last = Input(q.last, v => { q.last = v; q.manualLast = true; q.manualName = false; propose(); });
+            // Kept in a field so that other code can push changed values into these boxes without
+            // marking them as edited.
+            refreshFields = delegate { auto = true; first.Text = q.first; last.Text = q.last; filename.Text = q.name; auto = false; };
+            side.Children.Add(Labeled("Dokumenttyp", kind));
+            side.Children.Add(Pair(Labeled("Vorname", first), Labeled("Nachname", last)));
+            side.Children.Add(Labeled("Dateiname", filename));
+            side.Children.Add(Gap(T("Ausgabe", 17, ink, 600), 0, 0, 0, 6));
+            // n holds a copy of k for the click handler. The chosen option is shown with a red
+            // icon and a tick.
+            for (int k = 0; k < 3; k++) { int n = k; bool chosen = n == format; var option = G("Auto * Auto", "*"); Add(option, Icon(new[] { "page", "pages", "image" }[n], chosen ? red : muted, 20, 1.75), 0, 0, 1); Add(option, Gap(T(formats[n], 14, ink, 600), 10, 0, 0, 0), 1, 0, 1); if (chosen) Add(option, Icon("ok", red, 17, 2), 2, 0, 1); side.Children.Add(Gap(Click(option, formats[n], () => SelectOutput(n), chosen ? redSoft : white, fog, chosen ? red : line, 9, 12, 10), 0, 0, 0, 7)); }
+            // The combined file name box appears only for the single-PDF format.
+            if (format == 1) { var nameInput = Input(combinedName); nameInput.TextChanged += delegate { combinedName = nameInput.Text; }; side.Children.Add(Labeled("Gemeinsamer Dateiname", nameInput)); }
+            side.Children.Add(Gap(T("Automatik", 17, ink, 600), 0, 10, 0, 9));
+            var detectors = new[] { "Automatisch · CV + KI", "KI · Präzision", "Schnell · CV", "Nur Text drehen" };
+            side.Children.Add(Select(detectors, detector, i => detector = i));
+            side.Children.Add(Gap(Check("Text ausrichten", straighten, v => straighten = v), 0, 10, 0, 0));
+            side.Children.Add(Gap(Check("Manuelle Zuschnitte behalten", keepManual, v => keepManual = v), 0, 10, 0, 13));
+            side.Children.Add(Gap(ActionBtn("Stapeloptionen", FineBatch), 0, 0, 0, 8));
+            side.Children.Add(ActionBtn("Alle Dokumente erkennen", () => Batch(true, false)));
+            side.Children.Add(Gap(ActionBtn("Auswahl ersetzen", () => ChoosePhotos(true)), 0, 8, 0, 0));
+            Add(col, Gap(Scroll(side), 23, 0, 0, 0), 2, 0, 1);
+        }
+
+        /// <summary>
+        /// Stacks a PasswordBox and a collapsed TextBox in one grid cell, so a show toggle can
+        /// switch between them. Both get the same automation name.
+        /// </summary>
+        Secret Password(string label, string value = "", Action<string> changed = null)
+        {
+            var secret = new Secret { hidden = new PasswordBox { Background = B(fog), Foreground = B(ink), CaretBrush = B(ink), BorderBrush = B(line), Height = 39, Padding = Pad(9, 6), VerticalContentAlignment = VerticalAlignment.Center, Password = value }, visible = Input(""), field = G("*", "*") };
+            AutomationProperties.SetName(secret.hidden, label);
+            AutomationProperties.SetName(secret.visible, label);
+            Add(secret.field, secret.hidden);
+            Add(secret.field, secret.visible);
+            secret.visible.Visibility = Visibility.Collapsed;
+            if (changed != null)
+            {
+                // Only the box that is shown at the moment reports changes, so one edit is not
+                // reported twice.
+                secret.hidden.PasswordChanged += delegate { if (!secret.shown) changed(secret.Value); };
+                secret.visible.TextChanged += delegate { if (secret.shown) changed(secret.Value); };
+            }
+            return secret;
+        }
+
+        /// <summary>
+        /// Takes exactly one PDF, from the picker or from a drop, and resets all preview state for
+        /// it.
+        /// </summary>
+        void ChoosePdf(string[] files = null)
+        {
+            if (files == null)
+                files = Pick(PDF, false);
+            if (files.Length == 0)
+                return;
+            if (files.Length != 1)
+            {
+                Warn("Bitte genau eine PDF auswählen.");
+                return;
+            }
+            protectPath = files[0];
+            // The empty sourceKey never equals a key built as path:password, so the next ViewPdf
+            // loads the document in full.
+            sourceKey = "";
+            protectedPage = null;
+            protectedIndex = protectedCount = 0;
+            protectHash = "";
+            // Proposes "<name>_geschützt" unless the user has typed an output name.
+            if (!protectManual)
+                protectName = Path.GetFileNameWithoutExtension(protectPath) + "_geschützt";
+            ViewPdf(0);
+        }
+
+        /// <summary>
+        /// Loads the PDF overview on a worker, clamps the page index and renders that page's
+        /// preview.
+        /// </summary>
+        void ViewPdf(int index)
+        {
+            Run(async () =>
+            {
+                string key = protectPath + ":" + protectPass.Value;
+                // The key pairs path and password. A changed key, such as a new password, leads to
+                // the call without an argument.
+                var pages = await Task.Run(() => sourceKey == key ? Toolkit_PdfOverview(0) : Toolkit_PdfOverview());
+                sourceKey = key;
+                // The page count comes from the first entry. A missing or bad count leaves 0, and
+                // then 1 is used.
+                protectedCount = 0; if (pages.Length > 0) int.TryParse(JsonOf(pages[0], "count"), out protectedCount);
+                if (protectedCount <= 0) protectedCount = 1;
+                // Clamps the index to the pages. With 3 pages, 5 becomes 2 and -1 becomes 0.
+                protectedIndex = index < 0 ? 0 : index >= protectedCount ? protectedCount - 1 : index;
+                // No preview is made when the overview returned fewer entries than the chosen
+                // index needs.
+                protectedPage = protectedIndex < pages.Length ? await Task.Run(() => Preview(JsonOf(pages[protectedIndex], "image"))) : null;
+                Edit();
+            }, false);
+        }
+
+        void Drop(Grid area, Action<string[]> accept)
+        {
+            area.AllowDrop = true;
+            // A transparent background makes the whole area hit-testable, so drag events fire even
+            // over empty space.
+            area.Background = Brushes.Transparent;
+            area.DragOver += (sender, e) => { e.Effects = e.Data.GetDataPresent(DataFormats.FileDrop) ? DragDropEffects.Copy : DragDropEffects.None; e.Handled = true; };
+            area.Drop += (sender, e) =>
+            {
+                var paths = e.Data.GetData(DataFormats.FileDrop) as string[];
+                // Drops are ignored while busy is set.
+                if (paths != null && !busy)
+                    accept(paths);
+            };
+        }
+
+        /// <summary>
+        /// Builds a centred, clickable placeholder in row 1 that calls open, just as the file
+        /// button does.
+        /// </summary>
+        void Empty(Grid area, string icon, string label, string subtitle, Action open)
+        {
+            var empty = V(Align(Box(Icon(icon, red, 34, 1.75), redSoft, 19, null, 19, 19), HorizontalAlignment.Center),
+                Gap(Align(T(label, 24, ink, 600), HorizontalAlignment.Center), 0, 18, 0, 9), Align(T(subtitle, 15, muted), HorizontalAlignment.Center),
+                Gap(Align(H(Icon("upload", red, 19, 1.75), Gap(T("Dateien auswählen", 14, red, 600), 8, 0, 0, 0)), HorizontalAlignment.Center), 0, 24, 0, 0));
+            Add(area, Click(Align(empty, HorizontalAlignment.Center), label, open, fog, hover, line, 18, 0, 0), 0, 1, 1);
+        }
+    }
+}

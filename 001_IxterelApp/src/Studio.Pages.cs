@@ -1,0 +1,81 @@
+/*
+ * Loads pictures into the photo list, runs edge detection or crop-and-straighten over one photo or
+ * all of them, applies a single corner or angle change, and opens a four-corner editor. AddPhotos,
+ * ProcessBatch and Adjust each await Work first, send a "picture" request through Call and hand
+ * the reply to ShowPhoto. Loops stop at the next picture once cancel is set, and per-picture
+ * errors are gathered into one Popup instead of stopping the run. CornerEditor edits a copy of the
+ * corners and writes them back only through Adjust.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Shapes;
+
+namespace Ixterel.App {
+internal partial class Studio : Window {
+  async Task AddPhotos(object sender = null, RoutedEventArgs e = null, bool replace = false) {
+    await Work();
+    var paths = PickPictures(); var loaded = new List<Photo>(); var failed = new List<string>();
+    foreach (var path in paths.Distinct(StringComparer.OrdinalIgnoreCase)) {
+      // Paths already loaded, compared case-insensitively, are skipped unless replacing, so
+      // nothing in the existing list is touched.
+      if (cancel) break; if (!replace && photos.Any(q => q.file.Equals(path, StringComparison.OrdinalIgnoreCase))) continue;
+      var q = new Photo { file = path }; status.Text = "Bild " + (loaded.Count + failed.Count + 1) + " von " + paths.Length + " laden …";
+      try { ShowPhoto(q, await Call("picture", new { path, quick = true })); loaded.Add(q); } catch (Exception ex) { failed.Add(System.IO.Path.GetFileName(path) + " · " + ex.Message); }
+    }
+    // A cancelled replace keeps the old list. selectedPhoto points at the first new photo: with 3
+    // photos kept and 2 loaded it becomes 3, and after a replace it is 0.
+    if (loaded.Count > 0 && !(cancel && replace)) { if (replace) photos.Clear(); selectedPhoto = photos.Count; photos.AddRange(loaded); LinkPhotos(); Draw(); }
+    if (failed.Count > 0) Popup("Bilder prüfen", Note(string.Join("\n", failed)));
+  }
+  async Task DetectAll(object _ = null, RoutedEventArgs e = null) { await ProcessBatch(null, true, null, false); }
+  async Task ProcessBatch(Photo selected, bool all, double? manualTilt, bool crop) {
+    // Options are read once, so changing them mid-run does not affect photos later in the batch.
+    var optionTilt = manualTilt ?? opt.tilt; var optionEdge = opt.edge; var detect = opt.detect; var failed = new List<string>(); await Work();
+    // ToArray takes a snapshot, so the loop is not affected if the photo list changes during the
+    // awaited calls.
+    var source = all ? photos.ToArray() : new[] { selected };
+    int done = 0, skipped = 0;
+    for (int i = 0; i < source.Length; i++) {
+      // In a batch crop, photos edited by hand are left alone when keepManual is set and are
+      // counted as skipped, not done.
+      var q = source[i]; if (cancel) break; if (all && crop && q.manualEdit && keepManual) { skipped++; continue; } status.Text = (crop ? "Zuschneiden und ausrichten" : "Erkennen") + " · " + (++done) + " von " + source.Length;
+      try {
+        // Without detection, cropping reuses the stored corners and adds the tilt to the photo's
+        // existing angle, so 2° stored plus 1° tilt sends 3°.
+        var s = !crop || detect ? await Call("picture", q.Args(false, crop && detect ? methods[detector] : null, false, straighten, optionTilt, optionEdge, all && q.corners == null)) : await Call("picture", new { path = q.file, digest = q.digest, corners = q.corners, mode = q.corners == null && (crop && detect ? straighten : q.rotate || straighten) ? "rotate" : null, angle = crop && detect ? optionTilt : q.angle + optionTilt, inset = optionEdge, rotateText = crop && detect ? straighten : q.rotate || straighten, ocr = false });
+        // A reply with no corners keeps the previous ones. Any nonzero edge or tilt, or cropping
+        // without detection, marks the photo as manually edited.
+        if (crop) { if (Data.Arr(s, "corners").Length > 0) q.corners = Data.Arr(s, "corners").Select(p => ((object[])p).Select(v => Convert.ToDouble(v)).ToArray()).ToArray(); q.trim = null; q.angle = crop && detect ? optionTilt : q.angle + optionTilt; q.inset = optionEdge; q.rotate = crop && detect ? straighten : q.rotate || straighten; q.manualEdit = optionEdge != 0 || optionTilt != 0 || !detect; q.review = Data.Yes(s, "review"); q.onlyRotation = crop && detect ? Data.Yes(s, "rotationOnly") || detector == 3 : q.onlyRotation || Data.S(s, "detector") == "manual"; if (q.review) failed.Add(System.IO.Path.GetFileName(q.file) + " · Ecken prüfen"); }
+        ShowPhoto(q, s);
+      } catch (Exception ex) { q.reason = "Bitte prüfen. " + ex.Message; failed.Add(System.IO.Path.GetFileName(q.file) + " · " + ex.Message); }
+    }
+    LinkPhotos(); Draw();
+    // Review flags count as failures: 10 photos with 2 skipped, 1 error and 1 flagged report 6
+    // done, 2 kept, 2 to check.
+    if (failed.Count > 0 || skipped > 0 || cancel) Popup("Stapelverarbeitung", Note((cancel ? "Abgebrochen. " : "") + (done - failed.Count) + " bearbeitet · " + skipped + " manuelle Zuschnitte beibehalten · " + failed.Count + " prüfen\n\n" + string.Join("\n", failed)));
+  }
+
+  /// <summary>
+  /// saved must be computed before q.corners is overwritten, and it compares references: only the
+  /// photo's own corners array keeps its inset and its onlyRotation and review flags, while a fresh
+  /// array clears them.
+  /// </summary>
+  async Task Adjust(Photo q, double[][] points = null, double angle = 0, bool rotate = false, bool manual = false) { await Work(); double edge = manual && points == q.corners ? q.inset : 0; var s = await Call("picture", new { path = q.file, digest = q.digest, corners = points, angle, inset = edge, rotateText = rotate, ocr = false }); bool saved = points != null && points == q.corners; q.corners = points; q.trim = null; q.angle = angle; q.inset = edge; q.rotate = rotate; q.manualEdit = manual; q.onlyRotation = saved && q.onlyRotation; q.review = saved && q.review; ShowPhoto(q, s); Draw(); }
+
+  /// <summary>
+  /// The picture is scaled to fit 795×432, so 4000×3000 gives d=0.144 and a 576×432 canvas. Missing
+  /// corners default to a 2% inset. Corners are stored as 0–1 fractions of that canvas. i copies k
+  /// because the for variable is shared across closures. Dragging and one-pixel arrow nudges are
+  /// both clamped to the canvas. Reset calls Adjust with no corners and clears the crop.
+  /// </summary>
+  async Task CornerEditor(Photo q) { if (q == null) return; await Work(); var s = await Call("picture", q.Args(false, null, true, false, 0, 0, false)); var img = Decode(Data.S(s, "picture")); double d = Math.Min(795d / img.PixelWidth, 432d / img.PixelHeight), w = img.PixelWidth * d, h = img.PixelHeight * d; var canvas = new Canvas { Width = w, Height = h, Background = new ImageBrush(img) }; var outline = Add(canvas, new Polygon { Stroke = B("#E73431"), StrokeThickness = 2, Fill = B("#0CE73431") }, 0, 0, 1); double[][] points = q.corners == null ? new double[][] { new double[]{.02, .02}, new double[]{.98, .02}, new double[]{.98, .98}, new double[]{.02, .98} } : q.corners.Select(a => a.ToArray()).ToArray(); foreach (var p in points) outline.Points.Add(new Point(p[0] * w, p[1] * h)); for (int k = 0; k < 4; k++) { int i = k; var grip = Add(canvas, Box(Align(T((k + 1).ToString(), 12, "#FFFFFF", 600), HorizontalAlignment.Center, VerticalAlignment.Center), "#BD2525", 13, "#FFFFFF", 0, 0), 0, 0, 1); grip.Width = grip.Height = 25; grip.Cursor = Cursors.SizeAll; grip.Focusable = true; Action<double, double> move = (x, y) => { var pt = new Point(Math.Max(0d, Math.Min(w, x)), Math.Max(0d, Math.Min(h, y))); points[i] = new double[] { pt.X / w, pt.Y / h }; outline.Points[i] = pt; Canvas.SetLeft(grip, pt.X - 12.5); Canvas.SetTop(grip, pt.Y - 12.5); }; move(points[i][0] * w, points[i][1] * h); grip.MouseLeftButtonDown += (a, e) => { grip.Focus(); grip.CaptureMouse(); }; grip.MouseMove += (a, e) => { if (grip.IsMouseCaptured) { var pt = e.GetPosition(canvas); move(pt.X, pt.Y); } }; grip.MouseLeftButtonUp += (a, e) => grip.ReleaseMouseCapture(); grip.KeyDown += (a, e) => { var pt = outline.Points[i]; if (e.Key == Key.Left || e.Key == Key.Right || e.Key == Key.Up || e.Key == Key.Down) { move(pt.X + (e.Key == Key.Left ? -1 : e.Key == Key.Right ? 1 : 0), pt.Y + (e.Key == Key.Up ? -1 : e.Key == Key.Down ? 1 : 0)); e.Handled = true; } }; } Popup("Dokumentecken anpassen", V(Box(canvas, "#252830", 12, null, 19, 19), Gap(Pair(ActionBtn("Zurücksetzen", () => Adjust(q)), ActionBtn("Ecken speichern", () => Adjust(q, points, q.angle, straighten, true), null, true)), 0, 16, 0, 0)), 920); }
+}
+
+}
