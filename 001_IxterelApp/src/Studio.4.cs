@@ -143,24 +143,6 @@ namespace Ixterel.App {
         }
 
         /// <summary>
-        /// Re-renders a photo from its original with the given points and angle. The manual flag
-        /// decides whether the result counts as a hand edit.
-        /// </summary>
-        void Adjust(Photo q, double[][] points, double angle, bool rotate, bool manual = true)
-        {
-            Run(async () =>
-            {
-                q.revision++;
-                q.pending = true;
-                q.manualEdit = manual;
-                Status("Ausschnitt wird angewendet …");
-                var analysis = await Task.Run(() => Adjusted(q.original, points, angle, rotate));
-                Apply(q, analysis, q.revision);
-                Draw();
-            }, false);
-        }
-
-        /// <summary>
         /// Marks the photo as a manual edit and renders it again for corner editing.
         /// </summary>
         void Corners(Photo q)

@@ -163,7 +163,7 @@ namespace Ixterel.App {
   /// closing is set before both bridges are disposed. ocrBridge may not exist.
   /// </summary>
   private void OnClosed(object param0, EventArgs param1) { closing = true; bridge.Dispose(); if (ocrBridge != null) ocrBridge.Dispose(); }
-  private async void Run(Func<Task> work, bool stoppable) {
+  private async void Run(Func<Task> work, bool stoppable = false) {
    // Single-flight guard: a second Run while busy is dropped without running its work.
    if (busy) return;
    busy = true; cancel = false;
@@ -180,11 +180,12 @@ namespace Ixterel.App {
    // Before the main grid exists, the shade becomes the whole window content.
    if (host != null) { Add(host, shade, 0, 0); body.IsEnabled = false; if (dialog != null) dialog.IsEnabled = false; }
    else Content = shade;
+   Mouse.OverrideCursor = Cursors.Wait;
    try {
     try { await work(); }
     catch (Exception ex) { Warn(ex.Message); if (host == null) { busy = false; Close(); } }
    } finally {
-    busy = false;
+    busy = false; Mouse.OverrideCursor = null;
     if (host != null) host.Children.Remove(shade);
     // The body is re-enabled only if no dialog or zoom overlay remains, and a dialog only if zoom
     // is closed.

@@ -21,20 +21,6 @@ namespace Ixterel.App {
         /// flag before scheduling the close.
         /// </summary>
         async Task ResetProfile(){await Call("reset-profile",new { confirmed=true });autosave.Stop();dirty=false;ScheduleClose();}
-        async Task CheckOnlineUpdate(){
-            status.Text="Signierte Version auf vendor.example prüfen …";
-            Dictionary<string,object> update=await Call("check-online-update");
-            if(!Data.Yes(update,"available")){Warn("Sie verwenden bereits die aktuelle oder eine neuere Version von YMPDF.");return;}
-            // Size is rounded up to whole MB, e.g. 3,500,000 / 1048576 ≈ 3.34, shown as 4 MB.
-            string message="Version "+Data.S(update,"build")+" ist verfügbar ("+Math.Ceiling(Data.N(update,"size")/1048576.0)+" MB).\n\nSpeichern Sie offene Arbeiten. Nach dem Download von download.vendor.example und der Signaturprüfung startet das Setup und YMPDF wird geschlossen.";
-            // SaveBeforeExit is only reached if the user confirms, and a false from either one
-            // cancels the update.
-            if(!Confirm(message,"Update verfügbar","Update starten")||!SaveBeforeExit()) return;
-            status.Text="Update herunterladen und prüfen …";
-            // The whole check result is passed back as the install argument.
-            Dictionary<string,object> result=await Call("install-online-update",update);
-            if(Data.Yes(result,"started")) ScheduleClose();
-        }
         /// <summary>
         /// Sends every employee's period, and the returned directory becomes the default location
         /// shown in the export options.
@@ -77,7 +63,7 @@ namespace Ixterel.App {
             }
         }
 
-        sealed class ExportOptions {
+        sealed class ExportDialog {
             public string destination;
             public string backup;
             public TextBlock vault;

@@ -142,9 +142,9 @@ namespace Ixterel.App
                 // download; a non-empty one must sit under the same download prefix.
                 if(signature!="" && !signature.StartsWith("https://pelrovia.com/downloads/ixterel/",StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException("Die Update-Signatur verweist auf einen unbekannten Ort.");
-                // Nothing is downloaded unless the user confirms with OK; cancel or close ends the
-                // check silently.
-                if(MessageBox.Show(this,Data.S(update,"version")+" steht bereit. Installer laden und prüfen?","Aktualisierung verfügbar",MessageBoxButton.OKCancel,MessageBoxImage.Question)!=MessageBoxResult.OK)return;
+                // Nothing is downloaded unless the user confirms with OK and SaveBeforeExit agrees;
+                // cancel or close ends the check silently.
+                if(MessageBox.Show(this,Data.S(update,"version")+" steht bereit. Installer laden und prüfen?","Aktualisierung verfügbar",MessageBoxButton.OKCancel,MessageBoxImage.Question)!=MessageBoxResult.OK||!SaveBeforeExit())return;
                 var target=Path.Combine(Path.GetTempPath(),"YMPDF-Setup-"+Data.S(update,"version")+".exe");
                 // The installer download allows up to 15 minutes, because the file can be far
                 // larger than the manifest.

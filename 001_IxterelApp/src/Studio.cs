@@ -97,50 +97,6 @@ namespace Ixterel.App
         /// </summary>
         Task<Dictionary<string, object>> Call(string cmd, object args = null) { return Task.Run(() => bridge.Ask(cmd, args)); }
         /// <summary>
-        /// Because this is async void, callers cannot await it. Every exception from the work is
-        /// caught here and shown through Warn instead of escaping to the dispatcher.
-        /// </summary>
-        async void Run(Func<Task> work, bool stoppable = false)
-        {
-            if (busy) return;
-            busy = true; saveState = SaveState();
-            cancel = false;
-            SetEnabled(false);
-            CircleProgress overlayProgress = null;
-            // With no overlay open, a full-grid spinner overlay is added and kept in dialog. With
-            // a popup already open, the popup stays and the status line shows the wait text
-            // instead.
-            if (dialog == null)
-            {
-                overlayProgress = new CircleProgress(24, 3);
-                status.Text = "";
-                var wait = new Border
-                {
-                    Width = 42d,
-                    Height = 42d,
-                    Child = overlayProgress
-                };
-                dialog = Add(main, Box(Align(wait, HorizontalAlignment.Center, VerticalAlignment.Center), "#24202132", 0, null, 0, 0), 0, 0, 1);
-            }
-            else
-            {
-                status.Text = "Bitte warten…"; status.Visibility = Visibility.Visible;
-            }
-            Mouse.OverrideCursor = Cursors.Wait;
-            try { await work(); }
-            catch (Exception ex) { Warn(ex.Message); }
-            finally
-            {
-                Mouse.OverrideCursor = null; busy = false; overlayProgress = null;
-                if (dialog != null) { main.Children.Remove(dialog); dialog = null; }
-                status.Visibility = Visibility.Collapsed;
-                status.Text = SaveText();
-                // When stoppable is true this passes false, so the controls stay as disabled as
-                // SetEnabled(false) left them at the start.
-                SetEnabled(!stoppable);
-            }
-        }
-        /// <summary>
         /// Passing null as accept makes Prompt show only a single acknowledge button, so the result
         /// is always false and is ignored here.
         /// </summary>
@@ -190,24 +146,6 @@ namespace Ixterel.App
             // before ShowDialog.
             prompt.ContentRendered += delegate { safe.Focus(); };
             return prompt.ShowDialog() == true;
-        }
-
-        /// <summary>
-        /// The two bridge calls on the automatic path run one after the other, so the fingerprint
-        /// is cleared only after the rename finishes. Both paths read the primary and secondary
-        /// entries from Hints.
-        /// </summary>
-        async Task Enter()
-        {
-            legacy = true;
-            var hints = Hints();
-            if (Truth(settings, "prefAutomatic"))
-            {
-                await Call("book.RenameFromHints", new { primary = hints["primary"], secondary = hints["secondary"], provisionalOnly = Truth(settings, "prefProvisional") });
-                await Call("settings.ClearBackgroundFingerprint");
-            }
-            else await Call("book.Scan", new { pass1 = hints["primary"], pass2 = hints["secondary"], intelligentSearch = Truth(settings, "prefSmartSearchDefault") });
-            legacy = false;
         }
 
         /// <summary>
