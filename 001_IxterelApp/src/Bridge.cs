@@ -18,7 +18,7 @@ namespace Ixterel.App
     /// <summary>请求/答复桥接：把 PDF 工序交由 SELRIZO-Engine.exe 处理。
     /// 引擎是固定程序（冻结版，或经校验的源码版）。本层只做动作与文件的进出。
     /// </summary>
-    internal class Bridge : IDisposable
+    internal partial class Bridge : IDisposable
     {
         public static string Home = AppDomain.CurrentDomain.BaseDirectory;
         /// <summary>
