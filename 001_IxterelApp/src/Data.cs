@@ -26,6 +26,12 @@ namespace Ixterel.App
             object v = Get(m, key);
             return Convert.ToString(v);
         }
+        public static string S(this Dictionary<string, object> m, string key, string fallback)
+        {
+            // A missing or empty field gives the fallback text.
+            string v = S(m, key);
+            return v == "" ? fallback : v;
+        }
         public static bool Yes(this Dictionary<string, object> m, string key)
         {
             // Only a boxed boolean true counts; the string "true" or the number 1 gives false.
@@ -45,6 +51,15 @@ namespace Ixterel.App
             // A missing key gives an empty array, but any element that is not an object makes Cast
             // throw.
             return Arr(m, key).Cast<Dictionary<string, object>>().ToArray();
+        }
+        public static string[] Paths(this Dictionary<string, object> m, string key)
+        {
+            return Arr(m, key).Select(Convert.ToString).ToArray();
+        }
+        public static string Hash(byte[] bytes)
+        {
+            // SHA-256 as 64 hex digits, the form the update manifest carries.
+            using (var sha = System.Security.Cryptography.SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "");
         }
     }
 }

@@ -350,12 +350,12 @@ namespace Ixterel.App
             // matching the first record that is not excluded and whose page is within
             // 1..passwordPageCount, then the first non-scan employee with an outputPath, then any
             // employee with one.
-            var update=new Action(()=>{var records=Data.DicArr(analysis,"records");var plan=Data.DicArr(analysis,"plan");
+            var update=new Action(()=>{var records=Data.Rows(analysis,"records");var plan=Data.Rows(analysis,"plan");
                 string path=null;
                 // Records and plan are paired by index, and Math.Min stops at the shorter array. A
                 // record on page 5 with passwordPageCount 4 is skipped, as is page 0.
-                for(var i=0;i<Math.Min(records.Length,plan.Length);i++){int page=Data.I(records[i],"page");
-                    if(!Data.B(records[i],"excluded")&&page>0&&page<=Data.I(analysis,"passwordPageCount")){path=Data.S(plan[i],"path");break;}}
+                for(var i=0;i<Math.Min(records.Length,plan.Length);i++){int page=Data.N(records[i],"page");
+                    if(!Data.Yes(records[i],"excluded")&&page>0&&page<=Data.N(analysis,"passwordPageCount")){path=Data.S(plan[i],"path");break;}}
                 if(path==null)foreach(var person in employees)if(!Bridge.ScanLike(person)&&Data.S(person,"outputPath")!=""){path=Data.S(person,"outputPath");break;}
                 if(path==null)foreach(var person in employees)if(Data.S(person,"outputPath")!=""){path=Data.S(person,"outputPath");break;}
                 if(path==null){location.Text="Es wird ein Speicherort gewählt.";return;}
@@ -392,7 +392,7 @@ namespace Ixterel.App
                 Gap(ActionBtn("Export erstellen",()=>{
                 // schemaVersion 2 is passed in the same way to WouldOverwrite, Remember and
                 // Create. A vault is required only when the analysis reports missingPasswords.
-                const int schemaVersion=2;var createVault=Data.B(analysis,"missingPasswords");
+                const int schemaVersion=2;var createVault=Data.Yes(analysis,"missingPasswords");
                 // Checks run in order (vault destination present, folder valid, vault apart from
                 // the source folder), and the first one that fails warns and stops the export.
                 if(createVault&&(destination==null || destination.Length==0)){Warn("Bitte wählen Sie einen Speicherort für die geschützte YMPDF-Sicherung.");return;}
@@ -401,12 +401,12 @@ namespace Ixterel.App
                 // Only the first record that is not excluded and whose page is within the password
                 // pages triggers the overwrite check; the break after it ends the loop whatever
                 // the check found.
-                var anchor=Data.DicArr(analysis,"records");foreach(var record in anchor){int page=Data.I(record,"page");
-                    if(!Data.B(record,"excluded") && page>0 && page<=Data.I(analysis,"passwordPageCount")){
+                var anchor=Data.Rows(analysis,"records");foreach(var record in anchor){int page=Data.N(record,"page");
+                    if(!Data.Yes(record,"excluded") && page>0 && page<=Data.N(analysis,"passwordPageCount")){
                         // When WouldOverwrite is true, the baseline is created and stored with up
                         // to three attempts; between attempts the UI thread sleeps 250 ms, and a
                         // third failure warns and cancels the export.
-                        if(Bridge.WouldOverwrite(Data.DicArr(analysis,"plan"),Data.Arr(analysis,"baseline"),schemaVersion)) for(var attempt=0;attempt<3;attempt++){try{Bridge.Remember(Bridge.CreateBaseline(JS(analysis)),schemaVersion);break;}catch(Exception ex){
+                        if(Bridge.WouldOverwrite(Data.Rows(analysis,"plan"),Data.Arr(analysis,"baseline"),schemaVersion)) for(var attempt=0;attempt<3;attempt++){try{Bridge.Remember(Bridge.CreateBaseline(JS(analysis)),schemaVersion);break;}catch(Exception ex){
                             if(attempt==2){Warn("Der Ausgangsstand der PDF konnte nicht gesichert werden. Kein Export wurde gestartet.\n\n"+ex.Message);return;}
                             System.Threading.Thread.Sleep(250);}}
                         break;}}
@@ -422,13 +422,13 @@ namespace Ixterel.App
                     // below starts from the exported value already held by the window.
                     Bridge.AvoidResave=false;if(nameChanged)exported=Data.Obj(Bridge.Create(JSON(new{schema_version=schemaVersion,
                         source_path=Data.S(analysis,"sourcePath"),payroll_folder=destination,average_per_page=Data.N(analysis,"averagePerPage"),
-                        document_total=Data.I(analysis,"documentTotal"),password_page_count=Data.I(analysis,"passwordPageCount"),
+                        document_total=Data.N(analysis,"documentTotal"),password_page_count=Data.N(analysis,"passwordPageCount"),
                         employee_count=employees.Length,separate_output_enabled=true,
                         policy=weak.IsChecked==true?"warn":"reject_names",export_action="create",analysis_path=analysis["analysisPath"],employees=peopleJson},false)),schemaVersion);var path=analysis["analysisPath"];
                     // Page and path details from the analysis are added to the result so the
                     // result dialog and later steps can read them from one dictionary.
-                    var result=exported;result["coveredPages"]=analysis["coveredPages"];result["documentPages"]=Data.I(analysis,"documentTotal");
-                    result["passwordPageCount"]=Data.I(analysis,"passwordPageCount");result["excludedPages"]=analysis["excludedPages"];result["analysis_path"]=path;
+                    var result=exported;result["coveredPages"]=analysis["coveredPages"];result["documentPages"]=Data.N(analysis,"documentTotal");
+                    result["passwordPageCount"]=Data.N(analysis,"passwordPageCount");result["excludedPages"]=analysis["excludedPages"];result["analysis_path"]=path;
                     // The confirmation and conditional-delivery files are extras: if either fails,
                     // the export still counts as done and the error is kept as
                     // supplemental_warning.

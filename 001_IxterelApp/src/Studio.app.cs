@@ -378,7 +378,7 @@ namespace Ixterel.App
                 var res = Call("payroll.page.assign", p, () => "payroll-assign");
                 analysis = Data.Obj(res, "state");
                 employees = Data.Rows(analysis, "employees");
-                if (Data.I(analysis, "unassignedCount") > 0) Unassigned(); else Dismiss();
+                if (Data.N(analysis, "unassignedCount") > 0) Unassigned(); else Dismiss();
             }, "check", true, false);
             Add(form, Gap(add, 0, 9, 0, 0), 0, 0, 1);
             var help = RecognitionHelp(out var helpUpdate);
@@ -473,12 +473,12 @@ namespace Ixterel.App
                     if (Convert.ToInt32(Data.Arr(row, "indexes").FirstOrDefault()) != i) continue;
                     var p = new Dictionary<string, object>
                     {
-                        {"analysis", Data.Str(analysis, "analysis")}, {"indexes", Data.Arr(row, "indexes")},
+                        {"analysis", Data.S(analysis, "analysis")}, {"indexes", Data.Arr(row, "indexes")},
                         {"firstName", first.Text.Trim()}, {"surname", last.Text.Trim()},
                         {"period", period.Text.Trim()}, {"email", email.Text.Trim()}, {"language", lang}
                     };
                     Call("payroll.employee.override", p, () => "payroll-override");
-                    var deferred = Data.Str(analysis, "deferredContact");
+                    var deferred = Data.S(analysis, "deferredContact");
                     if (!string.IsNullOrEmpty(deferred)) Call("payroll.contact.manage", new Dictionary<string, object> { { "firstName", first.Text.Trim() }, { "surname", last.Text.Trim() } }, () => "payroll-contact");
                     Refresh(); Dismiss(); return;
                 }
