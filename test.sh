@@ -9,7 +9,8 @@ APP=${APP:-false}
 if [ "$APP" = true ]; then
   dotnet build Ixterel.sln -nologo -v q
 else
-  for project in stubs/Engine/Engine.csproj 002_part/Setup.csproj tests/AppTests/AppTests.csproj tests/SetupTests/SetupTests.csproj; do
+  # The test projects build the engine stand-in and the setup program as their references.
+  for project in tests/AppTests/AppTests.csproj tests/SetupTests/SetupTests.csproj; do
     dotnet build "$project" -nologo -v q -p:WithApp=false
   done
 fi
