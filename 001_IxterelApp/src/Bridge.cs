@@ -11,6 +11,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
 namespace Ixterel.App
@@ -116,6 +117,9 @@ namespace Ixterel.App
                 return res;
             }
         }
+
+        /// <summary>Stores a setting, such as the theme, through the engine's settings command.</summary>
+        public Task<Dictionary<string, object>> Save(object args) { return Task.Run(() => Ask("settings", args)); }
 
         public void Dispose()
         {

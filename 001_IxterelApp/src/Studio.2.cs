@@ -45,7 +45,7 @@ namespace Ixterel.App
             // The box is always created because the create action reads its text. It is only added
             // to the popup under the condition below; otherwise its text stays empty and no
             // setSession request is sent.
-            TextBox pw = Password("IMAP-Passwort", "");
+            Secret pw = Password("IMAP-Passwort", "");
             if (Data.S(config, "provider") == "imap" || Data.S(config, "provider") == "bluemail")
             {
                 // The field is asked for only with password authentication, and only when settings
@@ -57,7 +57,7 @@ namespace Ixterel.App
             // The create button sends a typed password as the session password first, then starts
             // the "drafts" job. The job gets the whole selected period row and the checkbox value.
             // periods[periodIndex] is evaluated on click, so the latest selection is used.
-            Add(body, Pair(ActionBtn("Postfach einrichten", () => { Dismiss(); Go(3); Configure(null, "", null); }), ActionBtn("Entwürfe erstellen", () => { if (pw.@field.Text.Length > 0) bridge.Ask("setSession", new { imapPassword = pw.@field.Text }); Dismiss(); status.Text = "Entwürfe werden erstellt …"; StartJob(bridge.Start("drafts", new { period = periods[periodIndex], includePassword = includePassword })); }, "mail", true)), 0, 0, 1);
+            Add(body, Pair(ActionBtn("Postfach einrichten", () => { Dismiss(); Go(3); Configure(null, "", null); }), ActionBtn("Entwürfe erstellen", () => { if (pw.Value.Length > 0) bridge.Ask("setSession", new { imapPassword = pw.Value }); Dismiss(); status.Text = "Entwürfe werden erstellt …"; StartJob(bridge.Start("drafts", new { period = periods[periodIndex], includePassword = includePassword })); }, "mail", true)), 0, 0, 1);
             // With no report yet, the "Letzter Durchlauf" section is left out entirely.
             if (jobReport != null)
             {
@@ -105,7 +105,7 @@ namespace Ixterel.App
         /// Returns the chosen folder path, or null on cancel. A COMException from creating or
         /// showing the COM dialog switches to the Windows Forms FolderBrowserDialog.
         /// </summary>
-        private string Folder()
+        private string Folder(string title = "Zielordner auswählen")
         {
             // These flags are OR-ed onto the options read from the dialog, so its existing options
             // are kept.
@@ -115,7 +115,7 @@ namespace Ixterel.App
             {
                 try
                 {
-                    dialog = (FileDialog)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("dc1c5a9c-e88a-4dde-a5a1-60f82a20aef7"))); dialog.GetOptions(out uint options); dialog.SetOptions(options | pickFolders | forceFilesystem | pathMustExist | dontAddToRecent); dialog.SetTitle("Zielordner auswählen"); dialog.SetOkButtonLabel("Hier speichern");
+                    dialog = (FileDialog)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("dc1c5a9c-e88a-4dde-a5a1-60f82a20aef7"))); dialog.GetOptions(out uint options); dialog.SetOptions(options | pickFolders | forceFilesystem | pathMustExist | dontAddToRecent); dialog.SetTitle(title); dialog.SetOkButtonLabel("Hier speichern");
                     // This HRESULT returns null without an exception. Other failure codes are
                     // raised by ThrowExceptionForHR, and those surfacing as COMException reach the
                     // fallback below; success codes pass through.
@@ -125,7 +125,7 @@ namespace Ixterel.App
                 catch (COMException)
                 {
                     // The fallback also returns null unless the user confirms with OK.
-                    using (var picker = new System.Windows.Forms.FolderBrowserDialog { Description = "Zielordner auswählen" })
+                    using (var picker = new System.Windows.Forms.FolderBrowserDialog { Description = title })
                         return picker.ShowDialog() == System.Windows.Forms.DialogResult.OK ? picker.SelectedPath : null;
                 }
             }

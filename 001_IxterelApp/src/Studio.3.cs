@@ -47,18 +47,18 @@ partial class Studio : Window {
 		StackPanel panel = V(Pair(Labeled(selected < 0 ? "E-Mail-Programm auswählen …" : "E-Mail-Programm", mail), Labeled("Standardsprache", language)));
 		StackPanel imapPanel = V();
 		Add(panel, imapPanel);
-		PasswordRow password = Password("IMAP-Passwort", secret, null);
+		Secret password = Password("IMAP-Passwort", secret, null);
 		// listed holds the running action and acts as a busy flag: while it is non-empty, every
 		// further button press, Speichern included, is ignored.
 		string listed = "";
         TextBox folder = null;
         Action<string> execute = delegate (string action) {
             if (listed != "") return;
-            if (action == "Speichern") { settings["config"] = c; Persist(); CloseCustom(); say("E-Mail-Einstellungen gespeichert"); return; }
+            if (action == "Speichern") { settings["config"] = c; Persist(); Dismiss(); Say("E-Mail-Einstellungen gespeichert"); return; }
             listed = action;
             // The password and a JSON snapshot of the config are taken before leaving the UI
             // thread, so edits made while the check runs do not reach it.
-            string pass = password.@field.Password, json = new JavaScriptSerializer().Serialize(c);
+            string pass = password.Value, json = new JavaScriptSerializer().Serialize(c);
             Cursor = System.Windows.Input.Cursors.Wait;
             Run(async delegate {
                 string text;
@@ -66,14 +66,14 @@ partial class Studio : Window {
                 // check, which is also told to create the draft folder when the action is Ordner
                 // anlegen.
                 try { text = await Task.Factory.StartNew(delegate { return action == "Automatisch erkennen" ? ValviRixDocuments.MailGateway.ConnectionSettings(json) : ValviRixDocuments.MailGateway.Check(json, pass, action == "Ordner anlegen"); }); }
-                catch (Exception e) { say(e.Message, "error"); return; }
+                catch (Exception e) { Say(e.Message, red); return; }
                 finally { listed = ""; Cursor = null; }
                 // A null reply is treated as an empty object.
                 Dictionary<string, object> result = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(text ?? "{}") ?? new Dictionary<string, object>();
                 // Detected values are merged over the working config; the check actions leave the
                 // config as it was.
                 if (action == "Automatisch erkennen") foreach (KeyValuePair<string, object> pair in result) c[pair.Key] = pair.Value;
-                CloseCustom();
+                Dismiss();
                 // The dialog is rebuilt with the current config and password; after detection the
                 // previous report is kept, after a check the new result becomes the report.
                 Configure(c, pass, action == "Automatisch erkennen" ? report : result);
@@ -150,7 +150,7 @@ partial class Studio : Window {
 			// format check, which needs one @, a dot after it, and no spaces or angle brackets.
 			string address = Data.S(row, "email").Trim().ToLower();
 			if (address != "" && !Regex.IsMatch(address, "^[^@\\s<>]+@[^@\\s<>]+\\.[^@\\s<>]+$")) {
-				say("Bitte geben Sie eine gültige E-Mail-Adresse ein.", "error"); return; }
+				Say("Bitte geben Sie eine gültige E-Mail-Adresse ein.", red); return; }
 			row["email"] = address;
 			// A new row is refused when another row already has the same unique key.
 			Dictionary<string, object>[] rows = Data.Rows(book, "rows").ToArray();
@@ -162,7 +162,7 @@ partial class Studio : Window {
 				else rows[idx] = row;
 			}
 			else if (!rows.Any(delegate (Dictionary<string, object> m) { return uniqueKey(m) == uniqueKey(row); })) rows = rows.Concat(new[] { row }).ToArray();
-			else { say("Dieser Mitarbeiter ist bereits im Adressbuch.", "error"); return; }
+			else { Say("Dieser Mitarbeiter ist bereits im Adressbuch.", red); return; }
 			book["rows"] = rows;
 			Dictionary<string, object>[] seen = new Dictionary<string, object>[rows.Length];
 			int fresh = 0;
@@ -192,16 +192,16 @@ partial class Studio : Window {
 			Task.Run(delegate { Entries.Write(settings, book); }).ContinueWith(delegate (Task saved) {
 				// A fault shows the inner exception's message, except the message "More data is
 				// available.", which is replaced by a general notice.
-				if (saved.IsFaulted) { Exception detail = saved.Exception == null ? null : saved.Exception.InnerException ?? saved.Exception; say(detail != null && detail.Message != "More data is available." ? detail.Message : "Änderung konnte nicht gespeichert werden.", "error"); return; }
+				if (saved.IsFaulted) { Exception detail = saved.Exception == null ? null : saved.Exception.InnerException ?? saved.Exception; Say(detail != null && detail.Message != "More data is available." ? detail.Message : "Änderung konnte nicht gespeichert werden.", red); return; }
 				analysis["annotation"] = Analysis.Write(settings, analysis);
-				RefreshBook(); say("Änderung gespeichert"); Draw();
+				RefreshBook(); Say("Änderung gespeichert"); Draw();
 			}, TaskScheduler.FromCurrentSynchronizationContext());
 		};
 		StackPanel actions = H(ActionBtn("Speichern", new Action(delegate { save("Speichern"); }), null, true));
 		// Deleting drops every row with the same unique key and puts rows with an address before
 		// rows without. It writes the book at once and rewrites the annotation, using only the
 		// contacts part when analysis is the exported one.
-		if (idx >= 0) Add(actions, Gap(ActionBtn("Löschen", new Action(delegate { if (!Confirm("Mitarbeiter „" + Full(row) + "“ wirklich löschen?", "Löschen", "OK")) return; Dictionary<string, object>[] rows = Data.Rows(book, "rows").Where(delegate (Dictionary<string, object> m) { return uniqueKey(m) != uniqueKey(row); }).ToArray(); Dictionary<string, object>[] kept = rows.Where(delegate (Dictionary<string, object> m) { return Data.S(m, "email") != ""; }).ToArray(); Dictionary<string, object>[] blank = rows.Where(delegate (Dictionary<string, object> m) { return Data.S(m, "email") == ""; }).ToArray(); book["rows"] = kept.Concat(blank).ToArray(); Entries.Write(settings, book); analysis["annotation"] = Analysis.Write(settings, analysis == exported ? Data.Obj(analysis, "contacts") : analysis); RefreshBook(); Draw(); CloseCustom(); })), 10, 0, 0, 0));
+		if (idx >= 0) Add(actions, Gap(ActionBtn("Löschen", new Action(delegate { if (!Confirm("Mitarbeiter „" + Full(row) + "“ wirklich löschen?", "Löschen", "OK")) return; Dictionary<string, object>[] rows = Data.Rows(book, "rows").Where(delegate (Dictionary<string, object> m) { return uniqueKey(m) != uniqueKey(row); }).ToArray(); Dictionary<string, object>[] kept = rows.Where(delegate (Dictionary<string, object> m) { return Data.S(m, "email") != ""; }).ToArray(); Dictionary<string, object>[] blank = rows.Where(delegate (Dictionary<string, object> m) { return Data.S(m, "email") == ""; }).ToArray(); book["rows"] = kept.Concat(blank).ToArray(); Entries.Write(settings, book); analysis["annotation"] = Analysis.Write(settings, analysis == exported ? Data.Obj(analysis, "contacts") : analysis); RefreshBook(); Draw(); Dismiss(); })), 10, 0, 0, 0));
 		Popup(idx < 0 ? "Kontakt hinzufügen" : "Kontakt bearbeiten", V(
 			Pair(Labeled("Vorname", Input(Data.S(row, "firstName"), new Action<string>(delegate (string v) { row["firstName"] = v; }), 39)), Labeled("Nachname", Input(Data.S(row, "surname"), new Action<string>(delegate (string v) { row["surname"] = v; }), 39))),
 			Labeled("E-Mail-Adresse", Input(Data.S(row, "email"), new Action<string>(delegate (string v) { row["email"] = v; }), 39)),
@@ -272,7 +272,7 @@ partial class Studio : Window {
 					// The export time is stored as day.month.year, hours:minutes.
 					analysis["contactExportedAt"] = DateTime.Now.ToString("d.M.yyyy, HH:mm");
 					Persist(); RefreshBook(); bookSearch = ""; Draw();
-					say("Adressbuch importiert");
+					Say("Adressbuch importiert");
 				}, false);
 			}), "folder"), Gap(ActionBtn("Excel exportieren", export, "upload"), 9, 0, 9, 0), ActionBtn("Kontakt hinzufügen", new Action(delegate { ChangeEntry(-1); }), "plus", true))), 0, 0);
 		// Board rows, top to bottom: search bar, column header, scrolling list, page area.
@@ -293,7 +293,7 @@ partial class Studio : Window {
 			// Rows are removed by position, which is why selection holds indices into rows.
 			rows = rows.Where(delegate (Dictionary<string, object> m, int i) { return !selection.Contains(i); }).ToArray();
 			book["rows"] = rows; Entries.Write(settings, book);
-			say(removed == 1 ? "1 Zeile gelöscht" : removed + " Zeilen gelöscht"); selection.Clear(); sync(); RefreshBook(); Draw();
+			Say(removed == 1 ? "1 Zeile gelöscht" : removed + " Zeilen gelöscht"); selection.Clear(); sync(); RefreshBook(); Draw();
 		}), null, true);
 		StackPanel actions = H(count, Gap(delete, 14, 0, 0, 0)); sync = delegate {
 			// The header box shows as checked only when at least one listed row exists and every
@@ -355,11 +355,11 @@ partial class Studio : Window {
 		if (folder == null) return;
 		Run(async delegate {
 			string destination = Excel.Ready(this, Path.Combine(folder, filename));
-			if (destination == null) { say(Data.S(settings, "backupCancelled")); return; }
+			if (destination == null) { Say(Data.S(settings, "backupCancelled")); return; }
 			string text = await Task.Factory.StartNew(delegate { return Excel.Txt(kind == "contacts" ? book : settings, kind); });
 			// The file is written as UTF-8 without a byte order mark.
 			File.WriteAllText(destination, text, new UTF8Encoding(false));
-			say(kind == "passwords" ? "Passwordliste als Textkopie gespeichert" : "Adressliste als Textkopie gespeichert");
+			Say(kind == "passwords" ? "Passwordliste als Textkopie gespeichert" : "Adressliste als Textkopie gespeichert");
 		}, false);
 	}
 
@@ -382,7 +382,7 @@ partial class Studio : Window {
 			analysis = built; employees = Data.Rows(Data.Obj(analysis, "contacts"), "entries"); query = ""; bookSearch = "";
 			analysis["annotation"] = Analysis.Write(settings, analysis);
 			// Paging restarts at the first page, and review opens after the rebuild.
-			Persist(); RefreshBook(); paging = 0; Draw(); say("Arbeitsvorgang wiederhergestellt"); Review();
+			Persist(); RefreshBook(); paging = 0; Draw(); Say("Arbeitsvorgang wiederhergestellt"); Review();
 		}, false);
 	}
 

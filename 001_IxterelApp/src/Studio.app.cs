@@ -396,7 +396,7 @@ namespace Ixterel.App
                     BitmapImage bmp = Decode(Data.S(res, "image"));
                     img.Source = bmp;
                 }
-                catch (Exception ex) { Alert(ex.Message); }
+                catch (Exception ex) { Warn(ex.Message); }
             }, false);
         }
 
@@ -447,7 +447,7 @@ namespace Ixterel.App
                         if (ticket != generation) return;
                         img.Source = bmp; msg.Text = "";
                     }
-                    catch (Exception ex) { if (ticket != generation) return; img.Source = null; Alert(ex.Message); }
+                    catch (Exception ex) { if (ticket != generation) return; img.Source = null; Warn(ex.Message); }
                 }, false);
             };
             // Starts at the first page with an issue, or at page 0 when FindIndex returns -1.

@@ -97,6 +97,39 @@ namespace Ixterel.App
         /// </summary>
         Task<Dictionary<string, object>> Call(string cmd, object args = null) { return Task.Run(() => bridge.Ask(cmd, args)); }
         /// <summary>
+        /// The blocking form for handlers that need the reply at once. label names the job and is
+        /// read only when the engine refuses it, to say which job failed.
+        /// </summary>
+        Dictionary<string, object> Call(string cmd, object args, Func<string> label)
+        {
+            try { return bridge.Ask(cmd, args); }
+            catch (InvalidOperationException e) { throw new InvalidOperationException(e.Message + " (" + label() + ")", e); }
+        }
+        /// <summary>The same as the labelled Call, on the thread pool for awaiting callers.</summary>
+        Task<Dictionary<string, object>> Job(string cmd, object args, Func<string> label) { return Task.Run(() => Call(cmd, args, label)); }
+        /// <summary>
+        /// Shows a notice from any thread; red marks a failure. A notice for a closed window is
+        /// dropped.
+        /// </summary>
+        void Say(string message, string color = null) { Exclusive(() => Prompt(message, color == red ? "Fehler" : "Hinweis", null)); }
+        /// <summary>Sets the text of Run's progress card, from any thread.</summary>
+        void Status(string text) { Exclusive(() => { if (status != null) status.Text = text; }); }
+        /// <summary>Shows a step's result on Run's card and leaves it there long enough to be read.</summary>
+        async Task Speak(string text) { Status(text); await Task.Delay(700); }
+        /// <summary>Runs action on the UI thread, unless the window has closed meanwhile.</summary>
+        void Exclusive(Action action) { Dispatcher.Invoke(() => { if (!IsClosed) action(); }); }
+        bool IsClosed { get { return closing; } }
+        static string JSON(object value) { return new JavaScriptSerializer { MaxJsonLength = 80000000 }.Serialize(value); }
+        static string JS(object value) { return JSON(value); }
+        /// <summary>One name=value part of a mailto query, with the value percent-encoded.</summary>
+        static string Enc(string name, string value) { return name + "=" + Uri.EscapeDataString(value); }
+        /// <summary>
+        /// Ends the app when the engine still reports the terms as not accepted after Welcome
+        /// accepted them, since nothing can be used without that.
+        /// </summary>
+        void Exit() { if (!ready) ScheduleClose(); }
+        void LoadSettings() { settings = bridge.Ask("settings", null); }
+        /// <summary>
         /// Passing null as accept makes Prompt show only a single acknowledge button, so the result
         /// is always false and is ignored here.
         /// </summary>
@@ -209,7 +242,7 @@ namespace Ixterel.App
         /// FormatException. OnLoad caching reads the whole stream during EndInit, so disposing the
         /// stream afterwards is fine. Freeze lets the image be used from other threads.
         /// </summary>
-        static BitmapSource Decode(string encoded)
+        static BitmapImage Decode(string encoded)
         {
             if (string.IsNullOrEmpty(encoded)) return null;
             var image = new BitmapImage();
@@ -359,7 +392,7 @@ namespace Ixterel.App
             Run(async delegate
             {
                 var result = await Call("workflow.ExportPasswordRecovery", new { vaultPath = files[0], folder = folder });
-                if (Truth(result, "backup")) Done("Sicherung gespeichert", result);
+                if (Data.Yes(result, "backup")) Done("Sicherung gespeichert", result);
                 else Warn(Data.S(result, "message", "Diese Sicherung enthält keine verwertbaren Einträge."));
             });
         }
