@@ -3,7 +3,7 @@
  * Bridge. The real engine (payroll PDF analysis, text recognition, PDF encryption, IMAP drafts) is
  * not part of this repository and is not rebuilt here. This stand-in reads one request line
  * {"cmd":…,"data":…} at a time from standard input and writes one reply line. It keeps in memory
- * what follows from its input (acceptance, theme, templates and presets, the address book with its
+ * what follows from its input (acceptance, language, theme, templates and presets, the address book with its
  * revision) and answers every other command with an {"error": …} line naming itself. It ends when
  * its standard input closes.
  */
@@ -17,6 +17,7 @@ using System.Web.Script.Serialization;
 static class Engine {
  static readonly JavaScriptSerializer json=new JavaScriptSerializer{MaxJsonLength=80000000};
  static bool accepted,night;
+ static readonly Dictionary<string,object> config=new Dictionary<string,object>();
  static Dictionary<string,object> templates=new Dictionary<string,object>{{"DE",new Dictionary<string,object>()},{"RU",new Dictionary<string,object>()}};
  static readonly Dictionary<string,object> presets=new Dictionary<string,object>();
  static string activeTemplate="";
@@ -44,6 +45,8 @@ static class Engine {
   switch(cmd){
    case "init":return new Dictionary<string,object>{{"types",new Dictionary<string,object>()},{"theme",night},{"legacy",false},{"accepted",accepted}};
    case "profile-info":return new Dictionary<string,object>{{"vault",""},{"profile",""}};
+   case "settings.SaveLanguage":config["defaultLanguage"]=Text(data,"language");return Settings();
+   case "settings.AcceptLicense":
    case "accept":accepted=true;return new Dictionary<string,object>{{"accepted",true}};
    case "settings":
     if(Text(data,"action")=="theme")night=Equals(data["night"],true);
@@ -55,7 +58,7 @@ static class Engine {
  }
 
  static Dictionary<string,object> Settings(){
-  return new Dictionary<string,object>{{"config",new Dictionary<string,object>()},{"templates",templates},{"templatePresets",presets.Keys.ToArray()},{"activeTemplate",activeTemplate},{"mailClients",new object[0]},{"theme",night}};
+  return new Dictionary<string,object>{{"config",config},{"templates",templates},{"templatePresets",presets.Keys.ToArray()},{"activeTemplate",activeTemplate},{"mailClients",new object[0]},{"theme",night}};
  }
 
  static object Templates(string action,string name,Dictionary<string,object> sent){

@@ -15,7 +15,9 @@ namespace Ixterel.App
             {
                 bridge.Start();
                 Assert.False(bridge.Ask("init", null).Yes("accepted"));
-                bridge.Ask("accept", null);
+                // What Welcome sends when the terms are accepted.
+                bridge.Ask("settings.SaveLanguage", new { language = "RU" });
+                bridge.Ask("settings.AcceptLicense", null);
                 Assert.True(bridge.Ask("init", null).Yes("accepted"));
                 var book = bridge.Ask("address-book", new { action = "add", revision = "0", index = -1, entry = new { email = "a@example.org" } });
                 Assert.Equal("a@example.org", book.Rows("rows")[0].S("email"));
