@@ -91,6 +91,7 @@ namespace Ixterel.App
             process.Start();
             // 进度向 stderr 持续写出；须边读边排空，否则管道写满将使引擎停滞。
             process.BeginErrorReadLine();
+            if (!background) shared = this;
             if (background) { try { process.PriorityClass = ProcessPriorityClass.BelowNormal; } catch (Win32Exception) { } }
         }
 
