@@ -220,7 +220,7 @@ partial class Studio : Window {
 		// The number of rows without an address is the total minus the book's contactCount.
 		Add(area, Header(rows.Length + " Mitarbeitende    ·    " + (rows.Length - Data.N(book, "contactCount")) + " ohne E-Mail-Adresse", H(
 			ActionBtn("Importieren", new Action(delegate {
-				string f = Pick("Kontakte|*.xlsx;*.csv", false);
+				string f = Pick("Kontakte|*.xlsx;*.csv", false).FirstOrDefault() ?? "";
 				// Importing needs a chosen file and confirmation; the file is read in the
 				// background.
 				if (f.Length > 0 && Confirm("Adressen importieren? Vorhandene Einträge mit gleichem Namen werden ersetzt.", "Bitte bestätigen", "Fortfahren")) Run(async delegate {

@@ -342,7 +342,7 @@ namespace Ixterel.App
             var vault=Note(vaultPath,null);
             // Picking a vault folder stores it in payrollFolder and shows the backup file name
             // pattern inside that folder.
-            var vaultChange=ActionBtn("Anderen Ordner wählen …",()=>{var p=Pick("Sicherungsordner auswählen",true);
+            var vaultChange=ActionBtn("Anderen Ordner wählen …",()=>{var p=Folder("Sicherungsordner auswählen");
                 if(p!=null){payrollFolder=p;vault.Text="Wird neben dem ersten Ausgabedokument abgelegt: "+Path.Combine(p,"DEFAULT_PASSWORD_YYYYMMDD.ympass");}},"folder",false,false);
             var storage=ActionBtn("Windows-Profil",()=>{payrollFolder="";destination=profilePath;vault.Text="Wird automatisch im Windows-Profil gespeichert.";},null,false,false);
             var location=Note("",null);
@@ -366,7 +366,7 @@ namespace Ixterel.App
             });update.Invoke();
             // Choosing a folder replaces defaultDirectory, which the export's separation check
             // uses, and refreshes the location note.
-            var choose=ActionBtn("Ordner wählen …",()=>{var p=Pick("Bearbeitungsordner auswählen",true);if(p!=null){defaultDirectory=p;update();}},"folder",false,false);
+            var choose=ActionBtn("Ordner wählen …",()=>{var p=Folder("Bearbeitungsordner auswählen");if(p!=null){defaultDirectory=p;update();}},"folder",false,false);
             // The default folder is looked up on a worker thread with a null argument. Both the
             // result and any error are posted back to the UI thread and applied only while the
             // window is still open.
