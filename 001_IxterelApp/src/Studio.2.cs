@@ -55,9 +55,9 @@ namespace Ixterel.App
             Add(body, Check("Separaten Entwurf mit Passwort erstellen", includePassword, v => includePassword = v), 0, 0, 1);
             Add(body, Gap(Note("Beide Entwürfe liegen im selben Postfach. Übermitteln Sie Passwörter möglichst über einen anderen Kanal. Prüfen Sie Empfänger und Anhänge vor dem Versand."), 0, 12, 0, 12), 0, 0, 1);
             // The create button sends a typed password as the session password first, then starts
-            // the "drafts" job. The job gets the whole selected period row and the checkbox value.
-            // periods[periodIndex] is evaluated on click, so the latest selection is used.
-            Add(body, Pair(ActionBtn("Postfach einrichten", () => { Dismiss(); Go(3); Configure(null, "", null); }), ActionBtn("Entwürfe erstellen", () => { if (pw.Value.Length > 0) bridge.Ask("setSession", new { imapPassword = pw.Value }); Dismiss(); status.Text = "Entwürfe werden erstellt …"; StartJob(bridge.Start("drafts", new { period = periods[periodIndex], includePassword = includePassword })); }, "mail", true)), 0, 0, 1);
+            // the draft run (PeriodAction, StartDrafts) for the selected period and the checkbox
+            // value. periods[periodIndex] is read when the run starts, so the latest selection is used.
+            Add(body, Pair(ActionBtn("Postfach einrichten", () => { Dismiss(); Go(3); Configure(null, "", null); }), ActionBtn("Entwürfe erstellen", () => { if (pw.Value.Length > 0) bridge.Ask("setSession", new { imapPassword = pw.Value }); Dismiss(); new PeriodAction { periods = periods, secret = pw, owner = this }.Start(); }, "mail", true)), 0, 0, 1);
             // With no report yet, the "Letzter Durchlauf" section is left out entirely.
             if (jobReport != null)
             {
@@ -72,7 +72,7 @@ namespace Ixterel.App
                     // Rows with status "missing" get a button instead of status text. Each button
                     // keeps its own row r, because C# creates a fresh foreach variable per
                     // iteration.
-                    if (s == "missing") Add(row, ActionBtn("Adresse ergänzen", () => { Dismiss(); ReviewRecipient(r); }), 1);
+                    if (s == "missing") Add(row, ActionBtn("Adresse ergänzen", () => { Dismiss(); CorrectRecipient(r); }), 1);
                     else Add(row, T(s == "existing" ? "Bereits vorhanden" : s == "created" ? Data.N(r, "createdCount") + " erstellt" : "Prüfen", 14, s == "error" ? amber : green), 1);
                     Add(body, Gap(row, 0, 9, 0, 9));
                     // An error message, when present, is shown under its row in amber before the
@@ -96,9 +96,9 @@ namespace Ixterel.App
             // A suggestion button overwrites the address. It changes the language only when the
             // suggestion carries one, so an earlier choice is kept otherwise.
             foreach (var s in Data.Rows(r, "suggestions")) Add(body, Gap(ActionBtn(Full(s) + "  " + Data.S(s, "email"), () => { input.Text = Data.S(s, "email"); if (Data.S(s, "language") != "") lang = Data.S(s, "language"); }), 0, 10), 0, 0, 1);
-            // The address is trimmed before sending. remember is true only for a checked box,
-            // since IsChecked is nullable. Afterwards the draft popup is rebuilt.
-            Add(body, Gap(ActionBtn("Übernehmen", () => { bridge.Ask("setRecipient", new { personId = Data.S(r, "personId"), email = input.Text.Trim(), language = lang == "" ? "DE" : lang, remember = keep.IsChecked == true }); Dismiss(); Drafts(); }, "check", true), 0, 17), 0, 0, 1);
+            // The address is trimmed before SaveCorrection sends it with the run's result; it
+            // rebuilds the draft popup afterwards.
+            Add(body, Gap(ActionBtn("Übernehmen", () => { input.Text = input.Text.Trim(); Dismiss(); Run(() => SaveCorrection(r, input, lang == "" ? "DE" : lang, keep)); }, "check", true), 0, 17), 0, 0, 1);
             Popup(Data.S(r, "name"), body, 540);
         }
         /// <summary>

@@ -119,6 +119,8 @@ namespace Ixterel.App {
             /// Execute is handed to Run rather than awaited directly.
             /// </summary>
             public void Start(){owner.Run(Execute,false);}
+            /// <summary>Creates the drafts for the chosen period and then shows the per-person report.</summary>
+            public async Task Execute(){owner.Status("Entwürfe werden erstellt …");await owner.StartDrafts(periods,secret);}
         }
     }
 }
