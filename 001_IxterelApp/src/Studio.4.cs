@@ -114,7 +114,7 @@ namespace Ixterel.App {
                     q.pending = true;
                     q.reason = "Texterkennung läuft …";
                 }
-                RecognizeQueue();
+                ReadCode();
                 Draw();
                 return;
             }

@@ -60,7 +60,7 @@ namespace Ixterel.App
                 {
                     // Analysis is offered only when files are chosen but no analysis result exists
                     // yet.
-                    await Analyze();
+                    await AnalyzeSources();
                 }, false); }, "spark", true, false), 10, 0, 0, 0));
             Add(area, Header(status, head), 0, 0, 1);
             // With no sources the view ends at the empty state, which reuses the add action so
@@ -480,7 +480,7 @@ namespace Ixterel.App
                     Call("payroll.employee.override", p, () => "payroll-override");
                     var deferred = Data.S(analysis, "deferredContact");
                     if (!string.IsNullOrEmpty(deferred)) Call("payroll.contact.manage", new Dictionary<string, object> { { "firstName", first.Text.Trim() }, { "surname", last.Text.Trim() } }, () => "payroll-contact");
-                    Refresh(); Dismiss(); return;
+                    Draw(); Dismiss(); return;
                 }
                 MessageBox.Show("Nicht erkannte Seiten fehlen für diese Person. Nutzen Sie die gestrichelte Kachel.");
             }, "check", true, false);
@@ -514,14 +514,14 @@ namespace Ixterel.App
             // 2080 gives 156 / 3120 = 0.05 and a 156 × 104 thumbnail; 100 × 80 keeps scale 1.
             double scale = Math.Min(1, 156.0 / Math.Max(q.image.PixelWidth, q.image.PixelHeight));
             q.thumb = new TransformedBitmap(q.image, new ScaleTransform(scale, scale));
-            // Marks a new picture version as pending before RecognizeQueue runs.
+            // Marks a new picture version as pending before ReadCode reads it.
             q.revision++;
             q.pending = true;
             q.reason = "Texterkennung läuft …";
             // A name the user set by hand is kept; otherwise the proposed name follows the new
             // data.
             if (!q.manualName) q.name = Proposed(q);
-            RecognizeQueue();
+            ReadCode();
         }
 
         string Reason(Photo q)
