@@ -18,6 +18,9 @@ using System.Windows.Controls;
 namespace Ixterel.App {
 partial class Studio : Window {
  private sealed partial class dh {
+  // The window, the analysis plan with its revision, the typed entries and the plan's missing
+  // people, paired with entries by position.
+  public Studio yf; public Dictionary<string,object> plan; public List<Dictionary<string,object>> entries; public Dictionary<string,object>[] missing;
   /// <summary>
   /// entries and missing are paired by position. For example, if missing[0] lists indexes 2 and 5,
   /// employees 2 and 5 both receive entries[0]'s e-mail and language. Local data changes only after
