@@ -57,7 +57,7 @@ namespace Ixterel.App {
             // Adding photos never asks.
             if (replace && photos.Any(p => p.Edited) && !Confirm("Auswahl ersetzen und manuelle Änderungen verwerfen?", "Bitte bestätigen", "Fortfahren"))
                 return;
-            Run(() => FromFiles(replace, paths), true);
+            Run(() => AddPhotos(null, null, replace, paths), true);
         }
 
         /// <summary>
@@ -121,45 +121,18 @@ namespace Ixterel.App {
             // Only a single-photo auto crop asks before it overwrites a hand-made crop.
             if (!all && crop && selected.manualEdit && !Confirm("Manuellen Zuschnitt ersetzen?", "Bitte bestätigen", "Fortfahren"))
                 return;
-            Run(async () =>
-            {
-                // Takes a copy of the list, so the loop works on the photos as they stood when the
-                // run began.
-                var targets = all ? photos.ToList() : new List<Photo> { selected };
-                foreach (var q in targets)
-                    if (!q.manualEdit || all)
-                    {
-                        // The revision is read before the await, and this same number goes to
-                        // Apply with the result.
-                        int revision = ++q.revision;
-                        q.pending = true;
-                        q.reason = "Dokument wird erkannt …";
-                        Status("Lade " + q.name + " …");
-                        var analysis = await Task.Run(() => Analysis(q.original, Detector(), crop, tilt, edge, detect));
-                        Apply(q, analysis, revision);
-                    }
-                Draw();
-            }, true);
+            // The batch itself goes to the engine through ProcessBatch, with these choices as its
+            // options.
+            opt = (tilt, edge, detect);
+            Run(() => ProcessBatch(selected, all, null, true), true);
         }
 
         /// <summary>
-        /// Marks the photo as a manual edit and renders it again for corner editing.
+        /// Opens the corner editor for the photo; saving there marks it as a manual edit.
         /// </summary>
         void Corners(Photo q)
         {
-            Run(async () =>
-            {
-                q.revision++;
-                q.pending = true;
-                q.manualEdit = true;
-                Status("Ecken werden angepasst …");
-                // With no corners yet, it starts from a frame with a 2.5 % margin at angle 0.
-                // Otherwise it reuses the saved corners with a negated positive angle. For
-                // example, 12 becomes -12, while -5 becomes 0.
-                var analysis = await Task.Run(() => q.corners == null ? Adjusted(q.original, Frame(q.original, .025), 0, true) : Adjusted(q.original, Crop(q.corners, 0), q.angle < 0 ? 0 : -q.angle, true));
-                Apply(q, analysis, q.revision);
-                Draw();
-            }, false);
+            Run(() => CornerEditor(q), false);
         }
 
         /// <summary>

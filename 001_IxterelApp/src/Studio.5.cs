@@ -232,7 +232,7 @@ partial class Studio : Window {
 	}
 
 	void TrimPhoto(Photo q) {
-		Run(() => ProcessPhoto(q, "fassen"));
+		Run(() => ProcessBatch(q, false, null, true));
 	}
 
 	void CloseZoom() {

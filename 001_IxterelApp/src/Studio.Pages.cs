@@ -16,12 +16,22 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using System.Windows.Threading;
 
 namespace Ixterel.App {
 internal partial class Studio : Window {
-  async Task AddPhotos(object sender = null, RoutedEventArgs e = null, bool replace = false) {
+  /// <summary>
+  /// The options of the next batch: the tilt in degrees, the margin as a fraction of each side,
+  /// and whether the corners are detected again.
+  /// </summary>
+  (double tilt, double edge, bool detect) opt = (0, 0, true);
+  /// <summary>Lets Run's progress card render before the picture work starts.</summary>
+  async Task Work() { await Dispatcher.Yield(DispatcherPriority.Background); }
+  string[] PickPictures() { return Pick(Photos, true); }
+  /// <summary>Loads the chosen or dropped pictures, or asks for them when none are given.</summary>
+  async Task AddPhotos(object sender = null, RoutedEventArgs e = null, bool replace = false, string[] chosen = null) {
     await Work();
-    var paths = PickPictures(); var loaded = new List<Photo>(); var failed = new List<string>();
+    var paths = chosen ?? PickPictures(); var loaded = new List<Photo>(); var failed = new List<string>();
     foreach (var path in paths.Distinct(StringComparer.OrdinalIgnoreCase)) {
       // Paths already loaded, compared case-insensitively, are skipped unless replacing, so
       // nothing in the existing list is touched.
