@@ -83,6 +83,12 @@ namespace Ixterel.App {
                     Dismiss(); Batch(true, true, angle + new[] { 0, -90, 90, 180 }[turn.SelectedIndex], frame / 100, detect.IsChecked == true); }, "spark", true)), 540);
         }
 
+        void SelectPhoto(int index) { selectedPhoto = index; Draw(); }
+        /// <summary>Picks the output format: 0 one PDF per photo, 1 one combined PDF, 2 JPEG files.</summary>
+        void SelectOutput(int index) { format = index; Draw(); }
+        /// <summary>A file name typed by hand is kept when recognition proposes another.</summary>
+        static void MarkEdited(Photo q) { q.manualName = true; }
+
         /// <summary>
         /// Swaps the selected photo one place forward or back, and the selection moves with it. A
         /// step past either end does nothing.
