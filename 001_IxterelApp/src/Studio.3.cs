@@ -213,9 +213,9 @@ partial class Studio : Window {
 	/// rows, and indices holds the positions that match the current search.
 	/// </summary>
 	void Book(Grid area) {
-		Dictionary<string, object>[] rows = Data.Rows(book, "rows");
-		var selection = new HashSet<int>();
-		int[] indices = new int[0];
+		rows = Data.Rows(book, "rows");
+		selection = new HashSet<int>();
+		indices = new int[0];
 		Action export = new Action(delegate { Excel.Save(rows, Folder("Adressbuch als Excel-Datei speichern")); });
 		// The number of rows without an address is the total minus the book's contactCount.
 		Add(area, Header(rows.Length + " Mitarbeitende    ·    " + (rows.Length - Data.N(book, "contactCount")) + " ohne E-Mail-Adresse", H(
@@ -277,15 +277,15 @@ partial class Studio : Window {
 			}), "folder"), Gap(ActionBtn("Excel exportieren", export, "upload"), 9, 0, 9, 0), ActionBtn("Kontakt hinzufügen", new Action(delegate { ChangeEntry(-1); }), "plus", true))), 0, 0);
 		// Board rows, top to bottom: search bar, column header, scrolling list, page area.
 		Grid board = Add(area, G("*", "52 38 * Auto"), 0, 1);
-		StackPanel list = V();
-		ScrollViewer viewport = Add(board, Scroll(list), 0, 2);
-		StackPanel pages = Add(board, V(), 0, 3);
+		list = V();
+		viewport = Add(board, Scroll(list), 0, 2);
+		pages = Add(board, V(), 0, 3);
 		// The header checkbox selects or clears every row of the current search that has a
 		// checkbox.
-		CheckBox all = Check("", false, null); System.Windows.Automation.AutomationProperties.SetName(all, "Alle Suchergebnisse auswählen"); all.ToolTip = "Alle Treffer auf allen Seiten auswählen";
-		Dictionary<int, CheckBox> checkboxes = new Dictionary<int, CheckBox>();
-		TextBlock count = T("", 14, muted, 600);
-		Action sync = null;
+		all = Check("", false, null); System.Windows.Automation.AutomationProperties.SetName(all, "Alle Suchergebnisse auswählen"); all.ToolTip = "Alle Treffer auf allen Seiten auswählen";
+		checkboxes = new Dictionary<int, CheckBox>();
+		count = T("", 14, muted, 600);
+		sync = null;
 		Button delete = ActionBtn("Auswahl löschen", new Action(delegate {
 			if (selection.Count == 0) return;
 			if (!Confirm("Markierte Zeilen wirklich löschen?", "Zeilen löschen", "OK")) return;
@@ -295,7 +295,7 @@ partial class Studio : Window {
 			book["rows"] = rows; Entries.Write(settings, book);
 			Say(removed == 1 ? "1 Zeile gelöscht" : removed + " Zeilen gelöscht"); selection.Clear(); sync(); RefreshBook(); Draw();
 		}), null, true);
-		StackPanel actions = H(count, Gap(delete, 14, 0, 0, 0)); sync = delegate {
+		actions = H(count, Gap(delete, 14, 0, 0, 0)); sync = delegate {
 			// The header box shows as checked only when at least one listed row exists and every
 			// listed row is selected; the delete button is enabled while anything is selected.
 			var visible = indices.Where(delegate (int i) { return checkboxes.ContainsKey(i); }).ToArray(); var selected = visible.Where(selection.Contains).ToArray();

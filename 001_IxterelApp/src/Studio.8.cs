@@ -18,6 +18,17 @@ using System.Windows.Input;
 
 namespace Ixterel.App {
     internal partial class Studio : Window {
+        // The address-book page that Book builds: the rows, the positions matching the search, the
+        // selected positions, the boxes of the listed rows and the controls that show them.
+        Dictionary<string,object>[] rows;
+        int[] indices;
+        HashSet<int> selection;
+        Dictionary<int,CheckBox> checkboxes;
+        Action sync;
+        CheckBox all;
+        TextBlock count;
+        StackPanel list,pages,actions;
+        ScrollViewer viewport;
         // Excel-Export: Adressbuch als unverschlüsselte .xlsx speichern
         void Export(int[] ids,string revision) {
             // Nothing happens if the user declines, and the folder is asked for only after
