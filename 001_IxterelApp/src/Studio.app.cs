@@ -164,6 +164,9 @@ namespace Ixterel.App
             Add(body, Gap(Note("Zeile öffnen, um Seiten, Kontaktdaten und Abrechnungsmonat zu prüfen.", null), 0, 12, 0, 0), 0, 3, 1);
         }
 
+        /// <summary>Turns on the "Nur zu prüfen" filter when any person still needs checking.</summary>
+        void Review() { reviewOnly = employees.Any(Review); Draw(); }
+
         /// <summary>
         /// True when period, e-mail, first name or surname is empty, when any warning exists, or
         /// when any of the three document kinds has no entry or has a page with an issue. Example:
