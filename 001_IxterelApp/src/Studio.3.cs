@@ -129,6 +129,8 @@ partial class Studio : Window {
     /// Trim removes the gap when one of the two names is missing.
     /// </summary>
     string Full(Dictionary<string, object> m) { return (Data.S(m, "firstName") + " " + Data.S(m, "surname")).Trim(); }
+    /// <summary>What makes an address-book row one person: the key of the full name.</summary>
+    string uniqueKey(Dictionary<string, object> m) { return Text.Key(Full(m)); }
 	FrameworkElement Person(Dictionary<string, object> m) {
 		string[] name = Full(m).Split(' ');
 		// Initials are the first letters of the first two non-empty name words; for example, Anna
