@@ -48,36 +48,14 @@ partial class Studio : Window {
 		StackPanel imapPanel = V();
 		Add(panel, imapPanel);
 		Secret password = Password("IMAP-Passwort", secret, null);
-		// listed holds the running action and acts as a busy flag: while it is non-empty, every
-		// further button press, Speichern included, is ignored.
-		string listed = "";
         TextBox folder = null;
+        // Run ignores every further button press, Speichern included, while an action runs.
         Action<string> execute = delegate (string action) {
-            if (listed != "") return;
-            if (action == "Speichern") { settings["config"] = c; Persist(); Dismiss(); Say("E-Mail-Einstellungen gespeichert"); return; }
-            listed = action;
-            // The password and a JSON snapshot of the config are taken before leaving the UI
-            // thread, so edits made while the check runs do not reach it.
-            string pass = password.Value, json = new JavaScriptSerializer().Serialize(c);
-            Cursor = System.Windows.Input.Cursors.Wait;
-            Run(async delegate {
-                string text;
-                // Automatisch erkennen asks for connection settings; the other actions run a
-                // check, which is also told to create the draft folder when the action is Ordner
-                // anlegen.
-                try { text = await Task.Factory.StartNew(delegate { return action == "Automatisch erkennen" ? ValviRixDocuments.MailGateway.ConnectionSettings(json) : ValviRixDocuments.MailGateway.Check(json, pass, action == "Ordner anlegen"); }); }
-                catch (Exception e) { Say(e.Message, red); return; }
-                finally { listed = ""; Cursor = null; }
-                // A null reply is treated as an empty object.
-                Dictionary<string, object> result = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(text ?? "{}") ?? new Dictionary<string, object>();
-                // Detected values are merged over the working config; the check actions leave the
-                // config as it was.
-                if (action == "Automatisch erkennen") foreach (KeyValuePair<string, object> pair in result) c[pair.Key] = pair.Value;
-                Dismiss();
-                // The dialog is rebuilt with the current config and password; after detection the
-                // previous report is kept, after a check the new result becomes the report.
-                Configure(c, pass, action == "Automatisch erkennen" ? report : result);
-            }, false);
+            if (action == "Speichern") { settings["config"] = c; Dismiss(); MailAction("configure", c, password, Data.S(c, "imapFolder"), report); Say("E-Mail-Einstellungen gespeichert"); return; }
+            // Automatisch erkennen asks the engine for connection settings; the other actions run
+            // a check on the server, which creates the draft folder when the action is Ordner
+            // anlegen. MailAction reopens the dialog with the result.
+            MailAction(action == "Automatisch erkennen" ? "discover" : action == "Ordner anlegen" ? "create-folder" : "check", c, password, Data.S(c, "imapFolder"), report);
 		};
         var user = Field("username");
         var host = Field("imapHost");

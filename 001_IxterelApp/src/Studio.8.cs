@@ -29,6 +29,7 @@ namespace Ixterel.App {
         TextBlock count;
         StackPanel list,pages,actions;
         ScrollViewer viewport;
+        int paging;
         // Excel-Export: Adressbuch als unverschlüsselte .xlsx speichern
         void Export(int[] ids,string revision) {
             // Nothing happens if the user declines, and the folder is asked for only after
@@ -91,13 +92,13 @@ namespace Ixterel.App {
             // every row, because IndexOf returns 0 for it.
             indices=Enumerable.Range(0,rows.Length).Where(i=>(Full(rows[i])+" "+Data.S(rows[i],"email")).IndexOf(s,StringComparison.OrdinalIgnoreCase)>=0).ToArray();
             sync();
-            // The draw closure captures offset. The paging buttons change offset and call draw
-            // again.
-            int offset=0;Action draw=null;
+            // The draw closure reads paging, the page offset. The paging buttons change it and call
+            // draw again.
+            paging=0;Action draw=null;
             draw=()=>{
                 // Resetting checkboxes keeps it in step with the 100 rows drawn below.
                 list.Children.Clear();pages.Children.Clear();viewport.ScrollToTop();checkboxes.Clear();
-                foreach(int row in indices.Skip(offset).Take(100)){
+                foreach(int row in indices.Skip(paging).Take(100)){
                     int k=row;Dictionary<string,object> r=rows[row];
                     Grid line=G("1.15* 1.4* .58* 22","*");
                     Add(line,Person(r),0,0);
@@ -114,7 +115,7 @@ namespace Ixterel.App {
                 if(indices.Length==0)Add(list,Gap(Align(T("Keine Kontakte",14,muted),HorizontalAlignment.Center,VerticalAlignment.Center),0,32,0,0),0,0);
                 // Paging appears only above 100 matches. At offset 200 with 250 matches, it reads
                 // "201 – 250 / 250". Weiter stops at the last page and Zurück stops at 0.
-                if(indices.Length>100)Add(pages,Align(H(Tool("prev","Zurück",()=>{offset=Math.Max(offset-100,0);draw();},34,18),T((offset+1)+" – "+Math.Min(offset+100,indices.Length)+" / "+indices.Length,14,null),Tool("next","Weiter",()=>{if(offset+100<indices.Length)offset+=100;draw();},34,18)),HorizontalAlignment.Center,VerticalAlignment.Center),0,0);
+                if(indices.Length>100)Add(pages,Align(H(Tool("prev","Zurück",()=>{paging=Math.Max(paging-100,0);draw();},34,18),T((paging+1)+" – "+Math.Min(paging+100,indices.Length)+" / "+indices.Length,14,null),Tool("next","Weiter",()=>{if(paging+100<indices.Length)paging+=100;draw();},34,18)),HorizontalAlignment.Center,VerticalAlignment.Center),0,0);
             };
             draw();
         }

@@ -129,6 +129,8 @@ namespace Ixterel.App
         /// </summary>
         void Exit() { if (!ready) ScheduleClose(); }
         void LoadSettings() { settings = bridge.Ask("settings", null); }
+        /// <summary>Hands the engine the working session (config, sources, analysis) to keep.</summary>
+        void Persist() { bridge.Save(new { action = "session", config = Data.Obj(settings, "config"), sources, analysis }); }
         /// <summary>
         /// Passing null as accept makes Prompt show only a single acknowledge button, so the result
         /// is always false and is ignored here.
