@@ -2,7 +2,8 @@
  * The static side of the bridge that the export and update dialogs call from worker threads. The
  * work that needs the engine goes through the window's engine (the bridge started in the
  * foreground), with the commands the window sends elsewhere where one exists; the folder and
- * overwrite rules are checked here on the local file system.
+ * overwrite rules are checked here on the local file system. Entries and Analysis are the address
+ * book's and the analysis' side of it.
  */
 using System;
 using System.Collections.Generic;
@@ -16,7 +17,7 @@ namespace Ixterel.App
     {
         /// <summary>The window's engine: the last bridge started in the foreground.</summary>
         static Bridge shared;
-        static Bridge Shared { get { return shared ?? throw new InvalidOperationException("Die Verarbeitung wurde noch nicht gestartet."); } }
+        internal static Bridge Shared { get { return shared ?? throw new InvalidOperationException("Die Verarbeitung wurde noch nicht gestartet."); } }
 
         /// <summary>Sent with Create: true asks the engine not to save an unchanged analysis again.</summary>
         public static bool AvoidResave;
@@ -107,5 +108,34 @@ namespace Ixterel.App
 
         static readonly JavaScriptSerializer parser = new JavaScriptSerializer { MaxJsonLength = 80000000 };
         static Dictionary<string, object> Parse(string text) { return parser.DeserializeObject(text) as Dictionary<string, object>; }
+    }
+
+    /// <summary>The address book, which the engine keeps.</summary>
+    static class Entries
+    {
+        /// <summary>Replaces the book's rows with book["rows"], against the revision the window last read.</summary>
+        public static void Write(Dictionary<string, object> settings, Dictionary<string, object> book)
+        {
+            Bridge.Shared.Ask("address-book", new { action = "replace", revision = book.S("revision"), rows = Data.Rows(book, "rows") });
+        }
+    }
+
+    /// <summary>The analysis of the source PDFs, which the engine makes.</summary>
+    static class Analysis
+    {
+        /// <summary>
+        /// Analyses the sources through "analyze", with imported contact lines (Excel.Open) or the
+        /// last job report as input.
+        /// </summary>
+        public static Dictionary<string, object> Build(Dictionary<string, object> settings, IEnumerable<string> sources, object input)
+        {
+            return Bridge.Shared.Ask("analyze", new { paths = sources.ToArray(), contacts = input as string[], jobReport = input as Dictionary<string, object> });
+        }
+
+        /// <summary>Has the engine note the analysis as it now stands; the reply's annotation is kept with it.</summary>
+        public static object Write(Dictionary<string, object> settings, Dictionary<string, object> analysis)
+        {
+            return Bridge.Shared.Ask("annotate", new { analysis }).S("annotation");
+        }
     }
 }

@@ -109,6 +109,13 @@ partial class Studio : Window {
     string Full(Dictionary<string, object> m) { return (Data.S(m, "firstName") + " " + Data.S(m, "surname")).Trim(); }
     /// <summary>What makes an address-book row one person: the key of the full name.</summary>
     string uniqueKey(Dictionary<string, object> m) { return Text.Key(Full(m)); }
+    /// <summary>
+    /// Gives a book row's address and language to the employee at index, or with index -1 to every
+    /// employee with the row's unique key.
+    /// </summary>
+    void Fill(int index, Dictionary<string, object> row) {
+        foreach (Dictionary<string, object> e in index < 0 ? employees.Where(delegate (Dictionary<string, object> x) { return uniqueKey(x) == uniqueKey(row); }).ToArray() : new[] { employees[index] }) { e["email"] = Data.S(row, "email"); e["language"] = Data.S(row, "language"); }
+    }
 	FrameworkElement Person(Dictionary<string, object> m) {
 		string[] name = Full(m).Split(' ');
 		// Initials are the first letters of the first two non-empty name words; for example, Anna
@@ -196,7 +203,7 @@ partial class Studio : Window {
 		rows = Data.Rows(book, "rows");
 		selection = new HashSet<int>();
 		indices = new int[0];
-		Action export = new Action(delegate { Excel.Save(rows, Folder("Adressbuch als Excel-Datei speichern")); });
+		Action export = new Action(ExportMenu);
 		// The number of rows without an address is the total minus the book's contactCount.
 		Add(area, Header(rows.Length + " Mitarbeitende    ·    " + (rows.Length - Data.N(book, "contactCount")) + " ohne E-Mail-Adresse", H(
 			ActionBtn("Importieren", new Action(delegate {
@@ -266,15 +273,7 @@ partial class Studio : Window {
 		checkboxes = new Dictionary<int, CheckBox>();
 		count = T("", 14, muted, 600);
 		sync = null;
-		Button delete = ActionBtn("Auswahl löschen", new Action(delegate {
-			if (selection.Count == 0) return;
-			if (!Confirm("Markierte Zeilen wirklich löschen?", "Zeilen löschen", "OK")) return;
-			int removed = selection.Count;
-			// Rows are removed by position, which is why selection holds indices into rows.
-			rows = rows.Where(delegate (Dictionary<string, object> m, int i) { return !selection.Contains(i); }).ToArray();
-			book["rows"] = rows; Entries.Write(settings, book);
-			Say(removed == 1 ? "1 Zeile gelöscht" : removed + " Zeilen gelöscht"); selection.Clear(); sync(); RefreshBook(); Draw();
-		}), null, true);
+		Button delete = ActionBtn("Auswahl löschen", new Action(DeleteSelection), null, true);
 		actions = H(count, Gap(delete, 14, 0, 0, 0)); sync = delegate {
 			// The header box shows as checked only when at least one listed row exists and every
 			// listed row is selected; the delete button is enabled while anything is selected.
@@ -326,21 +325,14 @@ partial class Studio : Window {
 	}
 
 	/// <summary>
-	/// Writes a plain-text copy of contacts or passwords after a warning; cancelling the warning,
-	/// the folder dialog or Excel.Ready ends without writing.
+	/// Has the engine write a copy of the export's contacts or passwords into a chosen folder after
+	/// a warning; cancelling the warning or the folder dialog ends without writing.
 	/// </summary>
 	void SaveList(string kind, string filename) {
 		if (!Confirm("Die Datei enthält " + (kind == "contacts" ? "Kontaktdaten" : "Passwörter im Klartext") + ". Speichern Sie sie getrennt von den PDFs in einem geschützten Ordner.", "Unverschlüsselte Kopie", "Ordner wählen")) return;
 		string folder = Folder();
 		if (folder == null) return;
-		Run(async delegate {
-			string destination = Excel.Ready(this, Path.Combine(folder, filename));
-			if (destination == null) { Say(Data.S(settings, "backupCancelled")); return; }
-			string text = await Task.Factory.StartNew(delegate { return Excel.Txt(kind == "contacts" ? book : settings, kind); });
-			// The file is written as UTF-8 without a byte order mark.
-			File.WriteAllText(destination, text, new UTF8Encoding(false));
-			Say(kind == "passwords" ? "Passwordliste als Textkopie gespeichert" : "Adressliste als Textkopie gespeichert");
-		}, false);
+		SaveResult(kind, filename, folder);
 	}
 
 	/// <summary>

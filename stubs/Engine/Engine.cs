@@ -3,7 +3,7 @@
  * Bridge. The real engine (payroll PDF analysis, text recognition, PDF encryption, IMAP drafts) is
  * not part of this repository and is not rebuilt here. This stand-in reads one request line
  * {"cmd":…,"data":…} at a time from standard input and writes one reply line. It keeps in memory
- * what follows from its input (acceptance, language, theme, templates and presets, the address book with its
+ * what follows from its input (acceptance, language and mail settings, theme, templates and presets, the address book with its
  * revision) and answers every other command with an {"error": …} line naming itself. It ends when
  * its standard input closes.
  */
@@ -50,11 +50,19 @@ static class Engine {
    case "accept":accepted=true;return new Dictionary<string,object>{{"accepted",true}};
    case "settings":
     if(Text(data,"action")=="theme")night=Equals(data["night"],true);
+    if(Text(data,"action")=="session")Merge(data);
     return Settings();
+   case "configure":Merge(data);return Settings();
    case "templates":return Templates(Text(data,"action"),Text(data,"name"),data.ContainsKey("templates")?data["templates"] as Dictionary<string,object>:null);
    case "address-book":return Book(data);
    default:throw new NotSupportedException("Die Engine-Attrappe kann „"+cmd+"“ nicht ausführen.");
   }
+ }
+
+ /// <summary>Takes the mail and language settings the window sends as config.</summary>
+ static void Merge(Dictionary<string,object> data){
+  var sent=data.ContainsKey("config")?data["config"] as Dictionary<string,object>:null;
+  if(sent!=null)foreach(var pair in sent)config[pair.Key]=pair.Value;
  }
 
  static Dictionary<string,object> Settings(){
@@ -82,6 +90,7 @@ static class Engine {
    if(action=="add")rows.Add(data["entry"]);
    else if(action=="edit"){Row(index);rows[index]=data["entry"];}
    else if(action=="delete"){Row(index);rows.RemoveAt(index);}
+   else if(action=="replace")rows=((object[])data["rows"]).ToList();
    else if(action=="delete-selected"){foreach(int i in ((object[])data["indices"]).Select(Convert.ToInt32).Distinct().OrderByDescending(i=>i)){Row(i);rows.RemoveAt(i);}}
    else throw new NotSupportedException("Unbekannte Adressbuchaktion „"+action+"“.");
    revision++;
