@@ -21,6 +21,11 @@ namespace Ixterel.App
         {
             return Get(m, key) as Dictionary<string, object>;
         }
+        /// <summary>A decoded value as an object, null when it is none.</summary>
+        public static Dictionary<string, object> Obj(object value)
+        {
+            return value as Dictionary<string, object>;
+        }
         public static string S(this Dictionary<string, object> m, string key)
         {
             object v = Get(m, key);

@@ -13,6 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -413,7 +414,7 @@ namespace Ixterel.App
                 // Builds one spec per employee in employees order; a phone number is included only
                 // when weak is checked and phones holds that person's Key.
                 var specs=new List<object>();foreach(var person in employees)specs.Add(new Dictionary<string,object>{{"excluded_employee",person["excluded"]},{"strong_password",
-                    person.ContainsKey("password")?person["password"]:null},{"phone",weak.IsChecked==true && phones.ContainsKey(Key(person))?phones[Key(person)]:null}});
+                    person.ContainsKey("password")?person["password"]:null},{"phone",weak.IsChecked==true && phones.ContainsKey(uniqueKey(person))?phones[uniqueKey(person)]:null}});
                 // People is given a callback that sets nameChanged, and it is serialized before
                 // the background task starts, so the task sees a fixed copy of the people list.
                 var nameChanged=false;var peopleJson=JS(People(()=>nameChanged=true));Run(async()=>{
@@ -424,7 +425,7 @@ namespace Ixterel.App
                         source_path=Data.S(analysis,"sourcePath"),payroll_folder=destination,average_per_page=Data.N(analysis,"averagePerPage"),
                         document_total=Data.N(analysis,"documentTotal"),password_page_count=Data.N(analysis,"passwordPageCount"),
                         employee_count=employees.Length,separate_output_enabled=true,
-                        policy=weak.IsChecked==true?"warn":"reject_names",export_action="create",analysis_path=analysis["analysisPath"],employees=peopleJson},false)),schemaVersion);var path=analysis["analysisPath"];
+                        policy=weak.IsChecked==true?"warn":"reject_names",export_action="create",analysis_path=analysis["analysisPath"],employees=peopleJson},false),schemaVersion));var path=analysis["analysisPath"];
                     // Page and path details from the analysis are added to the result so the
                     // result dialog and later steps can read them from one dictionary.
                     var result=exported;result["coveredPages"]=analysis["coveredPages"];result["documentPages"]=Data.N(analysis,"documentTotal");
@@ -439,7 +440,7 @@ namespace Ixterel.App
                     // With contacts checked, phone numbers from phones are copied into each
                     // matching person before saving; the save itself gets three attempts, and a
                     // final failure becomes contactSaveWarning, which Result shows.
-                    if(contacts.IsChecked==true)foreach(var item in people){var key=Key(item.Person);if(phones.ContainsKey(key))item.Person["phone"]=phones[key];}
+                    if(contacts.IsChecked==true)foreach(var item in people){var key=uniqueKey(item.Person);if(phones.ContainsKey(key))item.Person["phone"]=phones[key];}
                     if(contacts.IsChecked==true) for(var attempt=0;attempt<3;attempt++){try{Bridge.SaveContacts(JSON(new{people=JSON(people.ConvertAll(item=>(object)item.Person))}));break;}catch(Exception ex){
                             if(attempt==2)result["contactSaveWarning"]="Die Kontaktdaten konnten nicht im Adressbuch gesichert werden: "+ex.Message;else System.Threading.Thread.Sleep(250);}}
                     return JSON(result)+"\u0001"+path+"\u0001";
@@ -451,6 +452,22 @@ namespace Ixterel.App
             },"lock",true,false),0,22,0,0));
             Popup("Export vorbereiten",panel,620);
         }
+        /// <summary>One person of an export, a copy of the employee as it was exported.</summary>
+        sealed class ExportedPerson { public Dictionary<string, object> Person; }
+        /// <summary>
+        /// Takes the employees as the people of this export and returns their data. changed is
+        /// called when there was no export yet or a person's name differs from the last export's.
+        /// </summary>
+        List<object> People(Action changed)
+        {
+            var next=new List<ExportedPerson>();foreach(var person in employees)next.Add(new ExportedPerson{Person=new Dictionary<string,object>(person)});
+            if(exported==null||people==null||people.Count!=next.Count||people.Where((item,i)=>Full(item.Person)!=Full(next[i].Person)).Any())changed();
+            people=next;return people.ConvertAll(item=>(object)item.Person);
+        }
+        [System.Runtime.InteropServices.DllImport("shell32.dll",CharSet=System.Runtime.InteropServices.CharSet.Unicode)]
+        static extern void SHAddToRecentDocs(uint flags,string path);
+        /// <summary>Adds a file to the Windows list of recent documents (SHARD_PATHW).</summary>
+        void AddRecent(string path){if(path!="")SHAddToRecentDocs(3,path);}
         /// <summary>
         /// Summarises the last export from the exported dictionary: counts, output folders, the
         /// vault backup, mapping notes, warnings and unencrypted copies. It reads exported only, so

@@ -50,6 +50,12 @@ namespace Ixterel.App
         FrameworkElement focusBack;
         TextBlock status;
         string payrollFolder;
+        /// <summary>
+        /// The export's people: phones maps a person's uniqueKey to a phone number for the
+        /// passwords, and people holds the persons of the last export, as People built them.
+        /// </summary>
+        Dictionary<string, object> phones = new Dictionary<string, object>();
+        List<ExportedPerson> people;
         int periodIndex;
         bool night, russian, passwordText, dirty;
         string saveState;
@@ -120,6 +126,8 @@ namespace Ixterel.App
         void Exclusive(Action action) { Dispatcher.Invoke(() => { if (!IsClosed) action(); }); }
         bool IsClosed { get { return closing; } }
         static string JSON(object value) { return new JavaScriptSerializer { MaxJsonLength = 80000000 }.Serialize(value); }
+        /// <summary>With ascii, every character beyond ASCII is written as a \u escape.</summary>
+        static string JSON(object value, bool ascii) { string text = JSON(value); return ascii ? System.Text.RegularExpressions.Regex.Replace(text, "[^\\x00-\\x7F]", m => "\\u" + ((int)m.Value[0]).ToString("x4")) : text; }
         static string JS(object value) { return JSON(value); }
         /// <summary>One name=value part of a mailto query, with the value percent-encoded.</summary>
         static string Enc(string name, string value) { return name + "=" + Uri.EscapeDataString(value); }
