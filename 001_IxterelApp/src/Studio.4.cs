@@ -136,9 +136,81 @@ namespace Ixterel.App {
         /// <summary>
         /// Opens the corner editor for the photo; saving there marks it as a manual edit.
         /// </summary>
-        void Corners(Photo q)
+        Task Corners(Photo q)
         {
-            Run(() => CornerEditor(q), false);
+            return CornerEditor(q);
+        }
+
+        /// <summary>
+        /// Applies a toolbar action to the selected photo inside Run. A picture change or an editor
+        /// that the action starts runs to its end. A preview with showGrid opens the crop frame
+        /// (Cropper), starting from the frame that the action returns when the photo has no crop
+        /// yet; with showCorners the action opens the corner editor itself. refreshPreview and
+        /// actions without a preview redraw the page afterwards.
+        /// </summary>
+        void FromQueue(Func<Photo, object> action, bool preview = false, bool showGrid = false, bool showCorners = false, bool refreshPreview = false)
+        {
+            if (selectedPhoto < 0) return;
+            var q = photos[selectedPhoto];
+            Run(async () =>
+            {
+                var result = action(q);
+                if (result is Task task) await task;
+                if (preview && showGrid && result is double[][] frame)
+                {
+                    if (q.trim == null) q.trim = new[] { frame[0][0], frame[0][1], frame[2][0], frame[2][1] };
+                    await Cropper(q);
+                }
+                if (refreshPreview || !preview) Draw();
+            }, false);
+        }
+
+        /// <summary>
+        /// The four corners of a frame with the same margin in pixels on every side, as fractions
+        /// of the picture; margin is a fraction of its height. For example, 0.025 on 1000×2000
+        /// gives 0.05 from the left and right and 0.025 from the top and bottom.
+        /// </summary>
+        static double[][] Frame(Size original, double margin)
+        {
+            double x = margin * original.Height / original.Width, y = margin;
+            return new[] { new[] { x, y }, new[] { 1 - x, y }, new[] { 1 - x, 1 - y }, new[] { x, 1 - y } };
+        }
+
+        /// <summary>
+        /// The photo as edited, rendered by the engine for saving: mode 0 at full size, mode 2 as a
+        /// PDF page. Runs on a worker.
+        /// </summary>
+        Dictionary<string, object> Render(Photo q, int mode)
+        {
+            return bridge.Ask("picture", new { path = q.file, digest = q.digest, corners = q.corners, angle = q.angle, inset = q.inset, trim = q.trim, rotateText = q.rotate, ocr = false, render = mode });
+        }
+        /// <summary>The width and height in pixels of a rendered picture.</summary>
+        static Tuple<int, int> Size(Dictionary<string, object> render)
+        {
+            var image = Decode(Data.S(render, "picture"));
+            return Tuple.Create(image.PixelWidth, image.PixelHeight);
+        }
+        /// <summary>Has the engine write a rendered picture as a PDF page at dpi.</summary>
+        void SavePdf(Dictionary<string, object> render, string path, int dpi)
+        {
+            bridge.Ask("pdf", new { action = "save", picture = Data.S(render, "picture"), path, dpi });
+        }
+        /// <summary>Writes a rendered picture as a JPEG file of the given quality.</summary>
+        static void SaveJpeg(Dictionary<string, object> render, string path, int quality)
+        {
+            var encoder = new System.Windows.Media.Imaging.JpegBitmapEncoder { QualityLevel = quality };
+            encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(Decode(Data.S(render, "picture"))));
+            using (var file = File.Create(path)) encoder.Save(file);
+        }
+
+        /// <summary>
+        /// The protection preview's overview of protectPath from the engine: one entry a page, the
+        /// first with the page count, each with its image. Without from, the engine opens the file
+        /// anew with the old password; with it, it reads its open copy from that page on.
+        /// </summary>
+        Dictionary<string, object>[] Toolkit_PdfOverview(int? from = null)
+        {
+            return Data.Rows(bridge.Ask("pdf", new { action = "overview", path = protectPath, password = sourceKey, from }), "pages");
         }
 
         /// <summary>
@@ -198,7 +270,7 @@ namespace Ixterel.App {
                             name = baseName + " (" + i + ")" + extension;
                         string path = Path.Combine(dir, name);
                         if (format == 0)
-                            SavePdf(render, path, int.Parse(JsonOf(q.values, "pdf_dpi")));
+                            SavePdf(render, path, int.Parse(Data.S(q.values, "pdf_dpi")));
                         else
                             SaveJpeg(render, path, 90);
                         Status("Gespeichert: " + name);
@@ -246,9 +318,9 @@ namespace Ixterel.App {
             // shows the empty state.
             var bar = H(Click(H(Icon("spark", red, 18, 1.75), Gap(T("Auto-Zuschnitt", 14, red, 600), 8, 0, 0, 0)), "Auto-Zuschnitt", () => Batch(false, true), white, hover, line, 8, 13, 8),
                 Gap(Rule(true), 12, 8, 9, 8), Tool("rotate", "90° drehen", () => FromQueue(qq => Adjust(qq, Frame(qq.original, 0.025), qq.angle < 0 ? 0 : -qq.angle, true))),
-                Tool("crop", "Ausschnitt festlegen", () => FromQueue(qq => Frame(qq.original, Math.Min(.25, Math.Max(.015, qq.ideal == null ? 0.025 : qq.ideal.Y / qq.original.Height))), preview: true, showGrid: true)),
+                Tool("crop", "Ausschnitt festlegen", () => FromQueue(qq => Frame(qq.original, Math.Min(.25, Math.Max(.015, qq.ideal == null ? 0.025 : qq.ideal.Value.Y / qq.original.Height))), preview: true, showGrid: true)),
                 Tool("corners", "Vier Ecken anpassen", () => FromQueue(qq => Corners(qq), preview: true, showCorners: true)),
-                Tool("expand", "Original zeigen", () => FromQueue(qq => Adjust(qq, null, qq.angle < 0 ? 0 : -qq.angle, true))), Tool("close", "Bild entfernen", delegate { photos.RemoveAt(selectedPhoto); selectedPhoto = Math.Min(selectedPhoto, photos.Count - 1); Edit(); }));
+                Tool("expand", "Original zeigen", () => FromQueue(qq => Adjust(qq, null, qq.angle < 0 ? 0 : -qq.angle, true))), Tool("close", "Bild entfernen", delegate { photos.RemoveAt(selectedPhoto); selectedPhoto = Math.Min(selectedPhoto, photos.Count - 1); Draw(); }));
             work.Children.Add(Align(bar, HorizontalAlignment.Center));
             Add(work, Gap(ZoomTarget(new Image { Source = q.image, Stretch = Stretch.Uniform }, Path.GetFileName(q.file)), 12, 0, 12, 10), 0, 1, 1);
             // The slider shows the angle's offset from the nearest multiple of 90. For example, 93
@@ -336,7 +408,7 @@ namespace Ixterel.App {
                 return;
             }
             protectPath = files[0];
-            // The empty sourceKey never equals a key built as path:password, so the next ViewPdf
+            // The empty protectHash never equals a key built as path:password, so the next ViewPdf
             // loads the document in full.
             sourceKey = "";
             protectedPage = null;
@@ -356,21 +428,21 @@ namespace Ixterel.App {
         {
             Run(async () =>
             {
-                string key = protectPath + ":" + protectPass.Value;
-                // The key pairs path and password. A changed key, such as a new password, leads to
-                // the call without an argument.
-                var pages = await Task.Run(() => sourceKey == key ? Toolkit_PdfOverview(0) : Toolkit_PdfOverview());
-                sourceKey = key;
+                string key = protectPath + ":" + sourceKey;
+                // The key pairs path and old password. A changed key, such as a new password, leads
+                // to the call without an argument.
+                var pages = await Task.Run(() => protectHash == key ? Toolkit_PdfOverview(0) : Toolkit_PdfOverview());
+                protectHash = key;
                 // The page count comes from the first entry. A missing or bad count leaves 0, and
                 // then 1 is used.
-                protectedCount = 0; if (pages.Length > 0) int.TryParse(JsonOf(pages[0], "count"), out protectedCount);
+                protectedCount = 0; if (pages.Length > 0) int.TryParse(Data.S(pages[0], "count"), out protectedCount);
                 if (protectedCount <= 0) protectedCount = 1;
                 // Clamps the index to the pages. With 3 pages, 5 becomes 2 and -1 becomes 0.
                 protectedIndex = index < 0 ? 0 : index >= protectedCount ? protectedCount - 1 : index;
                 // No preview is made when the overview returned fewer entries than the chosen
                 // index needs.
-                protectedPage = protectedIndex < pages.Length ? await Task.Run(() => Preview(JsonOf(pages[protectedIndex], "image"))) : null;
-                Edit();
+                protectedPage = protectedIndex < pages.Length ? await Task.Run(() => Decode(Data.S(pages[protectedIndex], "image"))) : null;
+                Draw();
             }, false);
         }
 

@@ -89,6 +89,9 @@ partial class Studio : Window {
 		}
 	}
 
+	/// <summary>Has the engine encrypt or decrypt a PDF as the task describes.</summary>
+	System.Threading.Tasks.Task<Dictionary<string, object>> CryptographyTask(object task) { return Call("cryptography", task); }
+
 	/// <summary>
 	/// WPF requires the UI thread to be single-threaded apartment, so Main carries STAThread.
 	/// </summary>

@@ -32,6 +32,9 @@ namespace Ixterel.App {
    public string file, digest, name = "", kind = "", first = "", last = "";
    public int revision; public bool pending, review, onlyRotation, manualType, manualFirst, manualLast, manualName, manualEdit, rotate;
    public double[][] corners; public double angle, inset; public double[] trim;
+   // The original picture's size, the margin the engine found ideal (its Y in pixels) and the
+   // picture's values from the engine, such as pdf_dpi.
+   public Size original; public Point? ideal; public Dictionary<string, object> values;
    public string reason = "Dokument erkennen oder Angaben ergänzen.", linked = "";
    public BitmapSource image, thumb;
    /// <summary>
@@ -201,6 +204,7 @@ namespace Ixterel.App {
    vaultPath = Data.S(profile, "vault");
    profilePath = Data.S(profile, "profile");
    types = Data.Obj(init, "types");
+   pdfUsable = Data.Yes(init, "pdf");
    night = Data.Yes(init, "theme");
    legacy = Data.Yes(init, "legacy");
    // ready comes from the backend's accepted flag. If it is false, only Draw runs, and the

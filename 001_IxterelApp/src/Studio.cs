@@ -81,6 +81,8 @@ namespace Ixterel.App
         string protectName;
         string sourceKey, newKey, repeatKey, protectHash;
         BitmapSource protectedPage;
+        /// <summary>Whether the engine can write PDF files, as its init reports.</summary>
+        bool pdfUsable;
         int protectedIndex, protectedCount;
         bool protectManual;
         readonly string[] section;

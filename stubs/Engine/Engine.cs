@@ -43,7 +43,7 @@ static class Engine {
 
  static object Answer(string cmd,Dictionary<string,object> data){
   switch(cmd){
-   case "init":return new Dictionary<string,object>{{"types",new Dictionary<string,object>()},{"theme",night},{"legacy",false},{"accepted",accepted}};
+   case "init":return new Dictionary<string,object>{{"types",new Dictionary<string,object>()},{"pdf",false},{"theme",night},{"legacy",false},{"accepted",accepted}};
    case "profile-info":return new Dictionary<string,object>{{"vault",""},{"profile",""}};
    case "settings.SaveLanguage":config["defaultLanguage"]=Text(data,"language");return Settings();
    case "settings.AcceptLicense":
