@@ -267,23 +267,15 @@ partial class Studio : Window {
 		list = V();
 		viewport = Add(board, Scroll(list), 0, 2);
 		pages = Add(board, V(), 0, 3);
-		// The header checkbox selects or clears every row of the current search that has a
-		// checkbox.
 		all = Check("", false, null); System.Windows.Automation.AutomationProperties.SetName(all, "Alle Suchergebnisse auswählen"); all.ToolTip = "Alle Treffer auf allen Seiten auswählen";
 		checkboxes = new Dictionary<int, CheckBox>();
 		count = T("", 14, muted, 600);
 		sync = null;
 		Button delete = ActionBtn("Auswahl löschen", new Action(DeleteSelection), null, true);
-		actions = H(count, Gap(delete, 14, 0, 0, 0)); sync = delegate {
-			// The header box shows as checked only when at least one listed row exists and every
-			// listed row is selected; the delete button is enabled while anything is selected.
-			var visible = indices.Where(delegate (int i) { return checkboxes.ContainsKey(i); }).ToArray(); var selected = visible.Where(selection.Contains).ToArray();
-			all.IsChecked = selected.Length > 0 && selected.Length == visible.Length;
-			count.IsEnabled = selection.Count > 0;
-			count.Text = selection.Count > 0 ? selection.Count + (selection.Count == 1 ? " markiert" : " markiert") : "";
-			toggle(delete, selection.Count > 0);
-		};
-		all.Click += delegate { indices.Where(delegate (int i) { return checkboxes.ContainsKey(i); }).ToList().ForEach(delegate (int i) { if (all.IsChecked == true) selection.Add(i); else selection.Remove(i); checkboxes[i].IsChecked = all.IsChecked == true; }); sync(); };
+		// SyncSelection shows the count and the delete action while anything is selected, and the
+		// header box's state; ToggleAll selects or clears every match of the search, on all pages.
+		actions = H(count, Gap(delete, 14, 0, 0, 0)); sync = SyncSelection;
+		all.Click += ToggleAll;
 		// The header and the rows share the same column definition so the labels align with the
 		// cells.
 		Grid head = G("36 1.15* 1.4* .58* 22", "*"); string[] labels = { "Mitarbeitende", "E-Mail-Adresse", "Sprache" };
@@ -317,11 +309,12 @@ partial class Studio : Window {
 			viewport.ScrollToTop();
 			sync();
 		};
-		TextBox editAddress = Search(out searchField, "Name oder E-Mail suchen", 310, search);
+		TextBox editAddress = Search(out searchField, "Name oder E-Mail suchen", 310, Search);
 		editAddress.Text = bookSearch;
 		Add(board, Align(H(searchField, Gap(actions, 16, 0, 0, 0)), HorizontalAlignment.Left, VerticalAlignment.Top), 0, 0);
-		// Runs the stored search once so the page opens with the previous filter.
-		search(bookSearch);
+		// Runs the stored search once so the page opens with the previous filter; Search lists
+		// the matches a hundred to a page.
+		Search(bookSearch);
 	}
 
 	/// <summary>

@@ -321,8 +321,6 @@ namespace Ixterel.App
             // string.
             return Select(new[] { "Standard", "Deutsch", "Russisch" }, Array.IndexOf(values, value), delegate(int i) { changed(values[i]); });
         }
-        /// <summary>Enables a button and shows it dimmed while it is off, as Welcome's accept button.</summary>
-        static void toggle(Button button, bool on) { button.IsEnabled = on; button.Opacity = on ? 1 : 0.5; }
         Grid Pair(UIElement a, UIElement b)
         {
             // Three columns, with a fixed 12-pixel gap between two equal-width halves.
