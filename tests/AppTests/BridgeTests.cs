@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -36,6 +37,21 @@ namespace Ixterel.App
                 // A change against a stale revision is refused, and the bridge stays usable.
                 Assert.Throws<InvalidOperationException>(() => bridge.Ask("address-book", new { action = "delete", revision = "7", index = 0 }));
                 Assert.Empty(bridge.Ask("address-book", new { action = "list" }).Rows("rows"));
+            }
+        }
+
+        [Fact]
+        public void AddressBookEditIsWrittenThroughTheWindowsEngine()
+        {
+            using (var bridge = new Bridge())
+            {
+                bridge.Start();
+                var book = bridge.Ask("address-book", new { action = "list" });
+                book["rows"] = new[] { new Dictionary<string, object> { { "firstName", "Anna" }, { "email", "anna@example.de" } } };
+                Entries.Write(null, book);
+                Assert.Equal("anna@example.de", bridge.Ask("address-book", new { action = "list" }).Rows("rows")[0].S("email"));
+                // The book as the window read it before that write is stale now.
+                Assert.Throws<InvalidOperationException>(() => Entries.Write(null, book));
             }
         }
 
