@@ -308,9 +308,9 @@ namespace Ixterel.App
             TextBox name = Input(active == 0 ? "" : names[active], null, 39);
             // Picking Standard clears the name field, and any other entry copies its name.
             var pick = Select(names, active, i => name.Text = i == 0 ? "" : names[i]);
-            // After the bridge request, settings are reloaded, the popup closes and view 4 is
-            // shown again.
-            Action<string> action = x => { if (x == "") return; bridge.Ask("templates", new { action = x, name = name.Text.Trim() }); LoadSettings(); Dismiss(); Go(4); };
+            // TemplateAction asks before a delete or an overwrite, sends the request and draws the
+            // mail view again with the returned settings, which also closes the popup.
+            Action<string> action = x => { if (x == "") return; TemplateAction(x, names, name, pick); };
             Popup("Vorlagen verwalten", V(Labeled("Gespeicherte Vorlagen", pick), Pair(ActionBtn("Laden", () => action("load"), null, false), ActionBtn("Löschen", () => action("delete"), null, false)), Gap(Labeled("Name der Vorlage", name), 0, 20), ActionBtn("Als Vorlage speichern", () => action("save"), null, true)), 540);
         }
         private void Mail(Grid area)

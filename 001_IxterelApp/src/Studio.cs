@@ -138,7 +138,6 @@ namespace Ixterel.App
         /// accepted them, since nothing can be used without that.
         /// </summary>
         void Exit() { if (!ready) ScheduleClose(); }
-        void LoadSettings() { settings = bridge.Ask("settings", null); }
         /// <summary>Hands the engine the working session (config, sources, analysis) to keep.</summary>
         void Persist() { bridge.Save(new { action = "session", config = Data.Obj(settings, "config"), sources, analysis }); }
         /// <summary>
