@@ -31,6 +31,8 @@ partial class Studio : Window {
             Dictionary<string, object> client = clients[i];
             c["mailType"] = Data.S(client, "protocol");
             c["mailSchema"] = Data.S(client, "id");
+            // SelectClient also names the client as mailClient, under which the mail page shows it.
+            SelectClient(c, clients, i);
             // Non-IMAP clients only set type and schema; IMAP clients also copy their server
             // preset, keeping a typed user name when the preset has none.
             if (Data.S(client, "protocol") != "imap") return;
