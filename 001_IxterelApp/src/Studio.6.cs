@@ -197,8 +197,9 @@ namespace Ixterel.App {
    }
   }
   private async Task Init() {
-   // The bridge is started before any Call.
-   bridge.Start(false);
+   // The bridge is started once, on the first Init before the window is drawn and before any
+   // Call; Welcome runs Init again after the terms are accepted, and a second Start would fail.
+   if (main == null) bridge.Start(false);
    var init = await Call("init", null);
    var profile = await Call("profile-info", null);
    vaultPath = Data.S(profile, "vault");
