@@ -264,6 +264,8 @@ partial class Studio : Window {
 					Say("Adressbuch importiert");
 				}, false);
 			}), "folder"), Gap(ActionBtn("Excel exportieren", export, "upload"), 9, 0, 9, 0), ActionBtn("Kontakt hinzufügen", new Action(delegate { ChangeEntry(-1); }), "plus", true))), 0, 0);
+		// A contact list dropped on the page is imported by the engine (ImportBook).
+		Drop(area, ImportBook);
 		// Board rows, top to bottom: search bar, column header, scrolling list, page area.
 		Grid board = Add(area, G("*", "52 38 * Auto"), 0, 1);
 		list = V();
