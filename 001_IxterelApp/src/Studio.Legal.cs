@@ -341,10 +341,10 @@ namespace Ixterel.App
             var destination=payrollFolder;
             string backup=null;
             var vault=Note(vaultPath,null);
-            // Picking a vault folder stores it in payrollFolder and shows the backup file name
-            // pattern inside that folder.
+            // Picking a vault folder makes it the destination, stores it in payrollFolder and shows
+            // the backup file name pattern inside that folder.
             var vaultChange=ActionBtn("Anderen Ordner wählen …",()=>{var p=Folder("Sicherungsordner auswählen");
-                if(p!=null){payrollFolder=p;vault.Text="Wird neben dem ersten Ausgabedokument abgelegt: "+Path.Combine(p,"DEFAULT_PASSWORD_YYYYMMDD.ympass");}},"folder",false,false);
+                if(p!=null){payrollFolder=destination=p;vault.Text="Wird neben dem ersten Ausgabedokument abgelegt: "+Path.Combine(p,"DEFAULT_PASSWORD_YYYYMMDD.ympass");}},"folder",false,false);
             var storage=ActionBtn("Windows-Profil",()=>{payrollFolder="";destination=profilePath;vault.Text="Wird automatisch im Windows-Profil gespeichert.";},null,false,false);
             var location=Note("",null);
             // update finds a sample output path for the location note: first the plan entry
