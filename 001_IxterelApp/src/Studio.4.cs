@@ -4,7 +4,7 @@
  * list photos and the index selectedPhoto sit at the centre, and every action reads or changes
  * them. Slow image work runs inside Run on a Task.Run worker. Each processing step raises the
  * photo's revision and passes that number, with the result, to Apply. Page-building code redraws
- * through Draw or Edit once state has changed.
+ * through Draw once state has changed.
  */
 using System;
 using System.Collections.Generic;
@@ -314,7 +314,7 @@ namespace Ixterel.App {
             var work = G("*", "60 * Auto");
             // The crop tool's margin is ideal.Y divided by the image height, kept between 0.015
             // and 0.25. For example, 50 of 1000 gives 0.05, 400 of 1000 is cut to 0.25, and no
-            // ideal gives 0.025. Removing the last photo leaves selectedPhoto at -1, and Edit then
+            // ideal gives 0.025. Removing the last photo leaves selectedPhoto at -1, and Draw then
             // shows the empty state.
             var bar = H(Click(H(Icon("spark", red, 18, 1.75), Gap(T("Auto-Zuschnitt", 14, red, 600), 8, 0, 0, 0)), "Auto-Zuschnitt", () => Batch(false, true), white, hover, line, 8, 13, 8),
                 Gap(Rule(true), 12, 8, 9, 8), Tool("rotate", "90° drehen", () => FromQueue(qq => Adjust(qq, Frame(qq.original, 0.025), qq.angle < 0 ? 0 : -qq.angle, true))),
