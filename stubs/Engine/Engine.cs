@@ -3,9 +3,9 @@
  * Bridge. The real engine (payroll PDF analysis, text recognition, PDF encryption, IMAP drafts) is
  * not part of this repository and is not rebuilt here. This stand-in reads one request line
  * {"cmd":…,"data":…} at a time from standard input and writes one reply line. It keeps in memory
- * what follows from its input (acceptance, language and mail settings, theme, templates and presets, the address book with its
- * revision) and answers every other command with an {"error": …} line naming itself. It ends when
- * its standard input closes.
+ * what follows from its input (acceptance, language and mail settings, whether a session password
+ * was given, theme, templates and presets, the address book with its revision) and answers every
+ * other command with an {"error": …} line naming itself. It ends when its standard input closes.
  */
 using System;
 using System.Collections.Generic;
@@ -16,7 +16,7 @@ using System.Web.Script.Serialization;
 
 static class Engine {
  static readonly JavaScriptSerializer json=new JavaScriptSerializer{MaxJsonLength=80000000};
- static bool accepted,night;
+ static bool accepted,night,session;
  static readonly Dictionary<string,object> config=new Dictionary<string,object>();
  static Dictionary<string,object> templates=new Dictionary<string,object>{{"DE",new Dictionary<string,object>()},{"RU",new Dictionary<string,object>()}};
  static readonly Dictionary<string,object> presets=new Dictionary<string,object>();
@@ -52,6 +52,7 @@ static class Engine {
     if(Text(data,"action")=="theme")night=Equals(data["night"],true);
     if(Text(data,"action")=="session")Merge(data);
     return Settings();
+   case "setSession":session=Text(data,"imapPassword")!="";return Settings();
    case "configure":Merge(data);return Settings();
    case "templates":return Templates(Text(data,"action"),Text(data,"name"),data.ContainsKey("templates")?data["templates"] as Dictionary<string,object>:null);
    case "address-book":return Book(data);
@@ -66,7 +67,7 @@ static class Engine {
  }
 
  static Dictionary<string,object> Settings(){
-  return new Dictionary<string,object>{{"config",config},{"templates",templates},{"templatePresets",presets.Keys.ToArray()},{"activeTemplate",activeTemplate},{"mailClients",new object[0]},{"theme",night}};
+  return new Dictionary<string,object>{{"config",config},{"templates",templates},{"templatePresets",presets.Keys.ToArray()},{"activeTemplate",activeTemplate},{"mailClients",new object[0]},{"theme",night},{"hasSessionPassword",session}};
  }
 
  static object Templates(string action,string name,Dictionary<string,object> sent){
