@@ -205,13 +205,13 @@ namespace Ixterel.App
                 paint();
             }, null, false, false), this.ActionBtn("Ausschnitt übernehmen", delegate
             {
-                // The frame becomes the photo's trim, a hand edit, and the engine renders the
-                // photo with it.
+                // The frame becomes the photo's trim, a hand edit, and ProcessBatch has the engine
+                // render the photo with its stored edit.
                 Photo photo = (Photo)q;
                 photo.trim = crop;
                 photo.manualEdit = true;
                 this.Dismiss();
-                this.Run(async delegate { this.ShowPhoto(photo, await this.Call("picture", photo.Args())); this.Draw(); }, false);
+                this.Run(() => this.ProcessBatch(photo, false, null, false), false);
             }, "check", true, false));
             this.Popup("Ausschnitt festlegen", Studio.V(new UIElement[] { Studio.Box(box, "#252830", 12, null, 17, 17), Studio.Gap<Grid>(card, 0, 15, 0, 0) }), 900, null);
         }
