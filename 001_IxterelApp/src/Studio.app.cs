@@ -519,7 +519,7 @@ namespace Ixterel.App
             // the picture's values.
             if (q.original == default(Size)) q.original = new Size(q.image.PixelWidth, q.image.PixelHeight);
             var ideal = Data.Arr(res, "ideal"); if (ideal.Length == 2) q.ideal = new Point(Convert.ToDouble(ideal[0]), Convert.ToDouble(ideal[1]));
-            if (Data.Obj(res, "values") != null) q.values = Data.Obj(res, "values");
+            q.values = Data.Obj(res, "values") ?? q.values;
             // Scales the longest side to at most 156 pixels and never enlarges. Example: 3120 ×
             // 2080 gives 156 / 3120 = 0.05 and a 156 × 104 thumbnail; 100 × 80 keeps scale 1.
             double scale = Math.Min(1, 156.0 / Math.Max(q.image.PixelWidth, q.image.PixelHeight));
