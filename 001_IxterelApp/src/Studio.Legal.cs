@@ -399,6 +399,13 @@ namespace Ixterel.App
                 if(createVault&&(destination==null || destination.Length==0)){Warn("Bitte wählen Sie einen Speicherort für die geschützte YMPDF-Sicherung.");return;}
                 if(!Bridge.ValidTargetFolder(destination)){Warn("Bitte wählen Sie einen Ordner aus.");return;}
                 if(createVault&&!Bridge.PathsAreSeparate(destination,defaultDirectory)){Warn("Der Speicherort für die geschützte Sicherung muss sich von den bearbeiteten Quelldateien unterscheiden.");return;}
+                // The check boxes are read here on the UI thread; the export task below uses
+                // these copies. Up to three confirmations, for drafts, scans and password notes,
+                // are asked in order, and declining any stops before the export starts.
+                bool acceptWeak=weak.IsChecked==true,saveNotes=notes.IsChecked==true,saveContacts=contacts.IsChecked==true;
+                if(employees.Any(person=>Data.Yes(person,"needsDraftReview"))&&!Confirm("Mindestens eine Seite ist als Entwurf oder vorläufig gekennzeichnet. Haben Sie die Dokumente geprüft?","Vorläufige Dokumente","Geprüft, exportieren")) return;
+                if(hasScans&&!Confirm("Bei gescannten Seiten kann die Texterkennung Fehler machen. Haben Sie Namen, Seiten und Empfänger geprüft?","Gescannte Seiten prüfen","Geprüft, exportieren")) return;
+                if(saveNotes&&!Confirm("Jede Textdatei enthält das Passwort im Klartext neben der PDF. Geben Sie diese Ordner nicht weiter.","Passwörter im Klartext","Trotzdem speichern")) return;
                 // Only the first record that is not excluded and whose page is within the password
                 // pages triggers the overwrite check; the break after it ends the loop whatever
                 // the check found.
@@ -414,7 +421,7 @@ namespace Ixterel.App
                 // Builds one spec per employee in employees order; a phone number is included only
                 // when weak is checked and phones holds that person's Key.
                 var specs=new List<object>();foreach(var person in employees)specs.Add(new Dictionary<string,object>{{"excluded_employee",person["excluded"]},{"strong_password",
-                    person.ContainsKey("password")?person["password"]:null},{"phone",weak.IsChecked==true && phones.ContainsKey(uniqueKey(person))?phones[uniqueKey(person)]:null}});
+                    person.ContainsKey("password")?person["password"]:null},{"phone",acceptWeak && phones.ContainsKey(uniqueKey(person))?phones[uniqueKey(person)]:null}});
                 // People is given a callback that sets nameChanged, and it is serialized before
                 // the background task starts, so the task sees a fixed copy of the people list.
                 var nameChanged=false;var peopleJson=JS(People(()=>nameChanged=true));Run(async()=>{
@@ -425,7 +432,7 @@ namespace Ixterel.App
                         source_path=Data.S(analysis,"sourcePath"),payroll_folder=destination,average_per_page=Data.N(analysis,"averagePerPage"),
                         document_total=Data.N(analysis,"documentTotal"),password_page_count=Data.N(analysis,"passwordPageCount"),
                         employee_count=employees.Length,separate_output_enabled=true,
-                        policy=weak.IsChecked==true?"warn":"reject_names",export_action="create",analysis_path=analysis["analysisPath"],employees=peopleJson},false),schemaVersion));var path=analysis["analysisPath"];
+                        policy=acceptWeak?"warn":"reject_names",export_action="create",analysis_path=analysis["analysisPath"],employees=peopleJson},false),schemaVersion));var path=analysis["analysisPath"];
                     // Page and path details from the analysis are added to the result so the
                     // result dialog and later steps can read them from one dictionary.
                     var result=exported;result["coveredPages"]=analysis["coveredPages"];result["documentPages"]=Data.N(analysis,"documentTotal");
@@ -435,13 +442,13 @@ namespace Ixterel.App
                     // supplemental_warning.
                     try{result["confirmation_filename"]=Bridge.WriteExportConfirmation(new{status="ok"});
                         result["conditional_filename"]=Bridge.WriteConditionalDelivery(Data.S(analysis,"sourcePath"),Data.S(result,"outputDirectory"),specs,
-                            createVault,weak.IsChecked==true,notes.IsChecked==true);}
+                            createVault,acceptWeak,saveNotes);}
                     catch(Exception ex){result["supplemental_warning"]="Ergänzende Nachweisdateien konnten nicht erstellt werden: "+ex.Message;}
                     // With contacts checked, phone numbers from phones are copied into each
                     // matching person before saving; the save itself gets three attempts, and a
                     // final failure becomes contactSaveWarning, which Result shows.
-                    if(contacts.IsChecked==true)foreach(var item in people){var key=uniqueKey(item.Person);if(phones.ContainsKey(key))item.Person["phone"]=phones[key];}
-                    if(contacts.IsChecked==true) for(var attempt=0;attempt<3;attempt++){try{Bridge.SaveContacts(JSON(new{people=JSON(people.ConvertAll(item=>(object)item.Person))}));break;}catch(Exception ex){
+                    if(saveContacts)foreach(var item in people){var key=uniqueKey(item.Person);if(phones.ContainsKey(key))item.Person["phone"]=phones[key];}
+                    if(saveContacts) for(var attempt=0;attempt<3;attempt++){try{Bridge.SaveContacts(JSON(new{people=JSON(people.ConvertAll(item=>(object)item.Person))}));break;}catch(Exception ex){
                             if(attempt==2)result["contactSaveWarning"]="Die Kontaktdaten konnten nicht im Adressbuch gesichert werden: "+ex.Message;else System.Threading.Thread.Sleep(250);}}
                     return JSON(result)+"\u0001"+path+"\u0001";
                 }catch(Exception ex){Exclusive(()=>Say("Export nicht abgeschlossen: "+ex.Message,red));return null;}});if(started==null)return;var split=started.Split('\u0001');
