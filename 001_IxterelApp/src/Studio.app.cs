@@ -482,7 +482,10 @@ namespace Ixterel.App
                         {"firstName", first.Text.Trim()}, {"surname", last.Text.Trim()},
                         {"period", period.Text.Trim()}, {"email", email.Text.Trim()}, {"language", lang}
                     };
-                    Call("payroll.employee.override", p, () => "payroll-override");
+                    // The returned state replaces analysis and employees, as a page assignment's does.
+                    var res = Call("payroll.employee.override", p, () => "payroll-override");
+                    analysis = Data.Obj(res, "state");
+                    employees = Data.Rows(analysis, "employees");
                     var deferred = Data.S(analysis, "deferredContact");
                     if (!string.IsNullOrEmpty(deferred)) Call("payroll.contact.manage", new Dictionary<string, object> { { "firstName", first.Text.Trim() }, { "surname", last.Text.Trim() } }, () => "payroll-contact");
                     Draw(); Dismiss(); return;
