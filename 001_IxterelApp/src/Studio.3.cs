@@ -172,9 +172,10 @@ partial class Studio : Window {
 				seen[i] = m; Fill(-1, m);
 			}
 			// A pending exported analysis becomes the current one before its contact entries are
-			// replaced.
+			// replaced. Before any PDF was analysed there is no analysis, and only the book is
+			// written.
 			if (exported != null) { analysis = exported; exported = null; }
-			Data.Obj(analysis, "contacts")["entries"] = Enumerable.Range(0, fresh).Select(delegate (int i) { return seen[i]; }).ToArray();
+			if (analysis != null) Data.Obj(analysis, "contacts")["entries"] = Enumerable.Range(0, fresh).Select(delegate (int i) { return seen[i]; }).ToArray();
 			book["rows"] = rows;
 			// The book is written off the UI thread; the continuation runs back on the UI context
 			// so it can update the window.
@@ -182,7 +183,7 @@ partial class Studio : Window {
 				// A fault shows the inner exception's message, except the message "More data is
 				// available.", which is replaced by a general notice.
 				if (saved.IsFaulted) { Exception detail = saved.Exception == null ? null : saved.Exception.InnerException ?? saved.Exception; Say(detail != null && detail.Message != "More data is available." ? detail.Message : "Änderung konnte nicht gespeichert werden.", red); return; }
-				analysis["annotation"] = Analysis.Write(settings, analysis);
+				if (analysis != null) analysis["annotation"] = Analysis.Write(settings, analysis);
 				RefreshBook(); Say("Änderung gespeichert"); Draw();
 			}, TaskScheduler.FromCurrentSynchronizationContext());
 		};
@@ -190,7 +191,7 @@ partial class Studio : Window {
 		// Deleting drops every row with the same unique key and puts rows with an address before
 		// rows without. It writes the book at once and rewrites the annotation, using only the
 		// contacts part when analysis is the exported one.
-		if (idx >= 0) Add(actions, Gap(ActionBtn("Löschen", new Action(delegate { if (!Confirm("Mitarbeiter „" + Full(row) + "“ wirklich löschen?", "Löschen", "OK")) return; Dictionary<string, object>[] rows = Data.Rows(book, "rows").Where(delegate (Dictionary<string, object> m) { return uniqueKey(m) != uniqueKey(row); }).ToArray(); Dictionary<string, object>[] kept = rows.Where(delegate (Dictionary<string, object> m) { return Data.S(m, "email") != ""; }).ToArray(); Dictionary<string, object>[] blank = rows.Where(delegate (Dictionary<string, object> m) { return Data.S(m, "email") == ""; }).ToArray(); book["rows"] = kept.Concat(blank).ToArray(); Entries.Write(settings, book); analysis["annotation"] = Analysis.Write(settings, analysis == exported ? Data.Obj(analysis, "contacts") : analysis); RefreshBook(); Draw(); Dismiss(); })), 10, 0, 0, 0));
+		if (idx >= 0) Add(actions, Gap(ActionBtn("Löschen", new Action(delegate { if (!Confirm("Mitarbeiter „" + Full(row) + "“ wirklich löschen?", "Löschen", "OK")) return; Dictionary<string, object>[] rows = Data.Rows(book, "rows").Where(delegate (Dictionary<string, object> m) { return uniqueKey(m) != uniqueKey(row); }).ToArray(); Dictionary<string, object>[] kept = rows.Where(delegate (Dictionary<string, object> m) { return Data.S(m, "email") != ""; }).ToArray(); Dictionary<string, object>[] blank = rows.Where(delegate (Dictionary<string, object> m) { return Data.S(m, "email") == ""; }).ToArray(); book["rows"] = kept.Concat(blank).ToArray(); Entries.Write(settings, book); if (analysis != null) analysis["annotation"] = Analysis.Write(settings, analysis == exported ? Data.Obj(analysis, "contacts") : analysis); RefreshBook(); Draw(); Dismiss(); })), 10, 0, 0, 0));
 		Popup(idx < 0 ? "Kontakt hinzufügen" : "Kontakt bearbeiten", V(
 			Pair(Labeled("Vorname", Input(Data.S(row, "firstName"), new Action<string>(delegate (string v) { row["firstName"] = v; }), 39)), Labeled("Nachname", Input(Data.S(row, "surname"), new Action<string>(delegate (string v) { row["surname"] = v; }), 39))),
 			Labeled("E-Mail-Adresse", Input(Data.S(row, "email"), new Action<string>(delegate (string v) { row["email"] = v; }), 39)),
