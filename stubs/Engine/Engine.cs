@@ -96,7 +96,8 @@ static class Engine {
    else throw new NotSupportedException("Unbekannte Adressbuchaktion „"+action+"“.");
    revision++;
   }
-  return new Dictionary<string,object>{{"rows",rows.ToArray()},{"revision",revision.ToString()}};
+  // contactCount is the number of rows with an e-mail address, which the book's header shows.
+  return new Dictionary<string,object>{{"rows",rows.ToArray()},{"revision",revision.ToString()},{"contactCount",rows.Count(row=>row is Dictionary<string,object> entry&&Text(entry,"email")!="")}};
  }
 
  static void Row(int index){if(index<0||index>=rows.Count)throw new ArgumentOutOfRangeException("index","Kein Kontakt an dieser Stelle.");}
