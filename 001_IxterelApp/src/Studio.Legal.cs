@@ -100,10 +100,10 @@ namespace Ixterel.App
                     catch{Warn("Kein E-Mail-Programm gefunden. Kopieren Sie die Adresse und schreiben Sie an die angegebene Support-Adresse.");}}},"mail",true,false),0,10,0,0)),540);
         }
         /// <summary>
-        /// BeginInvoke queues Close on the dispatcher, so the current handler finishes before the
-        /// window closes.
+        /// BeginInvoke queues Close on the dispatcher at background priority, so the current
+        /// handler and a running Run, which clears busy, finish before the window closes.
         /// </summary>
-        void ScheduleClose(){Dispatcher.BeginInvoke(new Action(Close));}
+        void ScheduleClose(){Dispatcher.BeginInvoke(new Action(Close),System.Windows.Threading.DispatcherPriority.Background);}
         /// <summary>
         /// Opens the legal-notice page with the default browser; if the shell cannot start it, the
         /// warning shows the address to open by hand.
@@ -165,9 +165,10 @@ namespace Ixterel.App
                 if(sigBytes.Length<68 || sigBytes.Length>196608)
                     throw new InvalidOperationException("Die Update-Signatur ist unvollständig.");
                 // Only here are both files written to the temp folder; Confirm(target) runs before
-                // Process.Start, manifest arguments are joined with spaces (or an empty string if
-                // there are none), and the window close is queued afterwards.
-                File.WriteAllBytes(target,bytes);File.WriteAllBytes(sigPath,sigBytes);Confirm(target);Process.Start(target,Data.Arr(update,"arguments").Length>0?String.Join(" ",Data.Arr(update,"arguments")):"");Dispatcher.BeginInvoke(new Action(Close));
+                // Process.Start and declining it stops there, manifest arguments are joined with
+                // spaces (or an empty string if there are none), and the window close is queued
+                // afterwards.
+                File.WriteAllBytes(target,bytes);File.WriteAllBytes(sigPath,sigBytes);if(!Confirm(target))return;Process.Start(target,Data.Arr(update,"arguments").Length>0?String.Join(" ",Data.Arr(update,"arguments")):"");ScheduleClose();
             }catch(Exception ex){Say("Update nicht gestartet: "+ex.Message,red);}},false);
         }
         /// <summary>
@@ -192,7 +193,7 @@ namespace Ixterel.App
                         catch(Exception ex){Say("Update nicht gestartet: "+ex.Message,red);return false;}});
                         // The window closes only when the update file was accepted; a false result
                         // leaves the app open.
-                        if(!started)return;Dispatcher.BeginInvoke(new Action(Close));},false);},"folder",false,false),
+                        if(!started)return;ScheduleClose();},false);},"folder",false,false),
                 Gap(ActionBtn("Impressum öffnen",OpenImpressum,"right",false,false),0,12,0,0)),540);
         }
         /// <summary>

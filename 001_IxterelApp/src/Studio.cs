@@ -410,13 +410,9 @@ namespace Ixterel.App
         void ResetLocal()
         {
             if (!Confirm("Adressbuch, Vorlagen, Kontoeinstellungen und Design dieses Profils werden gelöscht. Nicht gespeicherte Änderungen gehen verloren. Die App wird geschlossen. Dateien, Sicherungen, Entwürfe und Windows-Anmeldeinformationen bleiben erhalten.", "Lokale Einstellungen löschen?", "Löschen und schließen")) return;
-            Run(async delegate
-            {
-                await Call("support.ResetLocal");
-                // Close goes through the dispatcher so the window is shut on the UI thread once
-                // the reset command has returned.
-                Dispatcher.Invoke(delegate { Close(); });
-            });
+            // ResetProfile sends the reset, stops the autosave and schedules the close for after
+            // Run has finished.
+            Run(ResetProfile);
         }
         /// <summary>
         /// A parameterless form that matches the Action that ActionBtn accepts in Welcome; it
