@@ -33,7 +33,7 @@ namespace Ixterel.App
 {
     internal partial class Studio : Window
     {
-        private async Task Cropper(dynamic q)
+        private async Task Cropper(dynamic q, double[] frame = null)
         {
             Dictionary<string, object> draft = await this.Call("picture", new
             {
@@ -61,9 +61,9 @@ namespace Ixterel.App
             Rectangle rect = Studio.Add<Rectangle>(box, new Rectangle { Stroke = Studio.B("#E93132"), StrokeThickness = 2, Fill = Brushes.Transparent, Cursor = Cursors.SizeAll }, 0, 0, 1);
             Border[] handles = new Border[8];
             // Holds left, top, right and bottom as fractions from 0 to 1 of the picture. Without a
-            // trim value it starts as the whole page. paint reads indices 0 to 3, so a trim must
-            // have at least four values.
-            double[] crop = q.trim != null ? Enumerable.ToArray((IEnumerable<double>)q.trim) : new double[] { 0, 0, 1, 1 };
+            // trim value it starts as the given frame, or else as the whole page. paint reads
+            // indices 0 to 3, so a trim must have at least four values.
+            double[] crop = q.trim != null ? Enumerable.ToArray((IEnumerable<double>)q.trim) : frame ?? new double[] { 0, 0, 1, 1 };
             // Bit flags name the edges each handle moves: 1 is left, 2 is top, 4 is right and 8 is
             // bottom. Corners combine two edges, so top-left is 3 and bottom-left is 9. The order
             // matches the spot points in paint.

@@ -145,7 +145,7 @@ namespace Ixterel.App {
         /// Applies a toolbar action to the selected photo inside Run. A picture change or an editor
         /// that the action starts runs to its end. A preview with showGrid opens the crop frame
         /// (Cropper), starting from the frame that the action returns when the photo has no crop
-        /// yet; with showCorners the action opens the corner editor itself. refreshPreview and
+        /// yet, which becomes its crop only when the frame is applied; with showCorners the action opens the corner editor itself. refreshPreview and
         /// actions without a preview redraw the page afterwards.
         /// </summary>
         void FromQueue(Func<Photo, object> action, bool preview = false, bool showGrid = false, bool showCorners = false, bool refreshPreview = false)
@@ -158,8 +158,7 @@ namespace Ixterel.App {
                 if (result is Task task) await task;
                 if (preview && showGrid && result is double[][] frame)
                 {
-                    if (q.trim == null) q.trim = new[] { frame[0][0], frame[0][1], frame[2][0], frame[2][1] };
-                    await Cropper(q);
+                    await Cropper(q, new[] { frame[0][0], frame[0][1], frame[2][0], frame[2][1] });
                 }
                 if (refreshPreview || !preview) Draw();
             }, false);
@@ -252,8 +251,15 @@ namespace Ixterel.App {
                     Directory.CreateDirectory(dir);
                     if ((format == 0 || format == 1) && !pdfUsable)
                         throw new InvalidOperationException("Im integrierten Python-Modul fehlt die Funktion zum Speichern von PDF-Dateien. Bitte das Modul durch eine aktuelle Fassung ersetzen und erneut starten. JPEG-Dateien können bereits gespeichert werden.");
+                    // The combined PDF holds one page a photo, in the order of the strip, each
+                    // rendered as format 0 renders it.
                     if (format == 1)
+                    {
+                        string combined = combinedName.Trim() + ".pdf";
+                        bridge.Ask("pdf", new { action = "save", pages = photos.Select(q => new { picture = Data.S(Render(q, 2), "picture"), dpi = int.Parse(Data.S(q.values, "pdf_dpi")) }).ToArray(), path = Path.Combine(dir, combined) });
+                        Status("Gespeichert: " + combined);
                         return;
+                    }
                     // Names are compared without regard to case within this save. A second
                     // "Rechnung.pdf" or "rechnung.pdf" becomes "rechnung (2).pdf", and a third
                     // gets "(3)".
@@ -317,10 +323,10 @@ namespace Ixterel.App {
             // ideal gives 0.025. Removing the last photo leaves selectedPhoto at -1, and Draw then
             // shows the empty state.
             var bar = H(Click(H(Icon("spark", red, 18, 1.75), Gap(T("Auto-Zuschnitt", 14, red, 600), 8, 0, 0, 0)), "Auto-Zuschnitt", () => Batch(false, true), white, hover, line, 8, 13, 8),
-                Gap(Rule(true), 12, 8, 9, 8), Tool("rotate", "90° drehen", () => FromQueue(qq => Adjust(qq, Frame(qq.original, 0.025), qq.angle < 0 ? 0 : -qq.angle, true))),
+                Gap(Rule(true), 12, 8, 9, 8), Tool("rotate", "90° drehen", () => FromQueue(qq => Adjust(qq, Frame(qq.original, 0.025), qq.angle < 0 ? 0 : -qq.angle, true, true))),
                 Tool("crop", "Ausschnitt festlegen", () => FromQueue(qq => Frame(qq.original, Math.Min(.25, Math.Max(.015, qq.ideal == null ? 0.025 : qq.ideal.Value.Y / qq.original.Height))), preview: true, showGrid: true)),
                 Tool("corners", "Vier Ecken anpassen", () => FromQueue(qq => Corners(qq), preview: true, showCorners: true)),
-                Tool("expand", "Original zeigen", () => FromQueue(qq => Adjust(qq, null, qq.angle < 0 ? 0 : -qq.angle, true))), Tool("close", "Bild entfernen", delegate { photos.RemoveAt(selectedPhoto); selectedPhoto = Math.Min(selectedPhoto, photos.Count - 1); Draw(); }));
+                Tool("expand", "Original zeigen", () => FromQueue(qq => Adjust(qq, null, qq.angle < 0 ? 0 : -qq.angle, true, true))), Tool("close", "Bild entfernen", delegate { photos.RemoveAt(selectedPhoto); selectedPhoto = Math.Min(selectedPhoto, photos.Count - 1); Draw(); }));
             work.Children.Add(Align(bar, HorizontalAlignment.Center));
             Add(work, Gap(ZoomTarget(new Image { Source = q.image, Stretch = Stretch.Uniform }, Path.GetFileName(q.file)), 12, 0, 12, 10), 0, 1, 1);
             // The slider shows the angle's offset from the nearest multiple of 90. For example, 93
@@ -328,10 +334,11 @@ namespace Ixterel.App {
             var slider = new Slider { Minimum = -15, Maximum = 15, Value = q.angle - Math.Round(q.angle / 90) * 90, Width = 145, VerticalAlignment = VerticalAlignment.Center };
             var deg = T(slider.Value.ToString("0.0") + "°", 12, muted); deg.Width = 46;
             slider.ValueChanged += delegate { deg.Text = slider.Value.ToString("0.0") + "°"; };
-            // "Übernehmen" applies the slider value with rotate false. "90° links" rounds (angle −
+            // The toolbar's changes are hand edits. "Übernehmen" applies the slider value with
+            // rotate false. "90° links" rounds (angle −
             // 90) / 90, so 0 becomes -90 and 93 becomes 0.
-            Add(work, Gap(Align(H(T("Neigung", 13, muted), Gap(slider, 10, 0, 9, 0), deg, Tool("check", "Übernehmen", () => FromQueue(qq => Adjust(qq, null, slider.Value, false), refreshPreview: true)), Tool("prev", "90° links", () => FromQueue(qq => Adjust(qq, null, Math.Round((qq.angle - 90) / 90) * 90, true)), 34, 18),
-                Tool("minus", "Original verwenden", () => FromQueue(qq => Adjust(qq, null, qq.angle < 0 ? 0 : -qq.angle, true)))), HorizontalAlignment.Center), 0, 0, 0, 12), 0, 2, 1);
+            Add(work, Gap(Align(H(T("Neigung", 13, muted), Gap(slider, 10, 0, 9, 0), deg, Tool("check", "Übernehmen", () => FromQueue(qq => Adjust(qq, null, slider.Value, false, true), refreshPreview: true)), Tool("prev", "90° links", () => FromQueue(qq => Adjust(qq, null, Math.Round((qq.angle - 90) / 90) * 90, true, true)), 34, 18),
+                Tool("minus", "Original verwenden", () => FromQueue(qq => Adjust(qq, null, qq.angle < 0 ? 0 : -qq.angle, true, true)))), HorizontalAlignment.Center), 0, 0, 0, 12), 0, 2, 1);
             Add(col, Box(work, fog, 14, line, 0, 0), 1, 0, 1);
             var reason = Note(Reason(q));
             var side = V(T("Dokumentdetails", 19, ink, 600), Gap(reason, 0, 6, 0, 13));
@@ -341,9 +348,10 @@ namespace Ixterel.App {
             filename.TextChanged += delegate { if (!auto) { q.name = filename.Text; MarkEdited(q); } };
             Action propose = delegate { if (q.manualName) return; auto = true; q.name = Proposed(q); filename.Text = q.name; auto = false; };
             var keys = types.Keys.ToArray();
-            // Changing to a kind that is not krankenkasse clears the names that were not typed by
-            // hand, then proposes a new file name unless the name was set by hand.
-            var kind = Select(keys.Select(types.S).ToArray(), Array.IndexOf(keys, q.kind), i => { q.kind = keys[i]; bool next = q.kind.StartsWith("krankenkasse"); if (!next) { if (!q.manualFirst) q.first = ""; if (!q.manualLast) q.last = ""; } if (!q.manualName) propose(); });
+            // A kind picked here is kept when recognition proposes another. Changing to a kind
+            // that is not krankenkasse clears the names that were not typed by hand, then
+            // proposes a new file name unless the name was set by hand.
+            var kind = Select(keys.Select(types.S).ToArray(), Array.IndexOf(keys, q.kind), i => { q.kind = keys[i]; q.manualType = true; bool next = q.kind.StartsWith("krankenkasse"); if (!next) { if (!q.manualFirst) q.first = ""; if (!q.manualLast) q.last = ""; } if (!q.manualName) propose(); });
             // Typing a name marks that name as manual but frees the file name, so a new one is
             // proposed from the input.
             var first = Input(q.first, v => { q.first = v; q.manualFirst = true; q.manualName = false; propose(); }); var last = Input(q.last, v => { q.last = v; q.manualLast = true; q.manualName = false; propose(); });
@@ -417,6 +425,9 @@ namespace Ixterel.App {
             // Proposes "<name>_geschützt" unless the user has typed an output name.
             if (!protectManual)
                 protectName = Path.GetFileNameWithoutExtension(protectPath) + "_geschützt";
+            // The page is drawn for the new file at once, so that the old-password field shows
+            // when the overview fails.
+            Draw();
             ViewPdf(0);
         }
 
