@@ -145,8 +145,9 @@ namespace Ixterel.App {
         /// Applies a toolbar action to the selected photo inside Run. A picture change or an editor
         /// that the action starts runs to its end. A preview with showGrid opens the crop frame
         /// (Cropper), starting from the frame that the action returns when the photo has no crop
-        /// yet, which becomes its crop only when the frame is applied; with showCorners the action opens the corner editor itself. refreshPreview and
-        /// actions without a preview redraw the page afterwards.
+        /// yet, which becomes its crop only when the frame is applied; with showCorners the action
+        /// opens the corner editor itself. refreshPreview and actions without a preview redraw the
+        /// page afterwards.
         /// </summary>
         void FromQueue(Func<Photo, object> action, bool preview = false, bool showGrid = false, bool showCorners = false, bool refreshPreview = false)
         {
@@ -335,8 +336,7 @@ namespace Ixterel.App {
             var deg = T(slider.Value.ToString("0.0") + "°", 12, muted); deg.Width = 46;
             slider.ValueChanged += delegate { deg.Text = slider.Value.ToString("0.0") + "°"; };
             // The toolbar's changes are hand edits. "Übernehmen" applies the slider value with
-            // rotate false. "90° links" rounds (angle −
-            // 90) / 90, so 0 becomes -90 and 93 becomes 0.
+            // rotate false. "90° links" rounds (angle − 90) / 90, so 0 becomes -90 and 93 becomes 0.
             Add(work, Gap(Align(H(T("Neigung", 13, muted), Gap(slider, 10, 0, 9, 0), deg, Tool("check", "Übernehmen", () => FromQueue(qq => Adjust(qq, null, slider.Value, false, true), refreshPreview: true)), Tool("prev", "90° links", () => FromQueue(qq => Adjust(qq, null, Math.Round((qq.angle - 90) / 90) * 90, true, true)), 34, 18),
                 Tool("minus", "Original verwenden", () => FromQueue(qq => Adjust(qq, null, qq.angle < 0 ? 0 : -qq.angle, true, true)))), HorizontalAlignment.Center), 0, 0, 0, 12), 0, 2, 1);
             Add(col, Box(work, fog, 14, line, 0, 0), 1, 0, 1);
