@@ -27,6 +27,16 @@ namespace Ixterel.App {
         /// </summary>
         async Task ChooseExportLocation(){Dictionary<string,object> location=await Call("export-location",new { periods=employees.Select(person=>Data.S(person,"period")).ToArray() });ShowExportOptions(Data.S(location,"directory"));}
 
+        /// <summary>
+        /// Up to three confirmations before an export, for drafts, scans and password notes, are
+        /// asked in order; declining any returns false, and the export stops before processing.
+        /// </summary>
+        bool ConfirmExport(bool hasScans,bool notes){
+            if(employees.Any(person=>Data.Yes(person,"needsDraftReview"))&&!Confirm("Mindestens eine Seite ist als Entwurf oder vorläufig gekennzeichnet. Haben Sie die Dokumente geprüft?","Vorläufige Dokumente","Geprüft, exportieren")) return false;
+            if(hasScans&&!Confirm("Bei gescannten Seiten kann die Texterkennung Fehler machen. Haben Sie Namen, Seiten und Empfänger geprüft?","Gescannte Seiten prüfen","Geprüft, exportieren")) return false;
+            return !notes||Confirm("Jede Textdatei enthält das Passwort im Klartext neben der PDF. Geben Sie diese Ordner nicht weiter.","Passwörter im Klartext","Trotzdem speichern");
+        }
+
         sealed class RecoveryList {
             public string[] files;
             public string folder;
@@ -92,11 +102,7 @@ namespace Ixterel.App {
             public void ResetDestination(){destination=null;update();}
             public void Start(){owner.Run(Export,false);}
             public async Task Export(){
-                // Up to three confirmations, for drafts, scans and password notes, are asked in
-                // order, and declining any stops before processing.
-                if(owner.employees.Any(person=>Data.Yes(person,"needsDraftReview"))&&!owner.Confirm("Mindestens eine Seite ist als Entwurf oder vorläufig gekennzeichnet. Haben Sie die Dokumente geprüft?","Vorläufige Dokumente","Geprüft, exportieren")) return;
-                if(hasScans&&!owner.Confirm("Bei gescannten Seiten kann die Texterkennung Fehler machen. Haben Sie Namen, Seiten und Empfänger geprüft?","Gescannte Seiten prüfen","Geprüft, exportieren")) return;
-                if(notes.IsChecked==true&&!owner.Confirm("Jede Textdatei enthält das Passwort im Klartext neben der PDF. Geben Sie diese Ordner nicht weiter.","Passwörter im Klartext","Trotzdem speichern")) return;
+                if(!owner.ConfirmExport(hasScans,notes.IsChecked==true)) return;
                 owner.status.Text="Pakete verschlüsseln …";
                 // IsChecked is a nullable bool, so comparing with true treats an unset box as
                 // false.

@@ -401,12 +401,10 @@ namespace Ixterel.App
                 if(!Bridge.ValidTargetFolder(destination)){Warn("Bitte wählen Sie einen Ordner aus.");return;}
                 if(createVault&&!Bridge.PathsAreSeparate(destination,defaultDirectory)){Warn("Der Speicherort für die geschützte Sicherung muss sich von den bearbeiteten Quelldateien unterscheiden.");return;}
                 // The check boxes are read here on the UI thread; the export task below uses
-                // these copies. Up to three confirmations, for drafts, scans and password notes,
-                // are asked in order, and declining any stops before the export starts.
+                // these copies. ConfirmExport asks about drafts, scans and password notes before
+                // the export starts.
                 bool acceptWeak=weak.IsChecked==true,saveNotes=notes.IsChecked==true,saveContacts=contacts.IsChecked==true;
-                if(employees.Any(person=>Data.Yes(person,"needsDraftReview"))&&!Confirm("Mindestens eine Seite ist als Entwurf oder vorläufig gekennzeichnet. Haben Sie die Dokumente geprüft?","Vorläufige Dokumente","Geprüft, exportieren")) return;
-                if(hasScans&&!Confirm("Bei gescannten Seiten kann die Texterkennung Fehler machen. Haben Sie Namen, Seiten und Empfänger geprüft?","Gescannte Seiten prüfen","Geprüft, exportieren")) return;
-                if(saveNotes&&!Confirm("Jede Textdatei enthält das Passwort im Klartext neben der PDF. Geben Sie diese Ordner nicht weiter.","Passwörter im Klartext","Trotzdem speichern")) return;
+                if(!ConfirmExport(hasScans,saveNotes))return;
                 // Only the first record that is not excluded and whose page is within the password
                 // pages triggers the overwrite check; the break after it ends the loop whatever
                 // the check found.
