@@ -434,6 +434,8 @@ namespace Ixterel.App
             int generation = 0;
             Action<int> open = delegate(int i)
             {
+                // With no pages at all there is nothing to index, help for or preview.
+                if (pages.Length == 0) return;
                 var pg = pages[i];
                 helpUpdate(pg);
                 var key = Data.S(pg, "fileName") + "#" + Data.S(pg, "pageNo");
@@ -444,7 +446,6 @@ namespace Ixterel.App
                     int ticket = ++generation;
                     img.Source = null;
                     msg.Text = "Vorschau wird geladen ...";
-                    if (pages.Length == 0) return;
                     try
                     {
                         var res = await Job("payroll.preview", new Dictionary<string, object> { { "id", key } }, () => "payroll-detail");
@@ -452,12 +453,12 @@ namespace Ixterel.App
                         if (ticket != generation) return;
                         img.Source = bmp; msg.Text = "";
                     }
-                    catch (Exception ex) { if (ticket != generation) return; img.Source = null; Warn(ex.Message); }
+                    catch (Exception ex) { if (ticket != generation) return; img.Source = null; msg.Text = ""; Warn(ex.Message); }
                 }, false);
             };
             // Starts at the first page with an issue, or at page 0 when FindIndex returns -1.
             int start = Math.Max(0, Array.FindIndex(pages, delegate(Dictionary<string, object> p) { return RecognitionIssue(p) != ""; }));
-            helpUpdate(pages[start]);
+            if (pages.Length > 0) helpUpdate(pages[start]);
             // Pages with an issue are marked "Prüfen" in the switcher, and choosing one calls
             // open.
             var switcher = Select(pages.Select(delegate(Dictionary<string, object> p)
