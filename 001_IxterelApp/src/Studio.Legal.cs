@@ -425,9 +425,9 @@ namespace Ixterel.App
                 // the background task starts, so the task sees a fixed copy of the people list.
                 var nameChanged=false;var peopleJson=JS(People(()=>nameChanged=true));Run(async()=>{
                 var started=await Task.Run(()=>{try{
-                    // Bridge.Create runs only if the People callback fired; otherwise the result
-                    // below starts from the exported value already held by the window.
-                    Bridge.AvoidResave=false;if(nameChanged)exported=Data.Obj(Bridge.Create(JSON(new{schema_version=schemaVersion,
+                    // Bridge.Create runs on every press, whether or not a name changed, so each
+                    // export is written with the folder and options chosen now.
+                    Bridge.AvoidResave=false;exported=Data.Obj(Bridge.Create(JSON(new{schema_version=schemaVersion,
                         source_path=Data.S(analysis,"sourcePath"),payroll_folder=destination,average_per_page=Data.N(analysis,"averagePerPage"),
                         document_total=Data.N(analysis,"documentTotal"),password_page_count=Data.N(analysis,"passwordPageCount"),
                         employee_count=employees.Length,separate_output_enabled=true,
