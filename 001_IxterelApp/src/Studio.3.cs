@@ -162,9 +162,9 @@ partial class Studio : Window {
 				Dictionary<string, object> m = rows[i];
 				var other = rows.Skip(i + 1).FirstOrDefault(delegate (Dictionary<string, object> n) { return string.Equals(Data.S(n, "firstName"), Data.S(m, "firstName"), StringComparison.OrdinalIgnoreCase) && string.Equals(Data.S(n, "surname"), Data.S(m, "surname"), StringComparison.OrdinalIgnoreCase); });
 				bool merge = other != null && (Data.S(m, "email") == Data.S(other, "email") || Data.S(other, "email") == "");
-				// Rows without such a partner are counted in fresh; rows with one take data from
-				// it below. Every row goes through Fill.
-				if (!merge) { fresh++; seen[i] = m; Fill(-1, m); continue; }
+				// Rows without such a partner are gathered at the front of seen and counted in
+				// fresh; rows with one take data from it below. Every row goes through Fill.
+				if (!merge) { seen[fresh++] = m; Fill(-1, m); continue; }
 				// A merged row stays Manual if either side was entered manually, otherwise it
 				// becomes Look-up. It takes the partner's language when its own is UNBEKANNT.
 				m["emailSource"] = Data.S(other, "emailSource") == "Manual" || Data.S(m, "emailSource") == "Manual" ? "Manual" : "Look-up";
