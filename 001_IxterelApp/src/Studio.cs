@@ -43,7 +43,7 @@ namespace Ixterel.App
         Dictionary<string, object> types;
         /// <summary>
         /// busy makes Run ignore a second request while work is in progress. cancel is cleared at
-        /// the start of each Run. legacy is true only while Enter is running.
+        /// the start of each Run. legacy is init's report of older data, which Enter offers to import.
         /// </summary>
         bool ready, busy, legacy, cancel, includePassword;
         string vaultPath, profilePath;
