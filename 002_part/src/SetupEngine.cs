@@ -672,9 +672,11 @@ static class SetupEngine {
  /// PowerShell helper.
  /// </summary>
  static void ScheduleWorkerCleanup(string path){
-  uint deleteFlags=3;
+  uint deleteFlags=3;bool marked;
+  // The delete takes effect when the handle closes, so the file is looked for only after that.
   using(var handle=CreateFile(path,0x00010000,7,IntPtr.Zero,3,0,IntPtr.Zero))
-   if(!handle.IsInvalid&&SetFileInformationByHandle(handle,21,ref deleteFlags,4)&&!File.Exists(path))return;
+   marked=!handle.IsInvalid&&SetFileInformationByHandle(handle,21,ref deleteFlags,4);
+  if(marked&&!File.Exists(path))return;
   // MoveFileEx with a null target and PendingDelete queues a later delete; its result decides
   // whether failures to start the helper are rethrown or tolerated.
   bool markedForReboot=MoveFileEx(path,null,PendingDelete);
