@@ -169,7 +169,7 @@ partial class Studio : Window {
 				// becomes Look-up. It takes the partner's language when its own is UNBEKANNT.
 				m["emailSource"] = Data.S(other, "emailSource") == "Manual" || Data.S(m, "emailSource") == "Manual" ? "Manual" : "Look-up";
 				if (Data.S(m, "language") == "UNBEKANNT" && Data.S(other, "language") != "UNBEKANNT") m["language"] = Data.S(other, "language");
-				seen[i] = m; Fill(-1, m);
+				Fill(-1, m);
 			}
 			// A pending exported analysis becomes the current one before its contact entries are
 			// replaced. Before any PDF was analysed there is no analysis, and only the book is
