@@ -3,7 +3,7 @@
  * awaits a backend call for a page picture, decodes it and scales it to fit 790 by 406 pixels,
  * then lays a shading mask, a frame and eight handles over it on a canvas. The handle, frame and
  * button handlers all share one crop array of page fractions, and each handler redraws everything
- * through the paint delegate after changing it. FileDialog and ShellItem map COM vtables, so their
+ * through the paint delegate after changing it. IFileDialog and IShellItem map COM vtables, so their
  * declaration order matters.
  */
 using System;
@@ -33,16 +33,16 @@ namespace Ixterel.App
 {
     internal partial class Studio : Window
     {
-        private async Task Cropper(dynamic q, double[] frame = null)
+        private async Task Cropper(Photo photo, double[] frame = null)
         {
-            Dictionary<string, object> draft = await this.Call("picture", new
+            Dictionary<string, object> draft = await Call("picture", new
             {
-                path = (string)q.file,
-                digest = (string)q.digest,
-                corners = (double[][])q.corners,
-                angle = (double)q.angle,
-                inset = (double)q.inset,
-                rotateText = (bool)q.rotate
+                path = photo.file,
+                digest = photo.digest,
+                corners = photo.corners,
+                angle = photo.angle,
+                inset = photo.inset,
+                rotateText = photo.rotate
             });
             BitmapSource source = Studio.Decode(Data.S(draft, "picture"));
             // The smaller ratio keeps the whole picture inside the box. For example, 1000 by 2000
@@ -63,7 +63,7 @@ namespace Ixterel.App
             // Holds left, top, right and bottom as fractions from 0 to 1 of the picture. Without a
             // trim value it starts as the given frame, or else as the whole page. paint reads
             // indices 0 to 3, so a trim must have at least four values.
-            double[] crop = q.trim != null ? Enumerable.ToArray((IEnumerable<double>)q.trim) : frame ?? new double[] { 0, 0, 1, 1 };
+            double[] crop = photo.trim != null ? photo.trim.ToArray() : frame ?? new double[] { 0, 0, 1, 1 };
             // Bit flags name the edges each handle moves: 1 is left, 2 is top, 4 is right and 8 is
             // bottom. Corners combine two edges, so top-left is 3 and bottom-left is 9. The order
             // matches the spot points in paint.
@@ -207,7 +207,6 @@ namespace Ixterel.App
             {
                 // The frame becomes the photo's trim, a hand edit, and ProcessBatch has the engine
                 // render the photo with its stored edit.
-                Photo photo = (Photo)q;
                 photo.trim = crop;
                 photo.manualEdit = true;
                 this.Dismiss();
@@ -224,7 +223,7 @@ namespace Ixterel.App
         [ComImport]
         [Guid("42f85136-db7e-439c-85f1-e4075d135fc8")]
         [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-        private interface FileDialog
+        private interface IFileDialog
         {
             /// <summary>
             /// PreserveSig returns the HRESULT as an int instead of throwing, so a non-success
@@ -265,7 +264,7 @@ namespace Ixterel.App
 
             void SetFileNameLabel();
 
-            void GetResult(out Studio.ShellItem item);
+            void GetResult(out Studio.IShellItem item);
         }
 
         /// <summary>
@@ -275,7 +274,7 @@ namespace Ixterel.App
         [ComImport]
         [Guid("43826d1e-e718-42ee-bc55-a1e261c37bfe")]
         [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-        private interface ShellItem
+        private interface IShellItem
         {
             void BindToHandler();
 

@@ -17,26 +17,26 @@ using System.Windows.Controls;
 
 namespace Ixterel.App {
 partial class Studio : Window {
- private sealed partial class dh {
+ private sealed partial class ContactCompletion {
   // The window, the analysis plan with its revision, the typed entries and the plan's missing
   // people, paired with entries by position.
-  public Studio yf; public Dictionary<string,object> plan; public List<Dictionary<string,object>> entries; public Dictionary<string,object>[] missing;
+  public Studio owner; public Dictionary<string,object> plan; public List<Dictionary<string,object>> entries; public Dictionary<string,object>[] missing;
   /// <summary>
   /// entries and missing are paired by position. For example, if missing[0] lists indexes 2 and 5,
   /// employees 2 and 5 both receive entries[0]'s e-mail and language. Local data changes only after
   /// the call returns without throwing.
   /// </summary>
   public async Task CompleteContacts() {
-   await yf.Call("complete-contacts",new{entries=entries,revision=Data.S(plan,"revision")});
+   await owner.Call("complete-contacts",new{entries=entries,revision=Data.S(plan,"revision")});
    // The e-mail is trimmed; the language is copied as is.
-   for (int n=0;n<entries.Count;n++) { foreach(var i in Data.Arr(missing[n],"indexes")) { var e=yf.employees[Convert.ToInt32(i)];e["email"]=Data.S(entries[n],"email").Trim();e["language"]=Data.S(entries[n],"language"); } }
-   await yf.RefreshBook();yf.Draw();
+   for (int n=0;n<entries.Count;n++) { foreach(var i in Data.Arr(missing[n],"indexes")) { var e=owner.employees[Convert.ToInt32(i)];e["email"]=Data.S(entries[n],"email").Trim();e["language"]=Data.S(entries[n],"language"); } }
+   await owner.RefreshBook();owner.Draw();
   }
  }
  /// <summary>
  /// The setters write into item as typed, with no trimming.
  /// </summary>
- private sealed class ContactEntry { public dh owner; public Dictionary<string,object> item; public ContactEntry(){}
+ private sealed class ContactEntry { public ContactCompletion owner; public Dictionary<string,object> item; public ContactEntry(){}
   public void SetEmail(string s){item["email"]=s;}
   public void SetLanguage(string s){item["language"]=s;}
  }
@@ -142,12 +142,12 @@ partial class Studio : Window {
   }
   }finally{reading=false;}
  }
- private sealed partial class ea {
+ private sealed partial class PhotoImport {
   public Studio owner;
   public bool replace;
   public string[] paths;
   internal sealed class PathMatch {
-   public ea outer;
+   public PhotoImport outer;
    public string path;
    /// <summary>
    /// File paths are compared ignoring case.

@@ -110,12 +110,12 @@ namespace Ixterel.App
             // These flags are OR-ed onto the options read from the dialog, so its existing options
             // are kept.
             const uint pickFolders = 0x20, forceFilesystem = 0x40, pathMustExist = 0x800, dontAddToRecent = 0x2000000;
-            FileDialog dialog = null; ShellItem item = null;
+            IFileDialog dialog = null; IShellItem item = null;
             try
             {
                 try
                 {
-                    dialog = (FileDialog)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("dc1c5a9c-e88a-4dde-a5a1-60f82a20aef7"))); dialog.GetOptions(out uint options); dialog.SetOptions(options | pickFolders | forceFilesystem | pathMustExist | dontAddToRecent); dialog.SetTitle(title); dialog.SetOkButtonLabel("Hier speichern");
+                    dialog = (IFileDialog)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("dc1c5a9c-e88a-4dde-a5a1-60f82a20aef7"))); dialog.GetOptions(out uint options); dialog.SetOptions(options | pickFolders | forceFilesystem | pathMustExist | dontAddToRecent); dialog.SetTitle(title); dialog.SetOkButtonLabel("Hier speichern");
                     // This HRESULT returns null without an exception. Other failure codes are
                     // raised by ThrowExceptionForHR, and those surfacing as COMException reach the
                     // fallback below; success codes pass through.

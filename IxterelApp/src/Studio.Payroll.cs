@@ -226,7 +226,7 @@ namespace Ixterel.App
                 }
                 Dismiss();
                 // The typed addresses then go to the people they belong to, and the book is reloaded.
-                Run(new dh { yf = this, plan = plan, entries = entries, missing = missing }.CompleteContacts);
+                Run(new ContactCompletion { owner = this, plan = plan, entries = entries, missing = missing }.CompleteContacts);
             }, "check", true, false);
             Popup("E-Mail-Adressen ergänzen", list, 825, Align(H(Gap(ActionBtn("Später", Dismiss, null, false, false), 0, 0, 10, 0), save),
                 HorizontalAlignment.Right, VerticalAlignment.Center));

@@ -149,7 +149,7 @@ namespace Ixterel.App {
         /// opens the corner editor itself. refreshPreview and actions without a preview redraw the
         /// page afterwards.
         /// </summary>
-        void FromQueue(Func<Photo, object> action, bool preview = false, bool showGrid = false, bool showCorners = false, bool refreshPreview = false)
+        void ApplyToSelected(Func<Photo, object> action, bool preview = false, bool showGrid = false, bool showCorners = false, bool refreshPreview = false)
         {
             if (selectedPhoto < 0) return;
             var q = photos[selectedPhoto];
@@ -208,7 +208,7 @@ namespace Ixterel.App {
         /// first with the page count, each with its image. Without from, the engine opens the file
         /// anew with the old password; with it, it reads its open copy from that page on.
         /// </summary>
-        Dictionary<string, object>[] Toolkit_PdfOverview(int? from = null)
+        Dictionary<string, object>[] PdfOverview(int? from = null)
         {
             return Data.Rows(bridge.Ask("pdf", new { action = "overview", path = protectPath, password = sourceKey, from }), "pages");
         }
@@ -324,10 +324,10 @@ namespace Ixterel.App {
             // ideal gives 0.025. Removing the last photo leaves selectedPhoto at -1, and Draw then
             // shows the empty state.
             var bar = H(Click(H(Icon("spark", red, 18, 1.75), Gap(T("Auto-Zuschnitt", 14, red, 600), 8, 0, 0, 0)), "Auto-Zuschnitt", () => Batch(false, true), white, hover, line, 8, 13, 8),
-                Gap(Rule(true), 12, 8, 9, 8), Tool("rotate", "90° drehen", () => FromQueue(qq => Adjust(qq, Frame(qq.original, 0.025), qq.angle < 0 ? 0 : -qq.angle, true, true))),
-                Tool("crop", "Ausschnitt festlegen", () => FromQueue(qq => Frame(qq.original, Math.Min(.25, Math.Max(.015, qq.ideal == null ? 0.025 : qq.ideal.Value.Y / qq.original.Height))), preview: true, showGrid: true)),
-                Tool("corners", "Vier Ecken anpassen", () => FromQueue(qq => Corners(qq), preview: true, showCorners: true)),
-                Tool("expand", "Original zeigen", () => FromQueue(qq => Adjust(qq, null, qq.angle < 0 ? 0 : -qq.angle, true, true))), Tool("close", "Bild entfernen", delegate { photos.RemoveAt(selectedPhoto); selectedPhoto = Math.Min(selectedPhoto, photos.Count - 1); Draw(); }));
+                Gap(Rule(true), 12, 8, 9, 8), Tool("rotate", "90° drehen", () => ApplyToSelected(qq => Adjust(qq, Frame(qq.original, 0.025), qq.angle < 0 ? 0 : -qq.angle, true, true))),
+                Tool("crop", "Ausschnitt festlegen", () => ApplyToSelected(qq => Frame(qq.original, Math.Min(.25, Math.Max(.015, qq.ideal == null ? 0.025 : qq.ideal.Value.Y / qq.original.Height))), preview: true, showGrid: true)),
+                Tool("corners", "Vier Ecken anpassen", () => ApplyToSelected(qq => Corners(qq), preview: true, showCorners: true)),
+                Tool("expand", "Original zeigen", () => ApplyToSelected(qq => Adjust(qq, null, qq.angle < 0 ? 0 : -qq.angle, true, true))), Tool("close", "Bild entfernen", delegate { photos.RemoveAt(selectedPhoto); selectedPhoto = Math.Min(selectedPhoto, photos.Count - 1); Draw(); }));
             work.Children.Add(Align(bar, HorizontalAlignment.Center));
             Add(work, Gap(ZoomTarget(new Image { Source = q.image, Stretch = Stretch.Uniform }, Path.GetFileName(q.file)), 12, 0, 12, 10), 0, 1, 1);
             // The slider shows the angle's offset from the nearest multiple of 90. For example, 93
@@ -337,8 +337,8 @@ namespace Ixterel.App {
             slider.ValueChanged += delegate { deg.Text = slider.Value.ToString("0.0") + "°"; };
             // The toolbar's changes are hand edits. "Übernehmen" applies the slider value with
             // rotate false. "90° links" rounds (angle − 90) / 90, so 0 becomes -90 and 93 becomes 0.
-            Add(work, Gap(Align(H(T("Neigung", 13, muted), Gap(slider, 10, 0, 9, 0), deg, Tool("check", "Übernehmen", () => FromQueue(qq => Adjust(qq, null, slider.Value, false, true), refreshPreview: true)), Tool("prev", "90° links", () => FromQueue(qq => Adjust(qq, null, Math.Round((qq.angle - 90) / 90) * 90, true, true)), 34, 18),
-                Tool("minus", "Original verwenden", () => FromQueue(qq => Adjust(qq, null, qq.angle < 0 ? 0 : -qq.angle, true, true)))), HorizontalAlignment.Center), 0, 0, 0, 12), 0, 2, 1);
+            Add(work, Gap(Align(H(T("Neigung", 13, muted), Gap(slider, 10, 0, 9, 0), deg, Tool("check", "Übernehmen", () => ApplyToSelected(qq => Adjust(qq, null, slider.Value, false, true), refreshPreview: true)), Tool("prev", "90° links", () => ApplyToSelected(qq => Adjust(qq, null, Math.Round((qq.angle - 90) / 90) * 90, true, true)), 34, 18),
+                Tool("minus", "Original verwenden", () => ApplyToSelected(qq => Adjust(qq, null, qq.angle < 0 ? 0 : -qq.angle, true, true)))), HorizontalAlignment.Center), 0, 0, 0, 12), 0, 2, 1);
             Add(col, Box(work, fog, 14, line, 0, 0), 1, 0, 1);
             var reason = Note(Reason(q));
             var side = V(T("Dokumentdetails", 19, ink, 600), Gap(reason, 0, 6, 0, 13));
@@ -442,7 +442,7 @@ namespace Ixterel.App {
                 string key = protectPath + ":" + sourceKey;
                 // The key pairs path and old password. A changed key, such as a new password, leads
                 // to the call without an argument.
-                var pages = await Task.Run(() => protectHash == key ? Toolkit_PdfOverview(0) : Toolkit_PdfOverview());
+                var pages = await Task.Run(() => protectHash == key ? PdfOverview(0) : PdfOverview());
                 protectHash = key;
                 // The page count comes from the first entry. A missing or bad count leaves 0, and
                 // then 1 is used.

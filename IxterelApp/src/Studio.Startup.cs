@@ -144,8 +144,8 @@ namespace Ixterel.App {
   /// Only raises the flag. Run resets it to false each time it starts.
   /// </summary>
   private void StopAfterCurrent() { cancel = true; }
-  private void OnResized(object param0, SizeChangedEventArgs param1) { Fit(); }
-  private void OnStateChanged(object param0, EventArgs param1) { Fit(); }
+  private void OnResized(object sender, SizeChangedEventArgs e) { Fit(); }
+  private void OnStateChanged(object sender, EventArgs e) { Fit(); }
   private void OnKeyDown(object sender, KeyEventArgs e) {
    // While work runs every key is ignored. With zoom open only Escape is handled, and then Escape
    // closes an open dialog.
@@ -157,7 +157,7 @@ namespace Ixterel.App {
    // startup and with no dialog open.
    if (Keyboard.Modifiers == ModifierKeys.Control && e.Key >= Key.D1 && e.Key <= Key.D5 && dialog == null) Go((int)e.Key - (int)Key.D1);
   }
-  private void OnLoaded(object param0, RoutedEventArgs param1) { Run(Init, false); }
+  private void OnLoaded(object sender, RoutedEventArgs e) { Run(Init, false); }
   /// <summary>
   /// The window cannot close during work or when SaveBeforeExit returns false.
   /// </summary>
@@ -165,7 +165,7 @@ namespace Ixterel.App {
   /// <summary>
   /// closing is set before both bridges are disposed. ocrBridge may not exist.
   /// </summary>
-  private void OnClosed(object param0, EventArgs param1) { closing = true; bridge.Dispose(); if (ocrBridge != null) ocrBridge.Dispose(); }
+  private void OnClosed(object sender, EventArgs e) { closing = true; bridge.Dispose(); if (ocrBridge != null) ocrBridge.Dispose(); }
   private async void Run(Func<Task> work, bool stoppable = false) {
    // Single-flight guard: a second Run while busy is dropped without running its work.
    if (busy) return;

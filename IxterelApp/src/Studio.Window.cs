@@ -119,9 +119,8 @@ partial class Studio : Window {
 		SizeChanged += (_, _) => Fit(); StateChanged += (_, _) => Fit();
 		// The checks run in order: keys are ignored while busy, an open zoom takes only Escape,
 		// then Escape closes a dialog. Ctrl+1 to Ctrl+5 switch screens only when ready and no
-		// dialog is open. Key.D1 has the value 35, so Ctrl+1 goes to screen 0 and Ctrl+5 to screen
-		// 4.
-		PreviewKeyDown += (sender, e) => { if (busy) return; if (zoomLayer != null) { if (e.Key == Key.Escape) { CloseZoom(); e.Handled = true; } return; } if (e.Key == Key.Escape && dialog != null) { Dismiss(); e.Handled = true; return; } if (!ready) return; if (Keyboard.Modifiers == ModifierKeys.Control && e.Key >= Key.D1 && e.Key <= Key.D5 && dialog == null) Go((int)e.Key - 35); };
+		// dialog is open: Ctrl+1 goes to screen 0 and Ctrl+5 to screen 4.
+		PreviewKeyDown += (sender, e) => { if (busy) return; if (zoomLayer != null) { if (e.Key == Key.Escape) { CloseZoom(); e.Handled = true; } return; } if (e.Key == Key.Escape && dialog != null) { Dismiss(); e.Handled = true; return; } if (!ready) return; if (Keyboard.Modifiers == ModifierKeys.Control && e.Key >= Key.D1 && e.Key <= Key.D5 && dialog == null) Go((int)e.Key - (int)Key.D1); };
 		Loaded += (_, _) => Run(Init);
 		// Closing is blocked while an operation runs, or when SaveBeforeExit returns false.
 		Closing += (sender, e) => { if (busy) { e.Cancel = true; return; } if (!SaveBeforeExit()) e.Cancel = true; };
