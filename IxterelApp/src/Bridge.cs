@@ -37,7 +37,7 @@ namespace Ixterel.App
             using (SHA256 hasher = SHA256.Create())
             {
                 string line;
-                int checked_ = 0;
+                int matched = 0;
                 while ((line = lines.ReadLine()) != null)
                 {
                     // Each line holds 64 hex digits of SHA-256, one separator character, then the
@@ -49,11 +49,11 @@ namespace Ixterel.App
                         string h = BitConverter.ToString(hasher.ComputeHash(stream)).Replace("-", "");
                         if (!string.Equals(h, line.Substring(0, 64), StringComparison.OrdinalIgnoreCase)) return false;
                     }
-                    checked_++;
+                    matched++;
                 }
                 // An empty list counts as failure. A missing file throws from OpenRead instead,
                 // and Lazy caches that exception for later Start calls.
-                return checked_ > 0;
+                return matched > 0;
             }
         }
 

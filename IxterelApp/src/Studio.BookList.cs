@@ -61,10 +61,10 @@ namespace Ixterel.App {
         void DeleteSelection(){
             if(selection.Count==0)return;
             int[] ids=selection.OrderBy(i=>i).ToArray();string revision=Data.S(book,"revision");
-            string q=ids.Length==1?"Diesen Kontakt aus dem Adressbuch löschen?":ids.Length+" Kontakte aus dem Adressbuch löschen?";
+            string question=ids.Length==1?"Diesen Kontakt aus dem Adressbuch löschen?":ids.Length+" Kontakte aus dem Adressbuch löschen?";
             // Shows at most five names. With 8 selected, the text ends with "… und 3 weitere".
-            q+="\n\n"+String.Join("\n",ids.Take(5).Select(i=>Full(rows[i])));if(ids.Length>5)q+="\n… und "+(ids.Length-5)+" weitere";
-            if(!Confirm(q,"Auswahl löschen","Löschen"))return;
+            question+="\n\n"+String.Join("\n",ids.Take(5).Select(i=>Full(rows[i])));if(ids.Length>5)question+="\n… und "+(ids.Length-5)+" weitere";
+            if(!Confirm(question,"Auswahl löschen","Löschen"))return;
             // The response replaces book before the view is redrawn.
             Run(async delegate(){book=await Call("address-book",new{action="delete-selected",revision=revision,indices=ids});Draw();});
         }

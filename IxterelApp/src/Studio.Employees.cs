@@ -122,10 +122,10 @@ partial class Studio : Window {
    request.owner=this;
    // While busy, the loop polls every 125 ms.
    if(busy){await Task.Delay(125);continue;}
-   var act=photos.FirstOrDefault(x=>x.pending);if(act==null)break;
+   var photo=photos.FirstOrDefault(x=>x.pending);if(photo==null)break;
    // If revision changes during recognition, the result is dropped and the photo stays pending, so
    // the next pass reads it again.
-   int revision=act.revision;request.args=act.Args(false,null,false,false,0,0,false);
+   int revision=photo.revision;request.args=photo.Args(false,null,false,false,0,0,false);
    Dictionary<string,object> r;
    // The bridge starts on first use. After a failure it is disposed and set to null, so the next
    // photo starts a fresh one.
@@ -134,10 +134,10 @@ partial class Studio : Window {
     r=await Task.Run(read);
    }catch(Exception){if(closing)break;if(ocrBridge!=null)ocrBridge.Dispose();ocrBridge=null;r=new Dictionary<string,object>{["reason"]="Texterkennung nicht verfügbar."};}
    if(closing)break;
-   if(act.revision==revision&&photos.Contains(act)){act.pending=false;act.linked=Data.S(r,"healthCardLink");act.reason=Data.S(r,"reason");
+   if(photo.revision==revision&&photos.Contains(photo)){photo.pending=false;photo.linked=Data.S(r,"healthCardLink");photo.reason=Data.S(r,"reason");
     // The manual flags keep user-entered values from being overwritten.
-    if(Data.S(r,"status")=="matched"){if(!act.manualType)act.kind=Data.S(r,"documentType");if(!act.manualFirst)act.first=Data.S(r,"firstName");if(!act.manualLast)act.last=Data.S(r,"lastName");if(act.first==""||act.last=="")act.reason+=" Namen ergänzen.";}else act.reason+=" Bitte Dokumenttyp prüfen.";
-    if(!act.manualName)act.name=Proposed(act);LinkPhotos();if(refreshFields!=null)refreshFields();
+    if(Data.S(r,"status")=="matched"){if(!photo.manualType)photo.kind=Data.S(r,"documentType");if(!photo.manualFirst)photo.first=Data.S(r,"firstName");if(!photo.manualLast)photo.last=Data.S(r,"lastName");if(photo.first==""||photo.last=="")photo.reason+=" Namen ergänzen.";}else photo.reason+=" Bitte Dokumenttyp prüfen.";
+    if(!photo.manualName)photo.name=Proposed(photo);LinkPhotos();if(refreshFields!=null)refreshFields();
    }
   }
   }finally{reading=false;}

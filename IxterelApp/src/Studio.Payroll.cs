@@ -508,41 +508,41 @@ namespace Ixterel.App
         /// empty, then adds the trimmed person name after a dash. Example: no kind, file
         /// "scan1.jpg" and only a first name set gives "scan1 – " and that name.
         /// </summary>
-        string Proposed(Photo q)
+        string Proposed(Photo photo)
         {
-            string title = q.kind == "" ? Path.GetFileNameWithoutExtension(q.file) : Data.S(types, q.kind);
-            string person = (q.first + " " + q.last).Trim();
+            string title = photo.kind == "" ? Path.GetFileNameWithoutExtension(photo.file) : Data.S(types, photo.kind);
+            string person = (photo.first + " " + photo.last).Trim();
             return title + (person == "" ? "" : " – " + person);
         }
 
-        void ShowPhoto(Photo q, Dictionary<string, object> res)
+        void ShowPhoto(Photo photo, Dictionary<string, object> res)
         {
-            q.digest = Data.S(res, "digest");
-            q.image = Decode(Data.S(res, "picture"));
+            photo.digest = Data.S(res, "digest");
+            photo.image = Decode(Data.S(res, "picture"));
             // The first picture of a photo is its original; a reply may bring the ideal margin and
             // the picture's values.
-            if (q.original == default(Size)) q.original = new Size(q.image.PixelWidth, q.image.PixelHeight);
-            var ideal = Data.Arr(res, "ideal"); if (ideal.Length == 2) q.ideal = new Point(Convert.ToDouble(ideal[0]), Convert.ToDouble(ideal[1]));
-            q.values = Data.Obj(res, "values") ?? q.values;
+            if (photo.original == default(Size)) photo.original = new Size(photo.image.PixelWidth, photo.image.PixelHeight);
+            var ideal = Data.Arr(res, "ideal"); if (ideal.Length == 2) photo.ideal = new Point(Convert.ToDouble(ideal[0]), Convert.ToDouble(ideal[1]));
+            photo.values = Data.Obj(res, "values") ?? photo.values;
             // Scales the longest side to at most 156 pixels and never enlarges. Example: 3120 ×
             // 2080 gives 156 / 3120 = 0.05 and a 156 × 104 thumbnail; 100 × 80 keeps scale 1.
-            double scale = Math.Min(1, 156.0 / Math.Max(q.image.PixelWidth, q.image.PixelHeight));
-            q.thumb = new TransformedBitmap(q.image, new ScaleTransform(scale, scale));
+            double scale = Math.Min(1, 156.0 / Math.Max(photo.image.PixelWidth, photo.image.PixelHeight));
+            photo.thumb = new TransformedBitmap(photo.image, new ScaleTransform(scale, scale));
             // Marks a new picture version as pending before ReadCode reads it.
-            q.revision++;
-            q.pending = true;
-            q.reason = "Texterkennung läuft …";
+            photo.revision++;
+            photo.pending = true;
+            photo.reason = "Texterkennung läuft …";
             // A name the user set by hand is kept; otherwise the proposed name follows the new
             // data.
-            if (!q.manualName) q.name = Proposed(q);
+            if (!photo.manualName) photo.name = Proposed(photo);
             ReadCode();
         }
 
-        string Reason(Photo q)
+        string Reason(Photo photo)
         {
             // Review entries get a prefix before the reason: the corner hint when only rotation
             // applies, the crop hint otherwise; entries not under review show the reason alone.
-            return (q.review ? q.onlyRotation ? "Keine sicheren Ränder. Ecken manuell setzen. " : "Zuschnitt prüfen. " : "") + q.reason;
+            return (photo.review ? photo.onlyRotation ? "Keine sicheren Ränder. Ecken manuell setzen. " : "Zuschnitt prüfen. " : "") + photo.reason;
         }
     }
 }

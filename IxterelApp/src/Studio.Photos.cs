@@ -32,17 +32,17 @@ namespace Ixterel.App {
         /// </summary>
         void LinkPhotos()
         {
-            foreach (var q in photos.Where(a => a.linked != "" && (a.first == "" || a.last == "")))
+            foreach (var photo in photos.Where(a => a.linked != "" && (a.first == "" || a.last == "")))
             {
-                var names = photos.Where(a => a.linked == q.linked && a.first != "" && a.last != "" && a.kind.StartsWith("krankenkasse")).Select(a => new { a.first, a.last }).Distinct().ToList();
-                if (names.Count != 1 || !q.kind.StartsWith("krankenkasse"))
+                var names = photos.Where(a => a.linked == photo.linked && a.first != "" && a.last != "" && a.kind.StartsWith("krankenkasse")).Select(a => new { a.first, a.last }).Distinct().ToList();
+                if (names.Count != 1 || !photo.kind.StartsWith("krankenkasse"))
                     continue;
-                if (!q.manualFirst)
-                    q.first = names[0].first;
-                if (!q.manualLast)
-                    q.last = names[0].last;
-                if (!q.manualName)
-                    q.name = Proposed(q);
+                if (!photo.manualFirst)
+                    photo.first = names[0].first;
+                if (!photo.manualLast)
+                    photo.last = names[0].last;
+                if (!photo.manualName)
+                    photo.name = Proposed(photo);
             }
         }
 
@@ -87,7 +87,7 @@ namespace Ixterel.App {
         /// <summary>Picks the output format: 0 one PDF per photo, 1 one combined PDF, 2 JPEG files.</summary>
         void SelectOutput(int index) { format = index; Draw(); }
         /// <summary>A file name typed by hand is kept when recognition proposes another.</summary>
-        static void MarkEdited(Photo q) { q.manualName = true; }
+        static void MarkEdited(Photo photo) { photo.manualName = true; }
 
         /// <summary>
         /// Swaps the selected photo one place forward or back, and the selection moves with it. A
@@ -114,11 +114,11 @@ namespace Ixterel.App {
             var selected = photos[selectedPhoto];
             if (!crop)
             {
-                foreach (var q in photos)
+                foreach (var photo in photos)
                 {
-                    q.revision++;
-                    q.pending = true;
-                    q.reason = "Texterkennung läuft …";
+                    photo.revision++;
+                    photo.pending = true;
+                    photo.reason = "Texterkennung läuft …";
                 }
                 ReadCode();
                 Draw();
@@ -136,9 +136,9 @@ namespace Ixterel.App {
         /// <summary>
         /// Opens the corner editor for the photo; saving there marks it as a manual edit.
         /// </summary>
-        Task Corners(Photo q)
+        Task Corners(Photo photo)
         {
-            return CornerEditor(q);
+            return CornerEditor(photo);
         }
 
         /// <summary>
@@ -152,14 +152,14 @@ namespace Ixterel.App {
         void ApplyToSelected(Func<Photo, object> action, bool preview = false, bool showGrid = false, bool showCorners = false, bool refreshPreview = false)
         {
             if (selectedPhoto < 0) return;
-            var q = photos[selectedPhoto];
+            var photo = photos[selectedPhoto];
             Run(async () =>
             {
-                var result = action(q);
+                var result = action(photo);
                 if (result is Task task) await task;
                 if (preview && showGrid && result is double[][] frame)
                 {
-                    await Cropper(q, new[] { frame[0][0], frame[0][1], frame[2][0], frame[2][1] });
+                    await Cropper(photo, new[] { frame[0][0], frame[0][1], frame[2][0], frame[2][1] });
                 }
                 if (refreshPreview || !preview) Draw();
             }, false);
@@ -180,9 +180,9 @@ namespace Ixterel.App {
         /// The photo as edited, rendered by the engine for saving: mode 0 at full size, mode 2 as a
         /// PDF page. Runs on a worker.
         /// </summary>
-        Dictionary<string, object> Render(Photo q, int mode)
+        Dictionary<string, object> Render(Photo photo, int mode)
         {
-            return bridge.Ask("picture", new { path = q.file, digest = q.digest, corners = q.corners, angle = q.angle, inset = q.inset, trim = q.trim, rotateText = q.rotate, ocr = false, render = mode });
+            return bridge.Ask("picture", new { path = photo.file, digest = photo.digest, corners = photo.corners, angle = photo.angle, inset = photo.inset, trim = photo.trim, rotateText = photo.rotate, ocr = false, render = mode });
         }
         /// <summary>The width and height in pixels of a rendered picture.</summary>
         static Tuple<int, int> Size(Dictionary<string, object> render)
@@ -225,7 +225,7 @@ namespace Ixterel.App {
                 return;
             // Separate outputs need a name on every photo. The combined output needs only
             // combinedName.
-            if ((photos.Any(q => string.IsNullOrWhiteSpace(q.name)) && format != 1) || (format == 1 && string.IsNullOrWhiteSpace(combinedName)))
+            if ((photos.Any(photo => string.IsNullOrWhiteSpace(photo.name)) && format != 1) || (format == 1 && string.IsNullOrWhiteSpace(combinedName)))
             {
                 Warn("Bitte Dateinamen eintragen.");
                 return;
@@ -238,10 +238,10 @@ namespace Ixterel.App {
             Run(async () =>
             {
                 var sizeResult = new Dictionary<Photo, Tuple<int, int>>();
-                foreach (var q in photos)
+                foreach (var photo in photos)
                 {
-                    Status("Prüfe " + (q.name == "" ? Path.GetFileNameWithoutExtension(q.file) : q.name) + " …");
-                    sizeResult[q] = await Task.Run(() => Size(Render(q, 0)));
+                    Status("Prüfe " + (photo.name == "" ? Path.GetFileNameWithoutExtension(photo.file) : photo.name) + " …");
+                    sizeResult[photo] = await Task.Run(() => Size(Render(photo, 0)));
                 }
                 int oversized = sizeResult.Values.Count(v => v.Item1 > 1000 || v.Item2 > 1000);
                 if (oversized > 0 && !Confirm(oversized + (oversized == 1 ? " Dokument überschreitet" : " Dokumente überschreiten") + " 1000 Pixel in Breite oder Höhe. Trotzdem speichern?", "Bitte bestätigen", "Fortfahren"))
@@ -257,7 +257,7 @@ namespace Ixterel.App {
                     if (format == 1)
                     {
                         string combined = combinedName.Trim() + ".pdf";
-                        bridge.Ask("pdf", new { action = "save", pages = photos.Select(q => new { picture = Data.S(Render(q, 2), "picture"), dpi = int.Parse(Data.S(q.values, "pdf_dpi")) }).ToArray(), path = Path.Combine(dir, combined) });
+                        bridge.Ask("pdf", new { action = "save", pages = photos.Select(photo => new { picture = Data.S(Render(photo, 2), "picture"), dpi = int.Parse(Data.S(photo.values, "pdf_dpi")) }).ToArray(), path = Path.Combine(dir, combined) });
                         Status("Gespeichert: " + combined);
                         return;
                     }
@@ -266,18 +266,18 @@ namespace Ixterel.App {
                     // gets "(3)".
                     var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     int n = 1;
-                    foreach (var q in photos)
+                    foreach (var photo in photos)
                     {
-                        var render = format == 0 ? Render(q, 2) : Render(q, 0);
+                        var render = format == 0 ? Render(photo, 2) : Render(photo, 0);
                         string extension = format == 0 ? ".pdf" : ".jpg";
                         // An empty name falls back to the source file name without its extension.
-                        string baseName = (string.IsNullOrWhiteSpace(q.name) ? Path.GetFileNameWithoutExtension(q.file) : q.name).Trim();
+                        string baseName = (string.IsNullOrWhiteSpace(photo.name) ? Path.GetFileNameWithoutExtension(photo.file) : photo.name).Trim();
                         string name = baseName + extension;
                         for (int i = 2; !used.Add(name); i++)
                             name = baseName + " (" + i + ")" + extension;
                         string path = Path.Combine(dir, name);
                         if (format == 0)
-                            SavePdf(render, path, int.Parse(Data.S(q.values, "pdf_dpi")));
+                            SavePdf(render, path, int.Parse(Data.S(photo.values, "pdf_dpi")));
                         else
                             SaveJpeg(render, path, 90);
                         Status("Gespeichert: " + name);
@@ -309,7 +309,7 @@ namespace Ixterel.App {
             Add(area, Header(photos.Count == 0 ? "Bilder ausrichten und als PDF oder JPEG speichern" : photos.Count + (photos.Count == 1 ? " Bild" : " Bilder") + "    ·    " + photos.Count(p => p.corners != null && !p.onlyRotation) + " zugeschnitten", buttons), 0, 0, 1);
             Drop(area, files => ChoosePhotos(false, files));
             if (photos.Count == 0) { Empty(area, "image", "Bilder hier ablegen", "JPG, PNG, GIF, BMP, TIFF oder WebP", () => ChoosePhotos(false)); return; }
-            var q = photos[selectedPhoto];
+            var photo = photos[selectedPhoto];
             var col = Add(area, G("110 * 308", "*"), 0, 1, 1);
             var strip = V();
             if (photos.Count > 1)
@@ -324,40 +324,40 @@ namespace Ixterel.App {
             // ideal gives 0.025. Removing the last photo leaves selectedPhoto at -1, and Draw then
             // shows the empty state.
             var bar = H(Click(H(Icon("spark", red, 18, 1.75), Gap(T("Auto-Zuschnitt", 14, red, 600), 8, 0, 0, 0)), "Auto-Zuschnitt", () => Batch(false, true), white, hover, line, 8, 13, 8),
-                Gap(Rule(true), 12, 8, 9, 8), Tool("rotate", "90° drehen", () => ApplyToSelected(qq => Adjust(qq, Frame(qq.original, 0.025), qq.angle < 0 ? 0 : -qq.angle, true, true))),
-                Tool("crop", "Ausschnitt festlegen", () => ApplyToSelected(qq => Frame(qq.original, Math.Min(.25, Math.Max(.015, qq.ideal == null ? 0.025 : qq.ideal.Value.Y / qq.original.Height))), preview: true, showGrid: true)),
-                Tool("corners", "Vier Ecken anpassen", () => ApplyToSelected(qq => Corners(qq), preview: true, showCorners: true)),
-                Tool("expand", "Original zeigen", () => ApplyToSelected(qq => Adjust(qq, null, qq.angle < 0 ? 0 : -qq.angle, true, true))), Tool("close", "Bild entfernen", delegate { photos.RemoveAt(selectedPhoto); selectedPhoto = Math.Min(selectedPhoto, photos.Count - 1); Draw(); }));
+                Gap(Rule(true), 12, 8, 9, 8), Tool("rotate", "90° drehen", () => ApplyToSelected(current => Adjust(current, Frame(current.original, 0.025), current.angle < 0 ? 0 : -current.angle, true, true))),
+                Tool("crop", "Ausschnitt festlegen", () => ApplyToSelected(current => Frame(current.original, Math.Min(.25, Math.Max(.015, current.ideal == null ? 0.025 : current.ideal.Value.Y / current.original.Height))), preview: true, showGrid: true)),
+                Tool("corners", "Vier Ecken anpassen", () => ApplyToSelected(current => Corners(current), preview: true, showCorners: true)),
+                Tool("expand", "Original zeigen", () => ApplyToSelected(current => Adjust(current, null, current.angle < 0 ? 0 : -current.angle, true, true))), Tool("close", "Bild entfernen", delegate { photos.RemoveAt(selectedPhoto); selectedPhoto = Math.Min(selectedPhoto, photos.Count - 1); Draw(); }));
             work.Children.Add(Align(bar, HorizontalAlignment.Center));
-            Add(work, Gap(ZoomTarget(new Image { Source = q.image, Stretch = Stretch.Uniform }, Path.GetFileName(q.file)), 12, 0, 12, 10), 0, 1, 1);
+            Add(work, Gap(ZoomTarget(new Image { Source = photo.image, Stretch = Stretch.Uniform }, Path.GetFileName(photo.file)), 12, 0, 12, 10), 0, 1, 1);
             // The slider shows the angle's offset from the nearest multiple of 90. For example, 93
             // gives 3 and 87 gives -3.
-            var slider = new Slider { Minimum = -15, Maximum = 15, Value = q.angle - Math.Round(q.angle / 90) * 90, Width = 145, VerticalAlignment = VerticalAlignment.Center };
+            var slider = new Slider { Minimum = -15, Maximum = 15, Value = photo.angle - Math.Round(photo.angle / 90) * 90, Width = 145, VerticalAlignment = VerticalAlignment.Center };
             var deg = T(slider.Value.ToString("0.0") + "°", 12, muted); deg.Width = 46;
             slider.ValueChanged += delegate { deg.Text = slider.Value.ToString("0.0") + "°"; };
             // The toolbar's changes are hand edits. "Übernehmen" applies the slider value with
             // rotate false. "90° links" rounds (angle − 90) / 90, so 0 becomes -90 and 93 becomes 0.
-            Add(work, Gap(Align(H(T("Neigung", 13, muted), Gap(slider, 10, 0, 9, 0), deg, Tool("check", "Übernehmen", () => ApplyToSelected(qq => Adjust(qq, null, slider.Value, false, true), refreshPreview: true)), Tool("prev", "90° links", () => ApplyToSelected(qq => Adjust(qq, null, Math.Round((qq.angle - 90) / 90) * 90, true, true)), 34, 18),
-                Tool("minus", "Original verwenden", () => ApplyToSelected(qq => Adjust(qq, null, qq.angle < 0 ? 0 : -qq.angle, true, true)))), HorizontalAlignment.Center), 0, 0, 0, 12), 0, 2, 1);
+            Add(work, Gap(Align(H(T("Neigung", 13, muted), Gap(slider, 10, 0, 9, 0), deg, Tool("check", "Übernehmen", () => ApplyToSelected(current => Adjust(current, null, slider.Value, false, true), refreshPreview: true)), Tool("prev", "90° links", () => ApplyToSelected(current => Adjust(current, null, Math.Round((current.angle - 90) / 90) * 90, true, true)), 34, 18),
+                Tool("minus", "Original verwenden", () => ApplyToSelected(current => Adjust(current, null, current.angle < 0 ? 0 : -current.angle, true, true)))), HorizontalAlignment.Center), 0, 0, 0, 12), 0, 2, 1);
             Add(col, Box(work, fog, 14, line, 0, 0), 1, 0, 1);
-            var reason = Note(Reason(q));
+            var reason = Note(Reason(photo));
             var side = V(T("Dokumentdetails", 19, ink, 600), Gap(reason, 0, 6, 0, 13));
             // The auto flag is set while code writes into the box, so those writes are not taken
             // as user edits.
-            var filename = Input(q.name); bool auto = false;
-            filename.TextChanged += delegate { if (!auto) { q.name = filename.Text; MarkEdited(q); } };
-            Action propose = delegate { if (q.manualName) return; auto = true; q.name = Proposed(q); filename.Text = q.name; auto = false; };
+            var filename = Input(photo.name); bool auto = false;
+            filename.TextChanged += delegate { if (!auto) { photo.name = filename.Text; MarkEdited(photo); } };
+            Action propose = delegate { if (photo.manualName) return; auto = true; photo.name = Proposed(photo); filename.Text = photo.name; auto = false; };
             var keys = types.Keys.ToArray();
             // A kind picked here is kept when recognition proposes another. Changing to a kind
             // that is not krankenkasse clears the names that were not typed by hand, then
             // proposes a new file name unless the name was set by hand.
-            var kind = Select(keys.Select(types.S).ToArray(), Array.IndexOf(keys, q.kind), i => { q.kind = keys[i]; q.manualType = true; bool next = q.kind.StartsWith("krankenkasse"); if (!next) { if (!q.manualFirst) q.first = ""; if (!q.manualLast) q.last = ""; } if (!q.manualName) propose(); });
+            var kind = Select(keys.Select(types.S).ToArray(), Array.IndexOf(keys, photo.kind), i => { photo.kind = keys[i]; photo.manualType = true; bool next = photo.kind.StartsWith("krankenkasse"); if (!next) { if (!photo.manualFirst) photo.first = ""; if (!photo.manualLast) photo.last = ""; } if (!photo.manualName) propose(); });
             // Typing a name marks that name as manual but frees the file name, so a new one is
             // proposed from the input.
-            var first = Input(q.first, v => { q.first = v; q.manualFirst = true; q.manualName = false; propose(); }); var last = Input(q.last, v => { q.last = v; q.manualLast = true; q.manualName = false; propose(); });
+            var first = Input(photo.first, v => { photo.first = v; photo.manualFirst = true; photo.manualName = false; propose(); }); var last = Input(photo.last, v => { photo.last = v; photo.manualLast = true; photo.manualName = false; propose(); });
             // Kept in a field so that other code can push changed values into these boxes without
             // marking them as edited.
-            refreshFields = delegate { auto = true; first.Text = q.first; last.Text = q.last; filename.Text = q.name; auto = false; };
+            refreshFields = delegate { auto = true; first.Text = photo.first; last.Text = photo.last; filename.Text = photo.name; auto = false; };
             side.Children.Add(Labeled("Dokumenttyp", kind));
             side.Children.Add(Pair(Labeled("Vorname", first), Labeled("Nachname", last)));
             side.Children.Add(Labeled("Dateiname", filename));

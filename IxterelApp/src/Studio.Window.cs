@@ -233,8 +233,8 @@ partial class Studio : Window {
 		return new Viewbox { Child = canvas, Stretch = Stretch.Fill, Opacity = night ? .78 : 1 };
 	}
 
-	void TrimPhoto(Photo q) {
-		Run(() => ProcessBatch(q, false, null, true));
+	void TrimPhoto(Photo photo) {
+		Run(() => ProcessBatch(photo, false, null, true));
 	}
 
 	void CloseZoom() {
