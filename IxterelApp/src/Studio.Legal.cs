@@ -131,7 +131,7 @@ namespace Ixterel.App
                 var update=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(raw);
                 // The running version is fixed here; new Version throws if the manifest's version
                 // text is missing or malformed, which the catch turns into a message.
-                var current=new Version("6.0.16.0");var latest=new Version(Data.S(update,"version"));
+                var current=new Version(App.Version);var latest=new Version(Data.S(update,"version"));
                 if(latest<=current){Say("YMPDF ist aktuell.",ink);return;}
                 var url=Data.S(update,"url");var sha=Data.S(update,"sha256");
                 // The installer URL must start with the fixed download prefix, compared ignoring
@@ -187,9 +187,9 @@ namespace Ixterel.App
                 Gap(ActionBtn("Nach Updates suchen",CheckOnlineUpdate,"right",true,false),0,10,0,10),
                 ActionBtn("Update aus Datei …",()=>{var f=Pick("YMPDF Setup und Signatur|*.exe;*.sig",false);if(f.Length==0)return;
                     // An empty pick result means the dialog was cancelled. Bridge.VerifyUpdateFile
-                    // runs off the UI thread, and only a result exactly equal to true counts as
-                    // started; an exception is reported and treated as false.
-                    Run(async()=>{var started=await Task.Run(()=>{try{return Bridge.VerifyUpdateFile(f)==true;}
+                    // runs off the UI thread and tells whether the update started; an exception is
+                    // reported and treated as false.
+                    Run(async()=>{var started=await Task.Run(()=>{try{return Bridge.VerifyUpdateFile(f);}
                         catch(Exception ex){Say("Update nicht gestartet: "+ex.Message,red);return false;}});
                         // The window closes only when the update file was accepted; a false result
                         // leaves the app open.
@@ -408,7 +408,7 @@ namespace Ixterel.App
                 // Only the first record that is not excluded and whose page is within the password
                 // pages triggers the overwrite check; the break after it ends the loop whatever
                 // the check found.
-                var anchor=Data.Rows(analysis,"records");foreach(var record in anchor){int page=Data.N(record,"page");
+                foreach(var record in Data.Rows(analysis,"records")){int page=Data.N(record,"page");
                     if(!Data.Yes(record,"excluded") && page>0 && page<=Data.N(analysis,"passwordPageCount")){
                         // When WouldOverwrite is true, the baseline is created and stored with up
                         // to three attempts; between attempts the UI thread sleeps 250 ms, and a
@@ -424,7 +424,7 @@ namespace Ixterel.App
                 // People is given a callback that sets nameChanged, and it is serialized before
                 // the background task starts, so the task sees a fixed copy of the people list.
                 var nameChanged=false;var peopleJson=JS(People(()=>nameChanged=true));Run(async()=>{
-                var started=await Task.Run(()=>{try{
+                var reply=await Task.Run(()=>{try{
                     // Bridge.Create runs on every press, whether or not a name changed, so each
                     // export is written with the folder and options chosen now.
                     Bridge.AvoidResave=false;exported=Data.Obj(Bridge.Create(JSON(new{schema_version=schemaVersion,
@@ -450,7 +450,7 @@ namespace Ixterel.App
                     if(saveContacts) for(var attempt=0;attempt<3;attempt++){try{Bridge.SaveContacts(JSON(new{people=JSON(people.ConvertAll(item=>(object)item.Person))}));break;}catch(Exception ex){
                             if(attempt==2)result["contactSaveWarning"]="Die Kontaktdaten konnten nicht im Adressbuch gesichert werden: "+ex.Message;else System.Threading.Thread.Sleep(250);}}
                     return JSON(result)+"\u0001"+path+"\u0001";
-                }catch(Exception ex){Exclusive(()=>Say("Export nicht abgeschlossen: "+ex.Message,red));return null;}});if(started==null)return;var split=started.Split('\u0001');
+                }catch(Exception ex){Exclusive(()=>Say("Export nicht abgeschlossen: "+ex.Message,red));return null;}});if(reply==null)return;var split=reply.Split('\u0001');
                 // The returned JSON is parsed back into exported on this side, the analysis path
                 // is added to the recent list, and the result dialog opens.
                 Exclusive(()=>{exported=Data.Obj(new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(split[0]));AddRecent(split[1]);Result();});

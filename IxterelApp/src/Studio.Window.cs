@@ -102,7 +102,7 @@ partial class Studio : Window {
 		autosave = new DispatcherTimer();
 		// Empty strings and collections here let later code read these fields without null checks.
 		bookSearch = ""; sources = new List<string>(); employees = new Dictionary<string, object>[0]; query = ""; photos = new List<Photo>(); straighten = true; keepManual = true; combinedName = "Dokumente"; formats = ["Einzelne PDFs", "Ein gemeinsames PDF", "JPEG pro Bild"]; methods = ["auto", "ai", "cv", "rotate"]; bridge = new Bridge(); protectPath = ""; protectName = sourceKey = newKey = repeatKey = protectHash = ""; section = ["Lohnunterlagen", "PDF schützen", "Bilder zu PDF", "E-Mail", "Adressbuch"]; glyph = ["pay", "lock", "image", "mail", "book"];
-		Title = "YMPDF"; FontFamily = new FontFamily("Segoe UI"); TextOptions.SetTextFormattingMode(this, TextFormattingMode.Display); TextOptions.SetTextRenderingMode(this, TextRenderingMode.Grayscale); UseLayoutRounding = true;
+		Title = App.Title; FontFamily = new FontFamily("Segoe UI"); TextOptions.SetTextFormattingMode(this, TextFormattingMode.Display); TextOptions.SetTextRenderingMode(this, TextRenderingMode.Grayscale); UseLayoutRounding = true;
 		using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("IXTEREL.ico")) {
 			// OnLoad decodes every frame while the stream is still open, so the frames remain
 			// usable after the using block disposes it.
