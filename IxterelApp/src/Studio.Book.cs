@@ -314,8 +314,8 @@ partial class Studio : Window {
 			viewport.ScrollToTop();
 			sync();
 		};
-		TextBox editAddress = Search(out searchField, "Name oder E-Mail suchen", 310, Search);
-		editAddress.Text = bookSearch;
+		TextBox searchBox = Search(out searchField, "Name oder E-Mail suchen", 310, Search);
+		searchBox.Text = bookSearch;
 		Add(board, Align(H(searchField, Gap(actions, 16, 0, 0, 0)), HorizontalAlignment.Left, VerticalAlignment.Top), 0, 0);
 		// Runs the stored search once so the page opens with the previous filter; Search lists
 		// the matches a hundred to a page.

@@ -38,10 +38,10 @@ static class SetupEngine {
  /// </summary>
  const string RegistryPath=@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\IXTEREL6";
  /// <summary>
- /// Inventory is the per-version list of unpacked files; Metadata names both the embedded
+ /// Inventory is the per-version list of unpacked files; Uninstaller names both the embedded
  /// uninstaller resource and its copy in the version folder.
  /// </summary>
- const string Inventory=".ympdf-files",Metadata="YMPDF-Uninstall.exe";
+ const string Inventory=".ympdf-files",Uninstaller="YMPDF-Uninstall.exe";
  const string CleanupPrefix="YMPDF-cleanup-";
  /// <summary>
  /// Registry value holding how many directories, from the install root upward, setup created, so
@@ -262,8 +262,8 @@ static class SetupEngine {
  /// returned.
  /// </summary>
  static string ProgramPath(string folder){
-  string configured=Path.Combine(folder,"IXTEREL.exe"),preferred=Path.Combine(folder,"YMPDF.exe");
-  return File.Exists(preferred)||!File.Exists(configured)?preferred:configured;
+  string legacy=Path.Combine(folder,"IXTEREL.exe"),preferred=Path.Combine(folder,"YMPDF.exe");
+  return File.Exists(preferred)||!File.Exists(legacy)?preferred:legacy;
  }
  /// <summary>
  /// A link with the legacy name in the same folder as path; Install removes it when it points at
@@ -481,9 +481,9 @@ static class SetupEngine {
   try{
    CreateProtectedDirectory(target);
    using(var payload=program.GetManifestResourceStream("Payload.zip")) folder=Unpack(payload,target,progress);
-   selfTarget=Path.Combine(folder,Metadata);
+   selfTarget=Path.Combine(folder,Uninstaller);
    // CreateNew fails if the payload already holds a file of this name.
-   using(var resource=program.GetManifestResourceStream(Metadata))using(var output=new FileStream(selfTarget,FileMode.CreateNew)) resource.CopyTo(output);
+   using(var resource=program.GetManifestResourceStream(Uninstaller))using(var output=new FileStream(selfTarget,FileMode.CreateNew)) resource.CopyTo(output);
    foreach(var item in changedShortcuts){
     // Only wanted shortcuts and old-program shortcuts are touched; each is recorded in changed
     // before it is written or deleted, so the rollback knows it.
@@ -528,7 +528,7 @@ static class SetupEngine {
  /// digits directly in root. The version-folder pattern is case-sensitive; the root pattern is not.
  /// </summary>
  internal static bool IsManagedUninstaller(string path,string root){
-  if(string.Equals(Path.GetFileName(path),Metadata,StringComparison.OrdinalIgnoreCase)||
+  if(string.Equals(Path.GetFileName(path),Uninstaller,StringComparison.OrdinalIgnoreCase)||
    string.Equals(Path.GetFileName(path),"IXTEREL-Uninstall.exe",StringComparison.OrdinalIgnoreCase)){
    var versionFolder=Path.GetDirectoryName(path);
    return string.Equals(Path.GetDirectoryName(versionFolder),root,StringComparison.OrdinalIgnoreCase)&&
@@ -713,21 +713,21 @@ static class SetupEngine {
    if(!owned)throw new IOException("Die Abschlussbereinigung wartet auf ein anderes Setup.");
    try{
     // Nothing registered means nothing is left to finish.
-    var root=RegisteredLocation();if(root==null)return;
-    var siblingFolder=ValidateTarget(InstallationRoot(root));
+    var folder=RegisteredLocation();if(folder==null)return;
+    var installRoot=ValidateTarget(InstallationRoot(folder));
     // Read before the key is deleted, because the count lives in that key.
-    int siblingDirectories=RegisteredDirectoryCount(siblingFolder);
+    int createdDirectories=RegisteredDirectoryCount(installRoot);
     // Stops if the registered uninstaller is no longer the one that started this cleanup, such as
     // after a new install in between.
-    RequireRegisteredUninstaller(original,siblingFolder);
+    RequireRegisteredUninstaller(original,installRoot);
     // The uninstaller, and then its folder if empty, go before the registration, so a failure up
     // to here leaves the uninstall entry in place.
     DeleteReleasedExecutable(original);
-    if(string.Equals(Path.GetDirectoryName(original),root,StringComparison.OrdinalIgnoreCase))RemoveEmpty(root);
+    if(string.Equals(Path.GetDirectoryName(original),folder,StringComparison.OrdinalIgnoreCase))RemoveEmpty(folder);
     Registry.LocalMachine.DeleteSubKeyTree(RegistryPath,false);
     // Finally removes the directories from the install root upward that setup created, as far as
     // they are empty.
-    RemoveCreatedDirectories(siblingFolder,siblingDirectories);
+    RemoveCreatedDirectories(installRoot,createdDirectories);
    }finally{mutex.ReleaseMutex();}
   }
  }
@@ -738,9 +738,9 @@ static class SetupEngine {
  /// </summary>
  internal static void Remove(){
   var folder=RegisteredLocation();if(folder==null)return;
-  var siblingFolder=ValidateTarget(InstallationRoot(folder));
+  var installRoot=ValidateTarget(InstallationRoot(folder));
   var program=Assembly.GetExecutingAssembly().Location;
-  RequireRegisteredUninstaller(program,siblingFolder);
+  RequireRegisteredUninstaller(program,installRoot);
   RemovePayload(folder);
   foreach(var shortcut in new[]{StartMenuShortcut,DesktopShortcut})if(IsProgramShortcut(shortcut,folder))File.Delete(shortcut);
   StartCleanup(program);
