@@ -44,7 +44,7 @@ namespace Ixterel.App
                 inset = photo.inset,
                 rotateText = photo.rotate
             });
-            BitmapSource source = Studio.Decode(Data.S(draft, "picture"));
+            BitmapSource source = Decode(Data.S(draft, "picture"));
             // The smaller ratio keeps the whole picture inside the box. For example, 1000 by 2000
             // pixels gives min(0.79, 0.203) = 0.203, which is about 203 by 406. A picture smaller
             // than the box gets a scale above 1.
@@ -57,8 +57,8 @@ namespace Ixterel.App
                 Height = height,
                 Background = new ImageBrush(source)
             };
-            Path mask = Studio.Add<Path>(box, new Path { Fill = Studio.B("#720C121D") }, 0, 0, 1);
-            Rectangle rect = Studio.Add<Rectangle>(box, new Rectangle { Stroke = Studio.B("#E93132"), StrokeThickness = 2, Fill = Brushes.Transparent, Cursor = Cursors.SizeAll }, 0, 0, 1);
+            Path mask = Add(box, new Path { Fill = B("#720C121D") }, 0, 0, 1);
+            Rectangle rect = Add(box, new Rectangle { Stroke = B("#E93132"), StrokeThickness = 2, Fill = Brushes.Transparent, Cursor = Cursors.SizeAll }, 0, 0, 1);
             Border[] handles = new Border[8];
             // Holds left, top, right and bottom as fractions from 0 to 1 of the picture. Without a
             // trim value it starts as the given frame, or else as the whole page. paint reads
@@ -106,8 +106,8 @@ namespace Ixterel.App
             for (int i = 0; i < 8; i += 1)
             {
                 int side = sides[i];
-                handles[i] = Studio.Add<Border>(box, Studio.Box(null, "#FFFFFF", 4, "#EA3030", 0, 0), 0, 0, 1);
-                handles[i].Width = (handles[i].Height = 14);
+                handles[i] = Add(box, Box(null, "#FFFFFF", 4, "#EA3030", 0, 0), 0, 0, 1);
+                handles[i].Width = handles[i].Height = 14;
                 // Even indices are edge midpoints: 0 and 4 resize horizontally, 2 and 6
                 // vertically. Among the corners, 1 and 5 lie on the NW-SE diagonal, and 3 and 7 on
                 // the NE-SW diagonal.
@@ -179,40 +179,40 @@ namespace Ixterel.App
                 if (ReferenceEquals(Mouse.Captured, o) && prev.HasValue)
                 {
                     Point now = e.GetPosition(box);
-                    double span = crop[2] - crop[0];
-                    double height2 = crop[3] - crop[1];
-                    // The clamp keeps the whole frame on the page. For example, with span 0.5 and
-                    // prev.X 0.4, a 200-pixel drag on a 400-pixel width gives 0.9, which is
+                    double frameWidth = crop[2] - crop[0];
+                    double frameHeight = crop[3] - crop[1];
+                    // The clamp keeps the whole frame on the page. For example, with frameWidth 0.5
+                    // and prev.X 0.4, a 200-pixel drag on a 400-pixel width gives 0.9, which is
                     // clamped to 0.5, so right lands on 1.
-                    crop[0] = Math.Max(0, Math.Min(1 - span, prev.Value.X + ((now.X - start.X) / width)));
-                    crop[1] = Math.Max(0, Math.Min(1 - height2, prev.Value.Y + ((now.Y - start.Y) / height)));
+                    crop[0] = Math.Max(0, Math.Min(1 - frameWidth, prev.Value.X + ((now.X - start.X) / width)));
+                    crop[1] = Math.Max(0, Math.Min(1 - frameHeight, prev.Value.Y + ((now.Y - start.Y) / height)));
                     // Right and bottom are rebuilt from the saved size, so dragging moves the
                     // frame without resizing it.
-                    crop[2] = crop[0] + span;
-                    crop[3] = crop[1] + height2;
+                    crop[2] = crop[0] + frameWidth;
+                    crop[3] = crop[1] + frameHeight;
                     paint();
                     e.Handled = true;
                 }
             };
             // The first paint places the frame, mask and handles before the dialog appears.
             paint();
-            Grid card = this.Pair(this.ActionBtn("Ganze Seite", delegate
+            Grid card = Pair(ActionBtn("Ganze Seite", delegate
             {
                 crop[0] = 0;
                 crop[1] = 0;
                 crop[2] = 1;
                 crop[3] = 1;
                 paint();
-            }, null, false, false), this.ActionBtn("Ausschnitt übernehmen", delegate
+            }, null, false, false), ActionBtn("Ausschnitt übernehmen", delegate
             {
                 // The frame becomes the photo's trim, a hand edit, and ProcessBatch has the engine
                 // render the photo with its stored edit.
                 photo.trim = crop;
                 photo.manualEdit = true;
-                this.Dismiss();
-                this.Run(() => this.ProcessBatch(photo, false, null, false), false);
+                Dismiss();
+                Run(() => ProcessBatch(photo, false, null, false), false);
             }, "check", true, false));
-            this.Popup("Ausschnitt festlegen", Studio.V(new UIElement[] { Studio.Box(box, "#252830", 12, null, 17, 17), Studio.Gap<Grid>(card, 0, 15, 0, 0) }), 900, null);
+            Popup("Ausschnitt festlegen", V(Box(box, "#252830", 12, null, 17, 17), Gap(card, 0, 15, 0, 0)), 900, null);
         }
 
         /// <summary>
@@ -264,7 +264,7 @@ namespace Ixterel.App
 
             void SetFileNameLabel();
 
-            void GetResult(out Studio.IShellItem item);
+            void GetResult(out IShellItem item);
         }
 
         /// <summary>

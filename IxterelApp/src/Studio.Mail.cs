@@ -348,7 +348,7 @@ namespace Ixterel.App
             Add(editor, Gap(Labeled("Betreff", Input(Data.S(block, key + "Subject"), x => EditTemplate(block, key + "Subject", x), 39)), 0, 16), 0, 1);
             // NaN means automatic height in WPF, replacing any fixed height so the body follows
             // its star row.
-            var body2 = Input(Data.S(block, key + "Body"), x => EditTemplate(block, key + "Body", x), 220); body2.Height = double.NaN; Add(editor, body2, 0, 2);
+            var bodyInput = Input(Data.S(block, key + "Body"), x => EditTemplate(block, key + "Body", x), 220); bodyInput.Height = double.NaN; Add(editor, bodyInput, 0, 2);
             // Placeholder hints: {passwort} for password text, {dateiliste} for documents.
             Add(editor, Gap(Note("{vorname}   {nachname}   {monat}   {jahr}   " + (passwordText ? "{passwort}" : "{dateiliste}")), 0, 10, 0, 10), 0, 3);
             // templateStatus is reassigned on every draw, so later saves update the label that is
