@@ -45,7 +45,7 @@ partial class Studio : Window {
 		// Any value other than RU preselects Deutsch.
 		var language = Select(new[] { "Deutsch", "Russisch" }, Data.S(c, "defaultLanguage") == "RU" ? 1 : 0, delegate (int i) { c["defaultLanguage"] = i == 1 ? "RU" : "DE"; });
 		// Each text field writes straight into the working config on every change.
-		Func<string, TextBox> Field = delegate (string k) { return Input(Data.S(c, k), new Action<string>(delegate (string v) { c[k] = v; })); };
+		Func<string, TextBox> Field = delegate (string k) { return Input(Data.S(c, k), delegate (string v) { c[k] = v; }); };
 		StackPanel panel = V(Pair(Labeled(selected < 0 ? "E-Mail-Programm auswählen …" : "E-Mail-Programm", mail), Labeled("Standardsprache", language)));
 		StackPanel imapPanel = V();
 		Add(panel, imapPanel);
@@ -62,7 +62,7 @@ partial class Studio : Window {
         var user = Field("username");
         var host = Field("imapHost");
         folder = Field("imapFolder");
-        Add(imapPanel, Pair(Labeled("E-Mail-Adresse", user), Gap(ActionBtn("Automatisch erkennen", new Action(delegate { execute("Automatisch erkennen"); }), "spark"), 0, 14, 0, 0)));
+        Add(imapPanel, Pair(Labeled("E-Mail-Adresse", user), Gap(ActionBtn("Automatisch erkennen", delegate { execute("Automatisch erkennen"); }, "spark"), 0, 14, 0, 0)));
         Add(imapPanel, Pair(Labeled("IMAP-Server", host), Labeled("Benutzername (optional)", Field("imapUsername"))));
         Add(imapPanel, Pair(Labeled("Passwort · leer für gespeichertes", password.@field), Labeled("Entwurfsordner · leer für Suche", folder)));
         Add(imapPanel, Gap(Check("Passwort anzeigen", false, password.Show), 0, 0, 0, 13));
@@ -80,7 +80,7 @@ partial class Studio : Window {
         Add(imapPanel, Gap(new Expander { Header = "Weitere Optionen", Foreground = B(ink), Content = Gap(options, 0, 12, 0, 0) }, 0, 0, 0, 12));
         // Client ID and tenant for Microsoft sign-in.
         Grid graph = Add(panel, Pair(Labeled("Microsoft Client-ID", Field("clientId")), Labeled("Mandant", Field("tenant"))));
-        Button create = ActionBtn("Ordner anlegen", new Action(delegate { execute("Ordner anlegen"); }), "folder");
+        Button create = ActionBtn("Ordner anlegen", delegate { execute("Ordner anlegen"); }, "folder");
         Action refresh = delegate {
             bool imap = Data.S(c, "mailType") == "imap";
             imapPanel.Visibility = imap ? Visibility.Visible : Visibility.Collapsed;
@@ -101,7 +101,7 @@ partial class Studio : Window {
         // The note is green only for a report without a folder warning; every other note is amber.
         if (message != "") Add(panel, Gap(Note(message, Data.S(report, "folderWarning") == "" && report != null ? green : amber), 0, 0, 0, 14));
         Add(panel, Gap(create, 0, 0, 0, 10));
-        Add(panel, Pair(ActionBtn("Verbindung testen", new Action(delegate { execute("Verbindung testen"); })), ActionBtn("Speichern", new Action(delegate { execute("Speichern"); }), null, true)));
+        Add(panel, Pair(ActionBtn("Verbindung testen", delegate { execute("Verbindung testen"); }), ActionBtn("Speichern", delegate { execute("Speichern"); }, null, true)));
         Popup("E-Mail-Einstellungen", panel, 752, null);
 	}
 	
@@ -187,15 +187,15 @@ partial class Studio : Window {
 				RefreshBook(); Say("Änderung gespeichert"); Draw();
 			}, TaskScheduler.FromCurrentSynchronizationContext());
 		};
-		StackPanel actions = H(ActionBtn("Speichern", new Action(delegate { save("Speichern"); }), null, true));
+		StackPanel actions = H(ActionBtn("Speichern", delegate { save("Speichern"); }, null, true));
 		// Deleting drops every row with the same unique key and puts rows with an address before
 		// rows without. It writes the book at once and rewrites the annotation, using only the
 		// contacts part when analysis is the exported one.
-		if (idx >= 0) Add(actions, Gap(ActionBtn("Löschen", new Action(delegate { if (!Confirm("Mitarbeiter „" + Full(row) + "“ wirklich löschen?", "Löschen", "OK")) return; Dictionary<string, object>[] rows = Data.Rows(book, "rows").Where(delegate (Dictionary<string, object> m) { return uniqueKey(m) != uniqueKey(row); }).ToArray(); Dictionary<string, object>[] kept = rows.Where(delegate (Dictionary<string, object> m) { return Data.S(m, "email") != ""; }).ToArray(); Dictionary<string, object>[] blank = rows.Where(delegate (Dictionary<string, object> m) { return Data.S(m, "email") == ""; }).ToArray(); book["rows"] = kept.Concat(blank).ToArray(); Entries.Write(settings, book); if (analysis != null) analysis["annotation"] = Analysis.Write(settings, analysis == exported ? Data.Obj(analysis, "contacts") : analysis); RefreshBook(); Draw(); Dismiss(); })), 10, 0, 0, 0));
+		if (idx >= 0) Add(actions, Gap(ActionBtn("Löschen", delegate { if (!Confirm("Mitarbeiter „" + Full(row) + "“ wirklich löschen?", "Löschen", "OK")) return; Dictionary<string, object>[] rows = Data.Rows(book, "rows").Where(delegate (Dictionary<string, object> m) { return uniqueKey(m) != uniqueKey(row); }).ToArray(); Dictionary<string, object>[] kept = rows.Where(delegate (Dictionary<string, object> m) { return Data.S(m, "email") != ""; }).ToArray(); Dictionary<string, object>[] blank = rows.Where(delegate (Dictionary<string, object> m) { return Data.S(m, "email") == ""; }).ToArray(); book["rows"] = kept.Concat(blank).ToArray(); Entries.Write(settings, book); if (analysis != null) analysis["annotation"] = Analysis.Write(settings, analysis == exported ? Data.Obj(analysis, "contacts") : analysis); RefreshBook(); Draw(); Dismiss(); }), 10, 0, 0, 0));
 		Popup(idx < 0 ? "Kontakt hinzufügen" : "Kontakt bearbeiten", V(
-			Pair(Labeled("Vorname", Input(Data.S(row, "firstName"), new Action<string>(delegate (string v) { row["firstName"] = v; }), 39)), Labeled("Nachname", Input(Data.S(row, "surname"), new Action<string>(delegate (string v) { row["surname"] = v; }), 39))),
-			Labeled("E-Mail-Adresse", Input(Data.S(row, "email"), new Action<string>(delegate (string v) { row["email"] = v; }), 39)),
-			Labeled("Sprache", Language(Data.S(row, "language"), new Action<string>(delegate (string v) { row["language"] = v; }))), actions), 540, null);
+			Pair(Labeled("Vorname", Input(Data.S(row, "firstName"), delegate (string v) { row["firstName"] = v; }, 39)), Labeled("Nachname", Input(Data.S(row, "surname"), delegate (string v) { row["surname"] = v; }, 39))),
+			Labeled("E-Mail-Adresse", Input(Data.S(row, "email"), delegate (string v) { row["email"] = v; }, 39)),
+			Labeled("Sprache", Language(Data.S(row, "language"), delegate (string v) { row["language"] = v; })), actions), 540, null);
 	}
 	/// <summary>
 	/// Builds the address-book page: a header with import, export and add actions, a search bar,
@@ -206,10 +206,10 @@ partial class Studio : Window {
 		rows = Data.Rows(book, "rows");
 		selection = new HashSet<int>();
 		indices = new int[0];
-		Action export = new Action(ExportMenu);
+		Action export = ExportMenu;
 		// The number of rows without an address is the total minus the book's contactCount.
 		Add(area, Header(rows.Length + " Mitarbeitende    ·    " + (rows.Length - Data.N(book, "contactCount")) + " ohne E-Mail-Adresse", H(
-			ActionBtn("Importieren", new Action(delegate {
+			ActionBtn("Importieren", delegate {
 				string f = Pick("Kontakte|*.xlsx;*.csv", false).FirstOrDefault() ?? "";
 				// Importing needs a chosen file and confirmation; the file is read in the
 				// background.
@@ -264,7 +264,7 @@ partial class Studio : Window {
 					Persist(); RefreshBook(); bookSearch = ""; Draw();
 					Say("Adressbuch importiert");
 				}, false);
-			}), "folder"), Gap(ActionBtn("Excel exportieren", export, "upload"), 9, 0, 9, 0), ActionBtn("Kontakt hinzufügen", new Action(delegate { ChangeEntry(-1); }), "plus", true))), 0, 0);
+			}, "folder"), Gap(ActionBtn("Excel exportieren", export, "upload"), 9, 0, 9, 0), ActionBtn("Kontakt hinzufügen", delegate { ChangeEntry(-1); }, "plus", true))), 0, 0);
 		// A contact list dropped on the page is imported by the engine (ImportBook).
 		Drop(area, ImportBook);
 		// Board rows, top to bottom: search bar, column header, scrolling list, page area.
@@ -276,7 +276,7 @@ partial class Studio : Window {
 		checkboxes = new Dictionary<int, CheckBox>();
 		count = T("", 14, muted, 600);
 		sync = null;
-		Button delete = ActionBtn("Auswahl löschen", new Action(DeleteSelection), null, true);
+		Button delete = ActionBtn("Auswahl löschen", DeleteSelection, null, true);
 		// SyncSelection shows the count and the delete action while anything is selected, and the
 		// header box's state; ToggleAll selects or clears every match of the search, on all pages.
 		actions = H(count, Gap(delete, 14, 0, 0, 0)); sync = SyncSelection;
