@@ -110,13 +110,13 @@ partial class Studio : Window {
     /// </summary>
     string Full(Dictionary<string, object> m) { return (Data.S(m, "firstName") + " " + Data.S(m, "surname")).Trim(); }
     /// <summary>What makes an address-book row one person: the key of the full name.</summary>
-    string uniqueKey(Dictionary<string, object> m) { return Text.Key(Full(m)); }
+    string UniqueKey(Dictionary<string, object> m) { return Text.Key(Full(m)); }
     /// <summary>
     /// Gives a book row's address and language to the employee at index, or with index -1 to every
     /// employee with the row's unique key.
     /// </summary>
     void Fill(int index, Dictionary<string, object> row) {
-        foreach (Dictionary<string, object> e in index < 0 ? employees.Where(delegate (Dictionary<string, object> x) { return uniqueKey(x) == uniqueKey(row); }).ToArray() : new[] { employees[index] }) { e["email"] = Data.S(row, "email"); e["language"] = Data.S(row, "language"); }
+        foreach (Dictionary<string, object> e in index < 0 ? employees.Where(delegate (Dictionary<string, object> x) { return UniqueKey(x) == UniqueKey(row); }).ToArray() : new[] { employees[index] }) { e["email"] = Data.S(row, "email"); e["language"] = Data.S(row, "language"); }
     }
 	FrameworkElement Person(Dictionary<string, object> m) {
 		string[] name = Full(m).Split(' ');
@@ -147,10 +147,10 @@ partial class Studio : Window {
 				// When the edit changes the row's unique key and the user declines removing the
 				// original, the edited row is added beside it; otherwise it replaces the original
 				// in place.
-				if (uniqueKey(rows[idx]) != uniqueKey(row) && !Confirm("Den ursprünglichen Eintrag wirklich löschen? Falsche Schreibweisen bei Namen können dadurch teilweise bestehen bleiben.", "Namensänderung", "OK")) rows = rows.Concat(new[] { row }).ToArray();
+				if (UniqueKey(rows[idx]) != UniqueKey(row) && !Confirm("Den ursprünglichen Eintrag wirklich löschen? Falsche Schreibweisen bei Namen können dadurch teilweise bestehen bleiben.", "Namensänderung", "OK")) rows = rows.Concat(new[] { row }).ToArray();
 				else rows[idx] = row;
 			}
-			else if (!rows.Any(delegate (Dictionary<string, object> m) { return uniqueKey(m) == uniqueKey(row); })) rows = rows.Concat(new[] { row }).ToArray();
+			else if (!rows.Any(delegate (Dictionary<string, object> m) { return UniqueKey(m) == UniqueKey(row); })) rows = rows.Concat(new[] { row }).ToArray();
 			else { Say("Dieser Mitarbeiter ist bereits im Adressbuch.", red); return; }
 			book["rows"] = rows;
 			Dictionary<string, object>[] seen = new Dictionary<string, object>[rows.Length];
@@ -191,7 +191,7 @@ partial class Studio : Window {
 		// Deleting drops every row with the same unique key and puts rows with an address before
 		// rows without. It writes the book at once and rewrites the annotation, using only the
 		// contacts part when analysis is the exported one.
-		if (idx >= 0) Add(actions, Gap(ActionBtn("Löschen", delegate { if (!Confirm("Mitarbeiter „" + Full(row) + "“ wirklich löschen?", "Löschen", "OK")) return; Dictionary<string, object>[] rows = Data.Rows(book, "rows").Where(delegate (Dictionary<string, object> m) { return uniqueKey(m) != uniqueKey(row); }).ToArray(); Dictionary<string, object>[] kept = rows.Where(delegate (Dictionary<string, object> m) { return Data.S(m, "email") != ""; }).ToArray(); Dictionary<string, object>[] blank = rows.Where(delegate (Dictionary<string, object> m) { return Data.S(m, "email") == ""; }).ToArray(); book["rows"] = kept.Concat(blank).ToArray(); Entries.Write(settings, book); if (analysis != null) analysis["annotation"] = Analysis.Write(settings, analysis == exported ? Data.Obj(analysis, "contacts") : analysis); RefreshBook(); Draw(); Dismiss(); }), 10, 0, 0, 0));
+		if (idx >= 0) Add(actions, Gap(ActionBtn("Löschen", delegate { if (!Confirm("Mitarbeiter „" + Full(row) + "“ wirklich löschen?", "Löschen", "OK")) return; Dictionary<string, object>[] rows = Data.Rows(book, "rows").Where(delegate (Dictionary<string, object> m) { return UniqueKey(m) != UniqueKey(row); }).ToArray(); Dictionary<string, object>[] kept = rows.Where(delegate (Dictionary<string, object> m) { return Data.S(m, "email") != ""; }).ToArray(); Dictionary<string, object>[] blank = rows.Where(delegate (Dictionary<string, object> m) { return Data.S(m, "email") == ""; }).ToArray(); book["rows"] = kept.Concat(blank).ToArray(); Entries.Write(settings, book); if (analysis != null) analysis["annotation"] = Analysis.Write(settings, analysis == exported ? Data.Obj(analysis, "contacts") : analysis); RefreshBook(); Draw(); Dismiss(); }), 10, 0, 0, 0));
 		Popup(idx < 0 ? "Kontakt hinzufügen" : "Kontakt bearbeiten", V(
 			Pair(Labeled("Vorname", Input(Data.S(row, "firstName"), delegate (string v) { row["firstName"] = v; }, 39)), Labeled("Nachname", Input(Data.S(row, "surname"), delegate (string v) { row["surname"] = v; }, 39))),
 			Labeled("E-Mail-Adresse", Input(Data.S(row, "email"), delegate (string v) { row["email"] = v; }, 39)),

@@ -2,9 +2,9 @@
  * Assigns scanned pages to employees, edits employee details, fills in missing contact data and
  * runs text recognition on photos in the background. Page assignments and employee edits change
  * the shared employees array and analysis dictionary on the owning Studio. They then clear
- * exported and jobReport, so a new export is needed, and redraw. ReadCode works through pending
- * photos one at a time on a worker thread and drops results for photos that were changed or
- * removed meanwhile.
+ * exported and jobReport, so a new export is needed, and redraw. RecognizePhotos works through
+ * pending photos one at a time on a worker thread and drops results for photos that were changed
+ * or removed meanwhile.
  */
 using System;
 using System.Collections.Generic;
@@ -112,7 +112,7 @@ partial class Studio : Window {
   }
  }
 
- async void ReadCode() {
+ async void RecognizePhotos() {
   // reading stops a second loop from starting; finally clears it even on failure.
   if(reading||closing)return;reading=true;
   try{

@@ -4,7 +4,7 @@
  * export dialog with its result summary. Each dialog is assembled from the window's layout helpers
  * and shown through Popup. Buttons call back into these same methods, so Legal rebuilds itself for
  * each tab and Result offers ExportOptions again. Slow work runs through Run and Task.Run, and
- * results come back through Dispatcher.BeginInvoke or Exclusive, with IsClosed checked before the
+ * results come back through Dispatcher.BeginInvoke or OnUiThread, with IsClosed checked before the
  * window is touched. The export path reads and writes shared window state (analysis, employees,
  * phones, people, payrollFolder, profilePath, exported), and Result reads the exported dictionary
  * that the export leaves behind.
@@ -420,7 +420,7 @@ namespace Ixterel.App
                 // Builds one spec per employee in employees order; a phone number is included only
                 // when weak is checked and phones holds that person's Key.
                 var specs=new List<object>();foreach(var person in employees)specs.Add(new Dictionary<string,object>{{"excluded_employee",person["excluded"]},{"strong_password",
-                    person.ContainsKey("password")?person["password"]:null},{"phone",acceptWeak && phones.ContainsKey(uniqueKey(person))?phones[uniqueKey(person)]:null}});
+                    person.ContainsKey("password")?person["password"]:null},{"phone",acceptWeak && phones.ContainsKey(UniqueKey(person))?phones[UniqueKey(person)]:null}});
                 // People is given a callback that sets nameChanged, and it is serialized before
                 // the background task starts, so the task sees a fixed copy of the people list.
                 var nameChanged=false;var peopleJson=JS(People(()=>nameChanged=true));Run(async()=>{
@@ -446,14 +446,14 @@ namespace Ixterel.App
                     // With contacts checked, phone numbers from phones are copied into each
                     // matching person before saving; the save itself gets three attempts, and a
                     // final failure becomes contactSaveWarning, which Result shows.
-                    if(saveContacts)foreach(var item in people){var key=uniqueKey(item.Person);if(phones.ContainsKey(key))item.Person["phone"]=phones[key];}
+                    if(saveContacts)foreach(var item in people){var key=UniqueKey(item.Person);if(phones.ContainsKey(key))item.Person["phone"]=phones[key];}
                     if(saveContacts) for(var attempt=0;attempt<3;attempt++){try{Bridge.SaveContacts(JSON(new{people=JSON(people.ConvertAll(item=>(object)item.Person))}));break;}catch(Exception ex){
                             if(attempt==2)result["contactSaveWarning"]="Die Kontaktdaten konnten nicht im Adressbuch gesichert werden: "+ex.Message;else System.Threading.Thread.Sleep(250);}}
                     return JSON(result)+"\u0001"+path+"\u0001";
-                }catch(Exception ex){Exclusive(()=>Say("Export nicht abgeschlossen: "+ex.Message,red));return null;}});if(reply==null)return;var split=reply.Split('\u0001');
+                }catch(Exception ex){OnUiThread(()=>Say("Export nicht abgeschlossen: "+ex.Message,red));return null;}});if(reply==null)return;var split=reply.Split('\u0001');
                 // The returned JSON is parsed back into exported on this side, the analysis path
                 // is added to the recent list, and the result dialog opens.
-                Exclusive(()=>{exported=Data.Obj(new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(split[0]));AddRecent(split[1]);Result();});
+                OnUiThread(()=>{exported=Data.Obj(new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(split[0]));AddRecent(split[1]);Result();});
                 },false);
             },"lock",true,false),0,22,0,0));
             Popup("Export vorbereiten",panel,620);

@@ -528,14 +528,14 @@ namespace Ixterel.App
             // 2080 gives 156 / 3120 = 0.05 and a 156 × 104 thumbnail; 100 × 80 keeps scale 1.
             double scale = Math.Min(1, 156.0 / Math.Max(photo.image.PixelWidth, photo.image.PixelHeight));
             photo.thumb = new TransformedBitmap(photo.image, new ScaleTransform(scale, scale));
-            // Marks a new picture version as pending before ReadCode reads it.
+            // Marks a new picture version as pending before RecognizePhotos reads it.
             photo.revision++;
             photo.pending = true;
             photo.reason = "Texterkennung läuft …";
             // A name the user set by hand is kept; otherwise the proposed name follows the new
             // data.
             if (!photo.manualName) photo.name = Proposed(photo);
-            ReadCode();
+            RecognizePhotos();
         }
 
         string Reason(Photo photo)

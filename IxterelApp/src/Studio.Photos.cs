@@ -120,7 +120,7 @@ namespace Ixterel.App {
                     photo.pending = true;
                     photo.reason = "Texterkennung läuft …";
                 }
-                ReadCode();
+                RecognizePhotos();
                 Draw();
                 return;
             }

@@ -51,7 +51,7 @@ namespace Ixterel.App
         TextBlock status;
         string payrollFolder;
         /// <summary>
-        /// The export's people: phones maps a person's uniqueKey to a phone number for the
+        /// The export's people: phones maps a person's UniqueKey to a phone number for the
         /// passwords, and people holds the persons of the last export, as People built them.
         /// </summary>
         Dictionary<string, object> phones = new Dictionary<string, object>();
@@ -119,13 +119,13 @@ namespace Ixterel.App
         /// Shows a notice from any thread; red marks a failure. A notice for a closed window is
         /// dropped.
         /// </summary>
-        void Say(string message, string color = null) { Exclusive(() => Prompt(message, color == red ? "Fehler" : "Hinweis", null)); }
+        void Say(string message, string color = null) { OnUiThread(() => Prompt(message, color == red ? "Fehler" : "Hinweis", null)); }
         /// <summary>Sets the text of Run's progress card, from any thread.</summary>
-        void Status(string text) { Exclusive(() => { if (status != null) status.Text = text; }); }
+        void Status(string text) { OnUiThread(() => { if (status != null) status.Text = text; }); }
         /// <summary>Shows a step's result on Run's card and leaves it there long enough to be read.</summary>
         async Task Speak(string text) { Status(text); await Task.Delay(700); }
         /// <summary>Runs action on the UI thread, unless the window has closed meanwhile.</summary>
-        void Exclusive(Action action) { Dispatcher.Invoke(() => { if (!IsClosed) action(); }); }
+        void OnUiThread(Action action) { Dispatcher.Invoke(() => { if (!IsClosed) action(); }); }
         bool IsClosed { get { return closing; } }
         static string JSON(object value) { return new JavaScriptSerializer { MaxJsonLength = 80000000 }.Serialize(value); }
         /// <summary>With ascii, every character beyond ASCII is written as a \u escape.</summary>
