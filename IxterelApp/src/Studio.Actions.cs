@@ -74,7 +74,7 @@ internal partial class Studio : Window {
   void SelectAuth(Dictionary<string,object> c,int i){c["imapAuth"]=i==0?"password":"microsoft";}
   void SelectPasswordMode(Dictionary<string,object> c,int i){c["imapPasswordMode"]=i==0?"session":"windows";}
   TextBox MailField(Dictionary<string,object> c,string k){return Input(Data.S(c,k),v=>{c[k]=v;},39);}
-  string PickFolder(string[] folders,TextBox folder,int i){var listed=folders[i];folder.Text=listed;return listed;}
+  string PickFolder(string[] folders,TextBox folder,int i){folder.Text=folders[i];return folders[i];}
   void ShowProvider(Dictionary<string,object> c,Button create,StackPanel imap,Grid graph){
     bool server=Data.S(c,"provider")=="imap"||Data.S(c,"provider")=="bluemail";
     create.Visibility=imap.Visibility=server?Visibility.Visible:Visibility.Collapsed;

@@ -72,7 +72,7 @@ static class SetupEngine {
  /// when the registered folder name has an unexpected form.
  /// </summary>
  internal static string SuggestedTarget{
-  get{var location=RegisteredLocation();return InstallationRoot(location)??Target;}
+  get{return InstallationRoot(RegisteredLocation())??Target;}
  }
  internal static bool SuggestedShortcut(string name,bool fallback){
   using(RegistryKey k=Registry.LocalMachine.OpenSubKey(RegistryPath))return ShortcutChoice(k==null?null:k.GetValue(name),fallback);
@@ -117,8 +117,8 @@ static class SetupEngine {
   bool creating=!owned.Exists;
   // Walks from the folder to the drive root; missing directories are skipped, and each existing
   // one must not be a reparse point and must be owned and writable only by trusted identities.
-  for(var directory=owned;directory!=null;directory=directory.Parent){bool exists=directory.Exists;
-   if(!exists)continue;
+  for(var directory=owned;directory!=null;directory=directory.Parent){
+   if(!directory.Exists)continue;
    CheckDirectory(directory.FullName);
    var acl=directory.GetAccessControl(AccessControlSections.Access|AccessControlSections.Owner);
    // The folder itself, or its nearest existing ancestor when the folder must be created, is
