@@ -54,12 +54,12 @@ partial class Studio : Window {
   public void Assign(){
    // Type entry 0 counts as no selection; keys lines up with the type list's items. id is the
    // page's own personnel number.
-   if(kind.SelectedIndex<1||list.SelectedIndex<0){owner.Warn("Bitte Dokumenttyp und Person auswählen.");return;}var t=keys[kind.SelectedIndex];bool nw=list.SelectedIndex==0;var f=first.Text.Trim();var l=last.Text.Trim();string id=Data.S(pg,"employeeId");
-   if(nw&&(f==""||l==""||period.Text.Trim()=="")){owner.Warn("Bitte Namen und Abrechnungsmonat ergänzen.");return;}
+   if(kind.SelectedIndex<1||list.SelectedIndex<0){owner.Warn("Bitte Dokumenttyp und Person auswählen.");return;}var t=keys[kind.SelectedIndex];bool newPerson=list.SelectedIndex==0;var f=first.Text.Trim();var l=last.Text.Trim();string id=Data.S(pg,"employeeId");
+   if(newPerson&&(f==""||l==""||period.Text.Trim()=="")){owner.Warn("Bitte Namen und Abrechnungsmonat ergänzen.");return;}
    // "first last" is compared with every existing full name, ignoring case.
-   if(nw&&owner.employees.Any(e=>string.Equals(owner.Full(e),f+" "+l,StringComparison.OrdinalIgnoreCase))){owner.Warn("Name bereits vorhanden. Wählen Sie die passende Person oder verarbeiten Sie gleichnamige Personen getrennt.");return;}
+   if(newPerson&&owner.employees.Any(e=>string.Equals(owner.Full(e),f+" "+l,StringComparison.OrdinalIgnoreCase))){owner.Warn("Name bereits vorhanden. Wählen Sie die passende Person oder verarbeiten Sie gleichnamige Personen getrennt.");return;}
    // An existing person sits at list index minus one, because entry 0 is the new-person choice.
-   var emp=nw?new Dictionary<string,object>{["firstName"]=f,["surname"]=l,["name"]=f+" "+l,["employeeId"]=id,["email"]="",["language"]="",["warnings"]=new object[0],["period"]=period.Text.Trim(),["documents"]=new Dictionary<string,object>{["payroll"]=new object[0],["sv"]=new object[0],["lst"]=new object[0]}}:owner.employees[list.SelectedIndex-1];
+   var emp=newPerson?new Dictionary<string,object>{["firstName"]=f,["surname"]=l,["name"]=f+" "+l,["employeeId"]=id,["email"]="",["language"]="",["warnings"]=new object[0],["period"]=period.Text.Trim(),["documents"]=new Dictionary<string,object>{["payroll"]=new object[0],["sv"]=new object[0],["lst"]=new object[0]}}:owner.employees[list.SelectedIndex-1];
    // Leading zeros are ignored: "00123" matches "123", but "124" does not. The check runs only
    // when both numbers are present.
    if(id!=""&&Data.S(emp,"employeeId")!=""){string a=id.TrimStart('0'),b=Data.S(emp,"employeeId").TrimStart('0');if(!string.Equals(a,b,StringComparison.OrdinalIgnoreCase)){owner.Warn("Die Personalnummern stimmen nicht überein. Bitte getrennt verarbeiten.");return;}}
@@ -68,7 +68,7 @@ partial class Studio : Window {
    // had none.
    var docs=Data.Obj(emp,"documents");pg["docType"]=t;docs[t]=Data.Arr(docs,t).Concat(new object[]{pg}).ToArray();if(Data.S(emp,"employeeId")=="")emp["employeeId"]=id;
    if(Data.Yes(pg,"provisional"))emp["needsDraftReview"]=true;if(Data.Yes(pg,"ocr"))emp["needsOcrReview"]=true;
-   if(nw)owner.employees=owner.employees.Concat(new Dictionary<string,object>[]{emp}).ToArray();
+   if(newPerson)owner.employees=owner.employees.Concat(new Dictionary<string,object>[]{emp}).ToArray();
    // unassigned is rebuilt without position index; the same position is dropped from excluded.
    owner.analysis["unassigned"]=pages.Where((p,i)=>i!=index).ToArray();
    owner.analysis["excluded"]=Data.Arr(owner.analysis,"excluded").Where((p,i)=>i!=index).ToArray();
