@@ -421,12 +421,12 @@ namespace Ixterel.App
                 // when weak is checked and phones holds that person's Key.
                 var specs=new List<object>();foreach(var person in employees)specs.Add(new Dictionary<string,object>{{"excluded_employee",person["excluded"]},{"strong_password",
                     person.ContainsKey("password")?person["password"]:null},{"phone",acceptWeak && phones.ContainsKey(UniqueKey(person))?phones[UniqueKey(person)]:null}});
-                // People is given a callback that sets nameChanged, and it is serialized before
-                // the background task starts, so the task sees a fixed copy of the people list.
-                var nameChanged=false;var peopleJson=JS(People(()=>nameChanged=true));Run(async()=>{
+                // People is serialized before the background task starts, so the task sees a
+                // fixed copy of the people list.
+                var peopleJson=JS(People());Run(async()=>{
                 var reply=await Task.Run(()=>{try{
-                    // Bridge.Create runs on every press, whether or not a name changed, so each
-                    // export is written with the folder and options chosen now.
+                    // Bridge.Create runs on every press, so each export is written with the folder
+                    // and options chosen now.
                     Bridge.AvoidResave=false;exported=Data.Obj(Bridge.Create(JSON(new{schema_version=schemaVersion,
                         source_path=Data.S(analysis,"sourcePath"),payroll_folder=destination,average_per_page=Data.N(analysis,"averagePerPage"),
                         document_total=Data.N(analysis,"documentTotal"),password_page_count=Data.N(analysis,"passwordPageCount"),
@@ -461,13 +461,11 @@ namespace Ixterel.App
         /// <summary>One person of an export, a copy of the employee as it was exported.</summary>
         sealed class ExportedPerson { public Dictionary<string, object> Person; }
         /// <summary>
-        /// Takes the employees as the people of this export and returns their data. changed is
-        /// called when there was no export yet or a person's name differs from the last export's.
+        /// Takes the employees as the people of this export and returns their data.
         /// </summary>
-        List<object> People(Action changed)
+        List<object> People()
         {
             var next=new List<ExportedPerson>();foreach(var person in employees)next.Add(new ExportedPerson{Person=new Dictionary<string,object>(person)});
-            if(exported==null||people==null||people.Count!=next.Count||people.Where((item,i)=>Full(item.Person)!=Full(next[i].Person)).Any())changed();
             people=next;return people.ConvertAll(item=>(object)item.Person);
         }
         [System.Runtime.InteropServices.DllImport("shell32.dll",CharSet=System.Runtime.InteropServices.CharSet.Unicode)]
