@@ -116,16 +116,12 @@ partial class Studio : Window {
 		// the Tool buttons that Draw adds.
 		WindowChrome.SetWindowChrome(this, new WindowChrome { CaptionHeight = 43, ResizeBorderThickness = new Thickness(6), GlassFrameThickness = new Thickness(0), UseAeroCaptionButtons = false, CornerRadius = new CornerRadius(0) });
 		WindowState = WindowState.Maximized;
-		SizeChanged += (_, _) => Fit(); StateChanged += (_, _) => Fit();
-		// The checks run in order: keys are ignored while busy, an open zoom takes only Escape,
-		// then Escape closes a dialog. Ctrl+1 to Ctrl+5 switch screens only when ready and no
-		// dialog is open: Ctrl+1 goes to screen 0 and Ctrl+5 to screen 4.
-		PreviewKeyDown += (sender, e) => { if (busy) return; if (zoomLayer != null) { if (e.Key == Key.Escape) { CloseZoom(); e.Handled = true; } return; } if (e.Key == Key.Escape && dialog != null) { Dismiss(); e.Handled = true; return; } if (!ready) return; if (Keyboard.Modifiers == ModifierKeys.Control && e.Key >= Key.D1 && e.Key <= Key.D5 && dialog == null) Go((int)e.Key - (int)Key.D1); };
-		Loaded += (_, _) => Run(Init);
-		// Closing is blocked while an operation runs, or when SaveBeforeExit returns false.
-		Closing += (sender, e) => { if (busy) { e.Cancel = true; return; } if (!SaveBeforeExit()) e.Cancel = true; };
-		// ocrBridge is disposed only if it was created.
-		Closed += (_, _) => { closing = true; bridge.Dispose(); if (ocrBridge != null) ocrBridge.Dispose(); };
+		// The window's events go to the handlers in Studio.Startup.cs.
+		SizeChanged += OnResized; StateChanged += OnStateChanged;
+		PreviewKeyDown += OnKeyDown;
+		Loaded += OnLoaded;
+		Closing += OnClosing;
+		Closed += OnClosed;
 	}
 
 	void Fit() {
