@@ -73,9 +73,9 @@ internal partial class Studio : Window {
   }
 
   /// <summary>
-  /// saved must be computed before photo.corners is overwritten, and it compares references: only the
-  /// photo's own corners array keeps its inset and its onlyRotation and review flags, while a fresh
-  /// array clears them.
+  /// saved must be computed before photo.corners is overwritten, and it compares references: only
+  /// the photo's own corners array keeps its inset and its onlyRotation and review flags, while a
+  /// fresh array clears them.
   /// </summary>
   async Task Adjust(Photo photo, double[][] points = null, double angle = 0, bool rotate = false, bool manual = false) { await Work(); double edge = manual && points == photo.corners ? photo.inset : 0; var s = await Call("picture", new { path = photo.file, digest = photo.digest, corners = points, angle, inset = edge, rotateText = rotate, ocr = false }); bool saved = points != null && points == photo.corners; photo.corners = points; photo.trim = null; photo.angle = angle; photo.inset = edge; photo.rotate = rotate; photo.manualEdit = manual; photo.onlyRotation = saved && photo.onlyRotation; photo.review = saved && photo.review; ShowPhoto(photo, s); Draw(); }
 
